@@ -1,0 +1,294 @@
+// Stand-in for Unity's object model (UnityEngine.Object, GameObject, Component, Behaviour,
+// MonoBehaviour, Transform): a scene graph of plain objects. A destroyed object compares equal
+// to null and tests false, as in Unity. Behaviours get Awake/OnEnable when added and
+// OnDisable/OnDestroy when destroyed, called by reflection like Unity's messages.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+
+namespace UnityEngine
+{
+    public class Object
+    {
+        private static int nextId;
+        internal static readonly List<Object> Live = new List<Object>();
+        private readonly int id = ++nextId;
+        private string objectName;
+        internal bool destroyed;
+
+        public Object() { Live.Add(this); }
+        public virtual string name { get => objectName ?? GetType().Name; set => objectName = value; }
+        public int GetInstanceID() => id;
+        public override string ToString() => name + " (" + GetType().FullName + ")";
+
+        private static bool Alive(Object o) => o is not null && !o.destroyed;
+        public static implicit operator bool(Object o) => Alive(o);
+        public static bool operator ==(Object a, Object b) => Alive(a) || Alive(b) ? ReferenceEquals(a, b) : true;
+        public static bool operator !=(Object a, Object b) => !(a == b);
+        public override bool Equals(object other) => other is Object o ? this == o : other == null && !Alive(this);
+        public override int GetHashCode() => id;
+
+        public static void Destroy(Object o, float delay = 0) { if (Alive(o)) o.OnDestroyed(); }
+        public static void DestroyImmediate(Object o) => Destroy(o);
+        internal virtual void OnDestroyed() { destroyed = true; Live.Remove(this); }
+
+        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
+        public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object =>
+            Live.OfType<T>().Where(o => Alive(o) && (inactive == FindObjectsInactive.Include || !(o is Component c) || c.gameObject.activeInHierarchy)).ToArray();
+        public static T FindObjectOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None).FirstOrDefault();
+
+        public static T Instantiate<T>(T original) where T : Object => (T)original.Clone(null);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)original.Clone(parent);
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
+        {
+            T copy = (T)original.Clone(null);
+            (copy as GameObject ?? (copy as Component)?.gameObject)?.transform.SetPositionAndRotation(position, rotation);
+            return copy;
+        }
+        internal virtual Object Clone(Transform parent)
+        {
+            Object copy = (Object)MemberwiseClone();
+            typeof(Object).GetField(nameof(id), BindingFlags.NonPublic | BindingFlags.Instance).SetValue(copy, ++nextId);
+            Live.Add(copy);
+            return copy;
+        }
+    }
+
+    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsInactive { Exclude, Include }
+    public enum HideFlags { None = 0, HideInHierarchy = 1, DontSave = 52, HideAndDontSave = 61 }
+
+    public class GameObject : Object
+    {
+        internal readonly List<Component> components = new List<Component>();
+        private bool active = true;
+
+        public GameObject() : this("New Game Object") { }
+        public GameObject(string name, params Type[] components)
+        {
+            this.name = name;
+            this.components.Add(new Transform { owner = this });
+            foreach (Type type in components) AddComponent(type);
+        }
+
+        public Transform transform => (Transform)components[0];
+        public GameObject gameObject => this;
+        public int layer { get; set; }
+        public string tag { get; set; } = "Untagged";
+        public bool activeSelf => active;
+        public bool activeInHierarchy => active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+        public HideFlags hideFlags { get; set; }
+
+        public void SetActive(bool value)
+        {
+            if (active == value) return;
+            active = value;
+            foreach (Behaviour behaviour in GetComponentsInChildren<Behaviour>(true)) behaviour.SendActivation();
+        }
+
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+        public Component AddComponent(Type type)
+        {
+            Component component = (Component)Activator.CreateInstance(type, true);
+            component.owner = this;
+            components.Add(component);
+            (component as Behaviour)?.SendActivation();
+            return component;
+        }
+
+        public T GetComponent<T>() => components.Where(c => !c.destroyed).OfType<T>().FirstOrDefault();
+        public Component GetComponent(Type type) => components.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c));
+        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
+        public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
+        public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.Walk().Where(t => includeInactive || t.gameObject.activeInHierarchy).SelectMany(t => t.gameObject.GetComponents<T>()).ToArray();
+        public T GetComponentInParent<T>()
+        {
+            for (Transform t = transform; t != null; t = t.parent) if (t.gameObject.TryGetComponent(out T found)) return found;
+            return default;
+        }
+
+        public static GameObject Find(string name) => Live.OfType<GameObject>().FirstOrDefault(g => !g.destroyed && g.activeInHierarchy && g.name == name);
+
+        internal override void OnDestroyed()
+        {
+            foreach (Transform child in transform.children.ToArray()) Destroy(child.gameObject);
+            foreach (Component component in components.ToArray()) if (!component.destroyed) component.OnDestroyed();
+            transform.SetParent(null, false);
+            base.OnDestroyed();
+        }
+
+        internal override Object Clone(Transform parent)
+        {
+            GameObject copy = new GameObject(name);
+            copy.components.Clear();
+            copy.active = active;
+            copy.layer = layer;
+            foreach (Component component in components)
+            {
+                Component clone = (Component)component.Clone(null);
+                clone.owner = copy;
+                copy.components.Add(clone);
+            }
+            Transform copyTransform = copy.transform;
+            copyTransform.children.Clear();
+            copyTransform.parentTransform = null;
+            copyTransform.SetParent(parent, false);
+            foreach (Transform child in transform.children) child.gameObject.Clone(copyTransform);
+            foreach (Behaviour behaviour in copy.components.OfType<Behaviour>()) { behaviour.awoken = false; behaviour.started = false; behaviour.wasEnabled = false; behaviour.SendActivation(); }
+            return copy;
+        }
+    }
+
+    public class Component : Object
+    {
+        internal GameObject owner;
+        public GameObject gameObject => owner;
+        public Transform transform => owner.transform;
+        public override string name { get => owner.name; set => owner.name = value; }
+        public string tag { get => owner.tag; set => owner.tag = value; }
+        public T GetComponent<T>() => owner.GetComponent<T>();
+        public Component GetComponent(Type type) => owner.GetComponent(type);
+        public bool TryGetComponent<T>(out T component) => owner.TryGetComponent(out component);
+        public T[] GetComponents<T>() => owner.GetComponents<T>();
+        public T GetComponentInChildren<T>(bool includeInactive = false) => owner.GetComponentInChildren<T>(includeInactive);
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => owner.GetComponentsInChildren<T>(includeInactive);
+        public T GetComponentInParent<T>() => owner.GetComponentInParent<T>();
+        internal override Object Clone(Transform parent) => base.Clone(parent);
+    }
+
+    public class Behaviour : Component
+    {
+        private bool enabledSelf = true;
+        internal bool awoken, started, wasEnabled;
+        public bool enabled { get => enabledSelf; set { enabledSelf = value; SendActivation(); } }
+        public bool isActiveAndEnabled => enabledSelf && owner != null && owner.activeInHierarchy && !destroyed;
+
+        internal void Message(string method)
+        {
+            MethodInfo found = null;
+            for (Type type = GetType(); type != null && found == null; type = type.BaseType)
+                found = type.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+            found?.Invoke(this, null);
+        }
+
+        // Awake once the object is active; OnEnable/OnDisable as the enabled state changes.
+        internal void SendActivation()
+        {
+            if (destroyed || owner == null || !owner.activeInHierarchy) { if (wasEnabled) { wasEnabled = false; Message("OnDisable"); } return; }
+            if (!awoken) { awoken = true; Message("Awake"); if (destroyed) return; }
+            bool now = isActiveAndEnabled;
+            if (now == wasEnabled) return;
+            wasEnabled = now;
+            Message(now ? "OnEnable" : "OnDisable");
+        }
+
+        internal override void OnDestroyed()
+        {
+            if (wasEnabled) { wasEnabled = false; Message("OnDisable"); }
+            if (awoken) Message("OnDestroy");
+            base.OnDestroyed();
+        }
+    }
+
+    public class MonoBehaviour : Behaviour
+    {
+        public bool useGUILayout { get; set; } = true;
+    }
+
+    public class Transform : Component, IEnumerable
+    {
+        internal Transform parentTransform;
+        internal readonly List<Transform> children = new List<Transform>();
+        public Vector3 localPosition { get; set; }
+        public Quaternion localRotation { get; set; } = Quaternion.identity;
+        public Vector3 localScale { get; set; } = Vector3.one;
+
+        public Transform parent { get => parentTransform; set => SetParent(value); }
+        public Transform root => parentTransform == null ? this : parentTransform.root;
+        public int childCount => children.Count;
+        public Transform GetChild(int index) => children[index];
+        public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
+        internal IEnumerable<Transform> Walk() => new[] { this }.Concat(children.ToList().SelectMany(c => c.Walk()));
+
+        public Vector3 position
+        {
+            get => parentTransform == null ? localPosition : parentTransform.TransformPoint(localPosition);
+            set => localPosition = parentTransform == null ? value : parentTransform.InverseTransformPoint(value);
+        }
+        public Quaternion rotation
+        {
+            get => parentTransform == null ? localRotation : parentTransform.rotation * localRotation;
+            set => localRotation = parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value;
+        }
+        public Vector3 lossyScale => parentTransform == null ? localScale : Vector3.Scale(parentTransform.lossyScale, localScale);
+        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
+        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
+        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
+
+        public Vector3 TransformPoint(Vector3 point) => position + rotation * Vector3.Scale(lossyScale, point);
+        public Vector3 InverseTransformPoint(Vector3 point)
+        {
+            Vector3 local = Quaternion.Inverse(rotation) * (point - position), scale = lossyScale;
+            return new Vector3(local.x / scale.x, local.y / scale.y, local.z / scale.z);
+        }
+        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
+        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
+        public Vector3 TransformVector(Vector3 vector) => rotation * Vector3.Scale(lossyScale, vector);
+
+        public void SetParent(Transform newParent) => SetParent(newParent, true);
+        public void SetParent(Transform newParent, bool worldPositionStays)
+        {
+            Vector3 worldPosition = position;
+            Quaternion worldRotation = rotation;
+            parentTransform?.children.Remove(this);
+            parentTransform = newParent;
+            newParent?.children.Add(this);
+            if (worldPositionStays) SetPositionAndRotation(worldPosition, worldRotation);
+        }
+        public void SetPositionAndRotation(Vector3 newPosition, Quaternion newRotation) { rotation = newRotation; position = newPosition; }
+        public void SetLocalPositionAndRotation(Vector3 newPosition, Quaternion newRotation) { localPosition = newPosition; localRotation = newRotation; }
+        public void Rotate(Vector3 axis, float angle) => localRotation = localRotation * Quaternion.AngleAxis(angle, axis);
+        public void LookAt(Vector3 target) => rotation = Quaternion.LookRotation(target - position);
+        public bool IsChildOf(Transform other)
+        {
+            for (Transform t = this; t != null; t = t.parentTransform) if (t == other) return true;
+            return false;
+        }
+        public Transform Find(string path)
+        {
+            Transform current = this;
+            foreach (string part in path.Split('/'))
+            {
+                current = current.children.FirstOrDefault(c => c.name == part);
+                if (current == null) return null;
+            }
+            return current;
+        }
+        public void SetAsLastSibling() { if (parentTransform != null) { parentTransform.children.Remove(this); parentTransform.children.Add(this); } }
+    }
+
+    public static class Time
+    {
+        // Advanced by the frame loop that drives the behaviours.
+        public static float time { get; set; }
+        public static float deltaTime { get; set; } = 1f / 60f;
+        public static float unscaledTime { get; set; }
+        public static float unscaledDeltaTime { get; set; } = 1f / 60f;
+        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static int frameCount { get; set; }
+        public static float realtimeSinceStartup => (float)Environment.TickCount64 / 1000f;
+    }
+
+    public static class Debug
+    {
+        public static void Log(object message) => Console.WriteLine(message);
+        public static void LogWarning(object message) => Console.WriteLine("[Warning] " + message);
+        public static void LogError(object message) => Console.Error.WriteLine("[Error] " + message);
+        public static void LogException(Exception exception) => Console.Error.WriteLine("[Exception] " + exception);
+    }
+}
