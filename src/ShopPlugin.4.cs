@@ -24,7 +24,7 @@ using UnityEngine.Rendering.HighDefinition;
 using UnityEngine.UI;
 using TMPro;
 using GameNetcodeStuff;
-using SaltanisWallet;
+using Saltanis.Economy;
 
 namespace ZabkowySklep;
 

@@ -22,7 +22,7 @@ using UnityEngine.Rendering;
 using UnityEngine.Rendering.HighDefinition;
 using UnityEngine.UI;
 using TMPro;
-using SaltanisWallet;
+using Saltanis.Economy;
 using PluginInfo = ZabkowySklep.Info;
 
 namespace ZabkowySklep {

@@ -20,7 +20,7 @@ using LethalCompanyInputUtils.BindingPathEnums;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
-using Galtavo.Economy;
+using Saltanis.Economy;
 using Unity.Collections;
 using Unity.Netcode;
 

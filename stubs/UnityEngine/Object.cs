@@ -93,6 +93,18 @@ namespace UnityEngine
         {
             Component component = (Component)Activator.CreateInstance(type, true);
             component.owner = this;
+            if (component is Transform replacement && components.Count > 0)
+            {
+                // A RectTransform takes the place of the plain Transform, with its place in the tree.
+                Transform old = transform;
+                replacement.SetParent(old.parent, false);
+                old.parentTransform?.children.Remove(old);
+                foreach (Transform child in old.children.ToArray()) child.SetParent(replacement, false);
+                replacement.SetLocalPositionAndRotation(old.localPosition, old.localRotation);
+                replacement.localScale = old.localScale;
+                components[0] = replacement;
+                return replacement;
+            }
             components.Add(component);
             (component as Behaviour)?.SendActivation();
             return component;

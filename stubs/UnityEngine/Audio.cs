@@ -1,0 +1,24 @@
+// Stand-in for UnityEngine.AudioSource: holds its clip and settings and whether it plays or is
+// paused; no sound is made.
+namespace UnityEngine
+{
+    public class AudioSource : Behaviour
+    {
+        public AudioClip clip { get; set; }
+        public float volume { get; set; } = 1f;
+        public float pitch { get; set; } = 1f;
+        public bool loop { get; set; }
+        public bool playOnAwake { get; set; } = true;
+        public float spatialBlend { get; set; }
+        public bool bypassReverbZones { get; set; }
+        public float minDistance { get; set; } = 1f;
+        public float maxDistance { get; set; } = 500f;
+        public bool isPlaying { get; private set; }
+        public bool isPaused { get; private set; }
+        public void Play() { isPlaying = clip; isPaused = false; }
+        public void Stop() { isPlaying = false; isPaused = false; }
+        public void Pause() { if (isPlaying) { isPlaying = false; isPaused = true; } }
+        public void UnPause() { if (isPaused) { isPlaying = true; isPaused = false; } }
+        public void PlayOneShot(AudioClip shot, float volumeScale = 1f) { }
+    }
+}
