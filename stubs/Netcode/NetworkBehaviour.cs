@@ -1,10 +1,241 @@
-// Stand-in for Unity Netcode for GameObjects (Unity.Netcode): the networked object types that
-// the game's classes derive from. The network session itself comes with NetworkManager.
+// Stand-in for Unity Netcode for GameObjects (Unity.Netcode) and Unity.Collections: a host and its
+// clients run in one process and reach each other over an in-process loopback. Named messages
+// carry the bytes that the sender wrote into a FastBufferWriter to the receiver's handler, which
+// reads them back with a FastBufferReader. Messages are delivered at once, in order.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.InteropServices;
+using UnityEngine;
+
+namespace Unity.Collections
+{
+    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
+}
+
 namespace Unity.Netcode
 {
-    public class NetworkBehaviour : UnityEngine.MonoBehaviour
+    public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
+
+    public struct FastBufferWriter : IDisposable
     {
-        public ulong NetworkObjectId { get; set; }
-        public bool IsSpawned { get; set; }
+        private byte[] buffer;
+        private readonly int maxSize;
+        public FastBufferWriter(int size, Collections.Allocator allocator, int maxSize = -1) { buffer = new byte[size]; this.maxSize = maxSize < size ? size : maxSize; Position = 0; Length = 0; }
+        public int Position { get; private set; }
+        public int Length { get; private set; }
+        public int Capacity => buffer.Length;
+        public void WriteValueSafe<T>(in T value) where T : unmanaged
+        {
+            int size = Marshal.SizeOf<T>();
+            if (Position + size > buffer.Length)
+            {
+                if (Position + size > maxSize) throw new OverflowException("Writing past the end of the buffer.");
+                Array.Resize(ref buffer, Math.Min(maxSize, Math.Max(buffer.Length * 2, Position + size)));
+            }
+            T copy = value;
+            MemoryMarshal.Write(buffer.AsSpan(Position), in copy);
+            Position += size;
+            Length = Math.Max(Length, Position);
+        }
+        public byte[] ToArray() => buffer.AsSpan(0, Length).ToArray();
+        public void Dispose() { }
     }
+
+    public struct FastBufferReader : IDisposable
+    {
+        private readonly byte[] buffer;
+        public FastBufferReader(byte[] data, Collections.Allocator allocator) { buffer = data; Position = 0; }
+        public int Position { get; private set; }
+        public int Length => buffer.Length;
+        public void ReadValueSafe<T>(out T value) where T : unmanaged
+        {
+            int size = Marshal.SizeOf<T>();
+            if (Position + size > buffer.Length) throw new OverflowException("Reading past the end of the buffer.");
+            value = MemoryMarshal.Read<T>(buffer.AsSpan(Position));
+            Position += size;
+        }
+        public void Dispose() { }
+    }
+
+    public class CustomMessagingManager
+    {
+        public delegate void HandleNamedMessageDelegate(ulong senderClientId, FastBufferReader messagePayload);
+        private readonly Dictionary<string, HandleNamedMessageDelegate> handlers = new Dictionary<string, HandleNamedMessageDelegate>();
+        private readonly NetworkManager owner;
+        internal CustomMessagingManager(NetworkManager owner) { this.owner = owner; }
+
+        public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback) => handlers[name] = callback;
+        public void UnregisterNamedMessageHandler(string name) => handlers.Remove(name);
+
+        public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
+        {
+            NetworkManager peer = owner.Peer(clientId);
+            if (peer == null) return;
+            peer.CustomMessagingManager.Receive(messageName, owner.LocalClientId, messageStream.ToArray());
+        }
+
+        public void SendNamedMessage(string messageName, IReadOnlyList<ulong> clientIds, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
+        {
+            foreach (ulong id in clientIds) SendNamedMessage(messageName, id, messageStream, networkDelivery);
+        }
+
+        public void SendNamedMessageToAll(string messageName, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced) =>
+            SendNamedMessage(messageName, owner.ConnectedClientsIds, messageStream, networkDelivery);
+
+        internal void Receive(string name, ulong sender, byte[] bytes)
+        {
+            if (handlers.TryGetValue(name, out HandleNamedMessageDelegate handler)) handler(sender, new FastBufferReader(bytes, Collections.Allocator.Temp));
+        }
+    }
+
+    public class NetworkClient
+    {
+        public ulong ClientId;
+        public NetworkObject PlayerObject;
+    }
+
+    public struct NetworkTime
+    {
+        public NetworkTime(double time) { Time = time; }
+        public double Time { get; }
+    }
+
+    public class NetworkSpawnManager
+    {
+        public Dictionary<ulong, NetworkObject> SpawnedObjects { get; } = new Dictionary<ulong, NetworkObject>();
+        internal ulong nextId = 1;
+    }
+
+    public class NetworkManager : MonoBehaviour
+    {
+        public const ulong ServerClientId = 0;
+        // The host of this process, which clients that start join.
+        private static NetworkManager host;
+        private readonly Dictionary<ulong, NetworkManager> peers = new Dictionary<ulong, NetworkManager>();
+        private ulong nextClientId = 1;
+
+        public static NetworkManager Singleton { get; private set; }
+        public bool IsServer { get; private set; }
+        public bool IsHost => IsServer && IsClient;
+        public bool IsClient { get; private set; }
+        public bool IsListening => IsServer || IsClient;
+        public bool IsConnectedClient => IsClient;
+        public ulong LocalClientId { get; private set; }
+        public CustomMessagingManager CustomMessagingManager { get; private set; }
+        public NetworkSpawnManager SpawnManager { get; private set; } = new NetworkSpawnManager();
+        public Dictionary<ulong, NetworkClient> ConnectedClients { get; } = new Dictionary<ulong, NetworkClient>();
+        public IReadOnlyList<ulong> ConnectedClientsIds => ConnectedClients.Keys.ToList();
+        public NetworkTime ServerTime => new NetworkTime(UnityEngine.Time.time);
+        public event Action<ulong> OnClientConnectedCallback;
+        public event Action<ulong> OnClientDisconnectCallback;
+
+        private void Awake() { if (Singleton == null) Singleton = this; CustomMessagingManager = new CustomMessagingManager(this); }
+
+        public bool StartHost()
+        {
+            IsServer = IsClient = true;
+            LocalClientId = ServerClientId;
+            host = this;
+            ConnectedClients[ServerClientId] = new NetworkClient { ClientId = ServerClientId };
+            peers[ServerClientId] = this;
+            OnClientConnectedCallback?.Invoke(ServerClientId);
+            return true;
+        }
+
+        // Joins the host that runs in this process.
+        public bool StartClient()
+        {
+            if (host == null || !host.IsServer) return false;
+            IsClient = true;
+            LocalClientId = host.nextClientId++;
+            SpawnManager = host.SpawnManager;
+            peers[ServerClientId] = host;
+            host.peers[LocalClientId] = this;
+            host.ConnectedClients[LocalClientId] = new NetworkClient { ClientId = LocalClientId };
+            ConnectedClients[LocalClientId] = host.ConnectedClients[LocalClientId];
+            host.OnClientConnectedCallback?.Invoke(LocalClientId);
+            return true;
+        }
+
+        // Adds a connected client that has no game of its own here: the host sees it, and what is
+        // sent to it is dropped.
+        public ulong ConnectRemoteClient()
+        {
+            ulong id = nextClientId++;
+            ConnectedClients[id] = new NetworkClient { ClientId = id };
+            OnClientConnectedCallback?.Invoke(id);
+            return id;
+        }
+
+        public void DisconnectClient(ulong clientId)
+        {
+            if (!ConnectedClients.Remove(clientId)) return;
+            if (peers.Remove(clientId, out NetworkManager peer)) peer.Shutdown();
+            OnClientDisconnectCallback?.Invoke(clientId);
+        }
+
+        public void Shutdown()
+        {
+            IsServer = IsClient = false;
+            if (host == this) host = null;
+            peers.Clear();
+            ConnectedClients.Clear();
+        }
+
+        internal NetworkManager Peer(ulong clientId) =>
+            clientId == LocalClientId ? this : peers.TryGetValue(clientId, out NetworkManager peer) && peer.IsClient ? peer : null;
+
+        private void OnDestroy() { Shutdown(); if (Singleton == this) Singleton = null; }
+    }
+
+    public class NetworkObject : MonoBehaviour
+    {
+        public ulong NetworkObjectId { get; internal set; }
+        public ulong OwnerClientId { get; set; }
+        public bool IsSpawned { get; private set; }
+        public bool IsOwner => NetworkManager.Singleton && NetworkManager.Singleton.LocalClientId == OwnerClientId;
+
+        public void Spawn(bool destroyWithScene = false)
+        {
+            NetworkManager manager = NetworkManager.Singleton;
+            if (!manager || !manager.IsServer) throw new InvalidOperationException("Only the server can spawn objects.");
+            NetworkObjectId = manager.SpawnManager.nextId++;
+            manager.SpawnManager.SpawnedObjects[NetworkObjectId] = this;
+            IsSpawned = true;
+        }
+
+        public void Despawn(bool destroy = true)
+        {
+            NetworkManager.Singleton?.SpawnManager.SpawnedObjects.Remove(NetworkObjectId);
+            IsSpawned = false;
+            if (destroy) Destroy(gameObject);
+        }
+
+        private void OnDestroy() { if (IsSpawned) NetworkManager.Singleton?.SpawnManager.SpawnedObjects.Remove(NetworkObjectId); IsSpawned = false; }
+    }
+
+    public struct NetworkObjectReference
+    {
+        public ulong NetworkObjectId;
+        public NetworkObjectReference(NetworkObject networkObject) { NetworkObjectId = networkObject.NetworkObjectId; }
+    }
+
+    public class NetworkBehaviour : MonoBehaviour
+    {
+        public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>();
+        public NetworkManager NetworkManager => NetworkManager.Singleton;
+        public ulong NetworkObjectId => NetworkObject ? NetworkObject.NetworkObjectId : 0;
+        public bool IsSpawned => NetworkObject && NetworkObject.IsSpawned;
+        public ulong OwnerClientId => NetworkObject ? NetworkObject.OwnerClientId : NetworkManager.ServerClientId;
+        public bool IsOwner => NetworkManager.Singleton ? NetworkManager.Singleton.LocalClientId == OwnerClientId : true;
+        public bool IsServer => NetworkManager.Singleton && NetworkManager.Singleton.IsServer;
+        public bool IsHost => NetworkManager.Singleton && NetworkManager.Singleton.IsHost;
+        public bool IsClient => NetworkManager.Singleton && NetworkManager.Singleton.IsClient;
+    }
+}
+
+namespace Unity.Netcode.Transports.UTP
+{
+    public class UnityTransport : MonoBehaviour { }
 }

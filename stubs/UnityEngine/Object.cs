@@ -207,7 +207,33 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
+        // Coroutines step once a frame (Coroutines.Step, called by the frame loop).
         public bool useGUILayout { get; set; } = true;
+        public Coroutine StartCoroutine(IEnumerator routine)
+        {
+            Coroutine coroutine = new Coroutine { Routine = routine, Owner = this };
+            Coroutines.Running.Add(coroutine);
+            Coroutines.Advance(coroutine);
+            return coroutine;
+        }
+        public void StopCoroutine(Coroutine coroutine) => Coroutines.Running.Remove(coroutine);
+        public void StopAllCoroutines() => Coroutines.Running.RemoveAll(c => c.Owner == this);
+    }
+
+    public sealed class Coroutine
+    {
+        internal IEnumerator Routine;
+        internal MonoBehaviour Owner;
+    }
+
+    public static class Coroutines
+    {
+        internal static readonly List<Coroutine> Running = new List<Coroutine>();
+        internal static void Advance(Coroutine coroutine)
+        {
+            if (!coroutine.Owner || !coroutine.Routine.MoveNext()) Running.Remove(coroutine);
+        }
+        public static void Step() { foreach (Coroutine coroutine in Running.ToArray()) Advance(coroutine); }
     }
 
     public class Transform : Component, IEnumerable

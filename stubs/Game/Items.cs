@@ -1,0 +1,114 @@
+// Stand-ins for the game's items, enemies and triggers (Item, Battery, GrabbableObject, EnemyAI,
+// EnemyAICollisionDetect, InteractTrigger): plain components that hold state. An InteractTrigger
+// really calls the listeners of its onInteract event.
+using System.Runtime.CompilerServices;
+using GameNetcodeStuff;
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.AI;
+using UnityEngine.Events;
+
+public class Item : ScriptableObject
+{
+    public string itemName;
+    public GameObject spawnPrefab;
+    public bool isScrap;
+    public int minValue, maxValue;
+    public float verticalOffset;
+    public Vector3 restingRotation;
+    public bool itemSpawnsOnGround = true;
+    public bool twoHanded;
+    public bool requiresBattery;
+}
+
+public class Battery
+{
+    public bool empty;
+    public float charge = 1f;
+    public Battery(bool isEmpty, float newCharge) { empty = isEmpty; charge = newCharge; }
+}
+
+public class GrabbableObject : NetworkBehaviour
+{
+    public Item itemProperties;
+    public Battery insertedBattery = new Battery(false, 1f);
+    public bool grabbable = true;
+    public bool isHeld;
+    public bool isPocketed;
+    public bool isHeldByEnemy;
+    public bool deactivated;
+    public bool heldByPlayerOnServer;
+    public bool hasHitGround;
+    public bool isInShipRoom, isInElevator;
+    public PlayerControllerB playerHeldBy;
+    public Transform parentObject;
+    public Vector3 startFallingPosition;
+    public Vector3 targetFloorPosition;
+    public float fallTime = 1f;
+    public int scrapValue;
+    public bool isBeingUsed;
+    public string itemName => itemProperties ? itemProperties.itemName : name;
+
+    public void SetScrapValue(int setValueTo) => scrapValue = setValueTo;
+    public void SyncBatteryServerRpc(int charge) { insertedBattery.charge = charge / 100f; insertedBattery.empty = charge <= 0; }
+    public void UseItemOnClient(bool buttonDown = true) => isBeingUsed = buttonDown;
+    public void FallToGround(bool randomizePosition = false) { startFallingPosition = transform.position; fallTime = 0f; hasHitGround = false; }
+}
+
+public class EnemyAI : NetworkBehaviour
+{
+    public bool isEnemyDead;
+    public Transform eye;
+    public NavMeshAgent agent;
+    public Animator creatureAnimator;
+    public Vector3 lastHeardNoise;
+    public void DetectNoise(Vector3 noisePosition, float noiseLoudness, int timesPlayedInOneSpot = 0, int noiseID = 0) => lastHeardNoise = noisePosition;
+
+    // Sight: a clear line from the eye, within range, to a living player.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool CheckLineOfSightForPosition(Vector3 objectPosition, float width = 45f, int range = 60, float proximityAwareness = -1f, Transform overrideEye = null)
+    {
+        Vector3 from = (overrideEye ?? eye ?? transform).position;
+        return Vector3.Distance(from, objectPosition) < range && !Physics.Linecast(from, objectPosition, StartOfRound.Instance ? StartOfRound.Instance.collidersAndRoomMaskAndDefault : Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public PlayerControllerB CheckLineOfSightForPlayer(float width = 45f, int range = 60, int proximityAwareness = -1)
+    {
+        if (!StartOfRound.Instance) return null;
+        Vector3 from = (eye ?? transform).position;
+        foreach (PlayerControllerB player in StartOfRound.Instance.allPlayerScripts)
+            if (player && player.isPlayerControlled && !player.isPlayerDead && Vector3.Distance(from, player.transform.position) < range
+                && !Physics.Linecast(from, player.transform.position + Vector3.up, out RaycastHit _, StartOfRound.Instance.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore))
+                return player;
+        return null;
+    }
+}
+
+public class EnemyAICollisionDetect : MonoBehaviour
+{
+    public EnemyAI mainScript;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnTriggerStay(Collider other)
+    {
+        PlayerControllerB player = other.GetComponent<PlayerControllerB>();
+        if (player && mainScript && !mainScript.isEnemyDead) player.DamagePlayer(20, true, true, CauseOfDeath.Mauling);
+    }
+}
+
+public class InteractTrigger : MonoBehaviour
+{
+    public string hoverTip = "Interact";
+    public bool interactable = true;
+    public float interactCooldown;
+    public bool twoHandedItemAllowed;
+    public InteractEvent onInteract = new InteractEvent();
+    public void Interact(Transform playerTransform)
+    {
+        if (!interactable) return;
+        onInteract.Invoke(playerTransform ? playerTransform.GetComponent<PlayerControllerB>() : null);
+    }
+}
+
+public class InteractEvent : UnityEvent<PlayerControllerB> { }
