@@ -101,7 +101,12 @@ public class InteractTrigger : MonoBehaviour
 {
     public string hoverTip = "Interact";
     public bool interactable = true;
-    public float interactCooldown;
+    public bool interactCooldown = true;
+    public float animationWaitTime = 2f;
+    public bool isLadder;
+    public Transform topOfLadderPosition, bottomOfLadderPosition, ladderHorizontalPosition, ladderPlayerPositionNode;
+    public InteractEvent onInteractEarly = new InteractEvent();
+    public InteractEvent onCancelAnimation = new InteractEvent();
     public bool twoHandedItemAllowed;
     public InteractEvent onInteract = new InteractEvent();
     public void Interact(Transform playerTransform)

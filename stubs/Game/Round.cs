@@ -17,6 +17,7 @@ public class SelectableLevel : ScriptableObject
 {
     public string sceneName;
     public string PlanetName;
+    public bool planetHasTime = true;
     public int levelID;
 }
 
@@ -37,6 +38,7 @@ public class StartOfRound : NetworkBehaviour
     public PlayerControllerB localPlayerController;
     public SelectableLevel currentLevel;
     public Camera activeCamera;
+    public List<GameObject> playerRagdolls = new List<GameObject>();
     public int randomMapSeed;
     public bool shipHasLanded;
     public bool shipIsLeaving;
@@ -63,6 +65,7 @@ public class StartOfRound : NetworkBehaviour
 public class RoundManager : NetworkBehaviour
 {
     public static RoundManager Instance { get; set; }
+    public float scrapValueMultiplier = 1f;
     private void Awake() => Instance = this;
     // Enemies hear it: every EnemyAI in range is told.
     public void PlayAudibleNoise(Vector3 noisePosition, float noiseRange = 10f, float noiseLoudness = 0.5f, int timesPlayedInSameSpot = 0, bool noiseIsInsideClosedShip = false, int noiseID = 0)

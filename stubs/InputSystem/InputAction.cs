@@ -61,8 +61,9 @@ namespace UnityEngine.InputSystem
         public readonly struct CallbackContext
         {
             private readonly InputActionPhase phase;
-            public CallbackContext(InputAction action, InputActionPhase phase) { this.action = action; this.phase = phase; }
+            public CallbackContext(InputAction action, InputActionPhase phase, InputControl control = null) { this.action = action; this.phase = phase; this.control = control; }
             public InputAction action { get; }
+            public InputControl control { get; }
             public bool started => phase == InputActionPhase.Started;
             public bool performed => phase == InputActionPhase.Performed;
             public bool canceled => phase == InputActionPhase.Canceled;

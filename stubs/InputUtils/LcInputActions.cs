@@ -60,3 +60,10 @@ namespace LethalCompanyInputUtils.Api
         }
     }
 }
+
+// The binding path enums of the input mod; the plug-in opens the namespace and writes its paths
+// as strings, so it holds only the keyboard enum, with the keys the plug-in binds.
+namespace LethalCompanyInputUtils.BindingPathEnums
+{
+    public enum KeyboardControl { F1, F2 }
+}

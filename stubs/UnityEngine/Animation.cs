@@ -56,7 +56,22 @@ namespace UnityEngine
         public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
         public bool forceRenderingOff { get; set; }
-        public Bounds bounds => new Bounds(transform.position, transform.lossyScale);
+        // The world box around the mesh beside it (a unit box without one).
+        public Bounds bounds
+        {
+            get
+            {
+                Mesh mesh = GetComponent<MeshFilter>()?.sharedMesh ?? (this as SkinnedMeshRenderer)?.sharedMesh;
+                Bounds local = mesh ? mesh.bounds : new Bounds(Vector3.zero, Vector3.one);
+                Bounds box = new Bounds(transform.TransformPoint(local.center), Vector3.zero);
+                for (int corner = 0; corner < 8; corner++)
+                    box.Encapsulate(transform.TransformPoint(local.center + Vector3.Scale(local.extents, new Vector3((corner & 1) == 0 ? -1 : 1, (corner & 2) == 0 ? -1 : 1, (corner & 4) == 0 ? -1 : 1))));
+                return box;
+            }
+        }
+        public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
+        public bool receiveShadows { get; set; } = true;
+        public Matrix4x4 localToWorldMatrix => Matrix4x4.TRS(transform.position, transform.rotation, transform.lossyScale);
     }
 
     public class MeshRenderer : Renderer { }
@@ -66,6 +81,7 @@ namespace UnityEngine
         public Mesh sharedMesh { get; set; }
         public Transform[] bones { get; set; } = new Transform[0];
         public Transform rootBone { get; set; }
+        public Bounds localBounds { get; set; }
         public void BakeMesh(Mesh mesh)
         {
             if (sharedMesh == null) return;

@@ -37,6 +37,9 @@ namespace UnityEngine
         public Vector3 min => center - extents;
         public Vector3 max => center + extents;
         public bool Contains(Vector3 point) => point.x >= min.x && point.x <= max.x && point.y >= min.y && point.y <= max.y && point.z >= min.z && point.z <= max.z;
+        public Vector3 ClosestPoint(Vector3 point) => Vector3.Min(Vector3.Max(point, min), max);
+        public float SqrDistance(Vector3 point) => (ClosestPoint(point) - point).sqrMagnitude;
+        public void Encapsulate(Bounds bounds) { Encapsulate(bounds.min); Encapsulate(bounds.max); }
         public void Encapsulate(Vector3 point) { Vector3 low = Vector3.Min(min, point), high = Vector3.Max(max, point); center = (low + high) * 0.5f; extents = (high - low) * 0.5f; }
     }
 
@@ -50,6 +53,7 @@ namespace UnityEngine
         public int height { get; protected set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
+        public int anisoLevel { get; set; } = 1;
     }
 
     public class Texture2D : Texture
@@ -61,6 +65,17 @@ namespace UnityEngine
             this.width = width; this.height = height; format = textureFormat; pixels = new Color32[width * height];
         }
         public TextureFormat format { get; }
+        private static Texture2D white;
+        public static Texture2D whiteTexture
+        {
+            get
+            {
+                if (white) return white;
+                white = new Texture2D(4, 4) { name = "UnityWhite" };
+                for (int i = 0; i < white.pixels.Length; i++) white.pixels[i] = new Color32(255, 255, 255, 255);
+                return white;
+            }
+        }
         public bool isReadable { get; private set; } = true;
         public void SetPixels32(Color32[] colors)
         {
@@ -103,6 +118,7 @@ namespace UnityEngine
         public Material(Material source) { if (source != null) { shader = source.shader; color = source.color; foreach (var p in source.properties) properties[p.Key] = p.Value; } }
         public Material(Shader shader) { this.shader = shader; }
         public Shader shader { get; set; }
+        public bool enableInstancing { get; set; }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public int renderQueue { get; set; } = -1;

@@ -279,3 +279,56 @@ namespace UnityEngine
         }
     }
 }
+
+namespace UnityEngine
+{
+    // A 4x4 matrix in Unity's layout (m<row><column>), for the GUI matrix and renderer transforms.
+    public struct Matrix4x4
+    {
+        public float m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33;
+
+        public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
+
+        public static Matrix4x4 Scale(Vector3 scale) =>
+            new Matrix4x4 { m00 = scale.x, m11 = scale.y, m22 = scale.z, m33 = 1f };
+
+        public static Matrix4x4 TRS(Vector3 position, Quaternion rotation, Vector3 scale)
+        {
+            Vector3 x = rotation * new Vector3(scale.x, 0f, 0f), y = rotation * new Vector3(0f, scale.y, 0f), z = rotation * new Vector3(0f, 0f, scale.z);
+            return new Matrix4x4
+            {
+                m00 = x.x, m10 = x.y, m20 = x.z, m01 = y.x, m11 = y.y, m21 = y.z,
+                m02 = z.x, m12 = z.y, m22 = z.z, m03 = position.x, m13 = position.y, m23 = position.z, m33 = 1f
+            };
+        }
+
+        public float this[int row, int column]
+        {
+            get => row switch
+            {
+                0 => column switch { 0 => m00, 1 => m01, 2 => m02, _ => m03 },
+                1 => column switch { 0 => m10, 1 => m11, 2 => m12, _ => m13 },
+                2 => column switch { 0 => m20, 1 => m21, 2 => m22, _ => m23 },
+                _ => column switch { 0 => m30, 1 => m31, 2 => m32, _ => m33 },
+            };
+        }
+
+        public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
+        {
+            float[] r = new float[16];
+            for (int i = 0; i < 4; i++)
+                for (int j = 0; j < 4; j++)
+                    for (int k = 0; k < 4; k++) r[i * 4 + j] += a[i, k] * b[k, j];
+            return new Matrix4x4
+            {
+                m00 = r[0], m01 = r[1], m02 = r[2], m03 = r[3], m10 = r[4], m11 = r[5], m12 = r[6], m13 = r[7],
+                m20 = r[8], m21 = r[9], m22 = r[10], m23 = r[11], m30 = r[12], m31 = r[13], m32 = r[14], m33 = r[15]
+            };
+        }
+
+        public Vector3 MultiplyPoint3x4(Vector3 p) => new Vector3(
+            m00 * p.x + m01 * p.y + m02 * p.z + m03,
+            m10 * p.x + m11 * p.y + m12 * p.z + m13,
+            m20 * p.x + m21 * p.y + m22 * p.z + m23);
+    }
+}

@@ -19,6 +19,18 @@ namespace UnityEngine
             }
         }
         public int vertexCount => vertices.Length;
+        public bool isReadable { get; set; } = true;
+        public void GetVertices(System.Collections.Generic.List<Vector3> list) { list.Clear(); list.AddRange(vertices); }
+        public Bounds bounds
+        {
+            get
+            {
+                if (vertices.Length == 0) return default;
+                Bounds box = new Bounds(vertices[0], Vector3.zero);
+                foreach (Vector3 vertex in vertices) box.Encapsulate(vertex);
+                return box;
+            }
+        }
 
         public void RecalculateNormals()
         {

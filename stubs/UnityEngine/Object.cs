@@ -30,7 +30,19 @@ namespace UnityEngine
         public override bool Equals(object other) => other is Object o ? this == o : other == null && !Alive(this);
         public override int GetHashCode() => id;
 
-        public static void Destroy(Object o, float delay = 0) { if (Alive(o)) o.OnDestroyed(); }
+        private static readonly List<(Object target, float due)> timedDestroys = new List<(Object, float)>();
+        // With a delay the object lives on until DestroyDue runs at or after Time.time + delay.
+        public static void Destroy(Object o, float delay = 0)
+        {
+            if (delay > 0f) timedDestroys.Add((o, Time.time + delay));
+            else if (Alive(o)) o.OnDestroyed();
+        }
+        // The frame loop calls this once a frame.
+        public static void DestroyDue()
+        {
+            foreach (var entry in timedDestroys.ToArray())
+                if (entry.due <= Time.time) { timedDestroys.Remove(entry); Destroy(entry.target); }
+        }
         public static void DestroyImmediate(Object o) => Destroy(o);
         internal virtual void OnDestroyed() { destroyed = true; Live.Remove(this); }
 
@@ -41,6 +53,13 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original) where T : Object => (T)original.Clone(null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)original.Clone(parent);
+        // A copy placed under parent keeps its local pose, or its world pose when worldPositionStays.
+        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
+        {
+            T copy = (T)original.Clone(null);
+            (copy as GameObject ?? (copy as Component)?.gameObject)?.transform.SetParent(parent, worldPositionStays);
+            return copy;
+        }
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             T copy = (T)original.Clone(null);
@@ -60,7 +79,7 @@ namespace UnityEngine
     public enum FindObjectsInactive { Exclude, Include }
     public enum HideFlags { None = 0, HideInHierarchy = 1, DontSave = 52, HideAndDontSave = 61 }
 
-    public class GameObject : Object
+    public partial class GameObject : Object
     {
         internal readonly List<Component> components = new List<Component>();
         private bool active = true;
@@ -80,6 +99,9 @@ namespace UnityEngine
         public bool activeSelf => active;
         public bool activeInHierarchy => active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public HideFlags hideFlags { get; set; }
+        // A new object belongs to the active scene; a child belongs to its root's scene.
+        internal SceneManagement.Scene ownScene = SceneManagement.SceneManager.GetActiveScene();
+        public SceneManagement.Scene scene => transform.root.gameObject.ownScene;
 
         public void SetActive(bool value)
         {
@@ -106,6 +128,8 @@ namespace UnityEngine
                 return replacement;
             }
             components.Add(component);
+            foreach (RequireComponent required in type.GetCustomAttributes<RequireComponent>(true))
+                if (GetComponent(required.m_Type0) == null) AddComponent(required.m_Type0);
             (component as Behaviour)?.SendActivation();
             return component;
         }
@@ -116,9 +140,10 @@ namespace UnityEngine
         public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.Walk().Where(t => includeInactive || t.gameObject.activeInHierarchy).SelectMany(t => t.gameObject.GetComponents<T>()).ToArray();
-        public T GetComponentInParent<T>()
+        public T GetComponentInParent<T>(bool includeInactive = false)
         {
-            for (Transform t = transform; t != null; t = t.parent) if (t.gameObject.TryGetComponent(out T found)) return found;
+            for (Transform t = transform; t != null; t = t.parent)
+                if ((includeInactive || t.gameObject.activeInHierarchy) && t.gameObject.TryGetComponent(out T found)) return found;
             return default;
         }
 
@@ -167,7 +192,7 @@ namespace UnityEngine
         public T[] GetComponents<T>() => owner.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => owner.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => owner.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>() => owner.GetComponentInParent<T>();
+        public T GetComponentInParent<T>(bool includeInactive = false) => owner.GetComponentInParent<T>(includeInactive);
         internal override Object Clone(Transform parent) => base.Clone(parent);
     }
 
@@ -248,6 +273,7 @@ namespace UnityEngine
         public Transform root => parentTransform == null ? this : parentTransform.root;
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
+        public int GetSiblingIndex() => parentTransform == null ? 0 : parentTransform.children.IndexOf(this);
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
         internal IEnumerable<Transform> Walk() => new[] { this }.Concat(children.ToList().SelectMany(c => c.Walk()));
 
