@@ -73,10 +73,10 @@ public sealed partial class ShopPlugin : BaseUnityPlugin {
     }
 
     /// <summary>
-    /// Used is the zero value, so a default ToolCast reports Used until Outcome is set.
+    /// None is the zero value, so a default ToolCast reports None until Outcome is set.
     /// </summary>
     private enum ToolOutcome : byte {
-        Used,
+        None,
         NoLooseScrap,
         InvalidBattery,
         NoCreature,

@@ -78,12 +78,12 @@ public sealed partial class ShopPlugin : BaseUnityPlugin
         AccessTools.MethodDelegate<Func<PlayerControllerB, bool>>(
             AccessTools.Method(typeof(PlayerControllerB), "IsPlayerNearGround"));
     /// <summary>
-    /// Delegate bound to the private PerformBodyEmote_performed method, taking a player and an
+    /// Delegate bound to the private Jump_performed method, taking a player and an
     /// input callback context.
     /// </summary>
     static readonly Action<PlayerControllerB, InputAction.CallbackContext> NativeJump =
         AccessTools.MethodDelegate<Action<PlayerControllerB, InputAction.CallbackContext>>(
-            AccessTools.Method(typeof(PlayerControllerB), "PerformBodyEmote_performed"));
+            AccessTools.Method(typeof(PlayerControllerB), "Jump_performed"));
     float awaitingJumpApprovalUntil;
     double hotDogUntil;
     const int HotDogHealth = 150;

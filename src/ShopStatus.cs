@@ -22,6 +22,7 @@ namespace ZabkowySklep
         internal byte FirstUsesLeft, SecondUsesLeft;
         internal double FirstReadyAt, SecondReadyAt;
         internal ProductId SoldOut;
+        internal CrewGrades Glow;
         internal byte BinPending, BinOccupant;
         internal ulong BagOwners;
         internal ulong RoofScrap;

@@ -83,6 +83,43 @@ public class EnemyAI : NetworkBehaviour
                 return player;
         return null;
     }
+
+    // Hits and deaths pass from the local client through the server to every client.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public virtual void DoAIInterval() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public virtual void OnCollideWithPlayer(Collider other) { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void HitEnemyOnLocalClient(int force = 1, Vector3 hitDirection = default, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
+        => HitEnemyServerRpc(force, playerWhoHit ? (int)playerWhoHit.playerClientId : -1, playHitSFX, hitID);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void HitEnemyServerRpc(int force, int playerWhoHit, bool playHitSFX, int hitID = -1) => HitEnemyClientRpc(force, playerWhoHit, playHitSFX, hitID);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void HitEnemyClientRpc(int force, int playerWhoHit, bool playHitSFX, int hitID = -1)
+        => HitEnemy(force, playerWhoHit >= 0 && StartOfRound.Instance ? StartOfRound.Instance.allPlayerScripts[playerWhoHit] : null, playHitSFX, hitID);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public virtual void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1) { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void KillEnemyOnOwnerClient(bool overrideDestroy = false) => KillEnemyServerRpc(overrideDestroy);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void KillEnemyServerRpc(bool destroy) => KillEnemyClientRpc(destroy);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void KillEnemyClientRpc(bool destroy) => KillEnemy(destroy);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public virtual void KillEnemy(bool destroy = false)
+    {
+        isEnemyDead = true;
+        if (destroy) Object.Destroy(gameObject);
+    }
 }
 
 public class EnemyAICollisionDetect : MonoBehaviour

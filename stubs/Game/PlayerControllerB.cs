@@ -120,8 +120,29 @@ namespace GameNetcodeStuff
             else health = Mathf.Clamp(health - damageNumber, 0, 100);
             if (health <= 0) KillPlayer(force, true, causeOfDeath, deathAnimation);
             else if (health < 10) MakeCriticallyInjured(true);
+            if (callRPC) DamagePlayerServerRpc(damageNumber, health);
             if (HUDManager.Instance) HUDManager.Instance.UpdateHealthUI(health, true);
         }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void DamagePlayerServerRpc(int damageNumber, int newHealthAmount) => DamagePlayerClientRpc(damageNumber, newHealthAmount);
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void DamagePlayerClientRpc(int damageNumber, int newHealthAmount) { if (!IsOwner) health = newHealthAmount; }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void DamagePlayerFromOtherClientServerRpc(int damageAmount, Vector3 hitDirection, int playerWhoHit)
+            => DamagePlayerFromOtherClientClientRpc(damageAmount, hitDirection, playerWhoHit, health - damageAmount);
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void DamagePlayerFromOtherClientClientRpc(int damageAmount, Vector3 hitDirection, int playerWhoHit, int newHealthAmount)
+        {
+            if (IsOwner) DamagePlayer(damageAmount, true, false, CauseOfDeath.Unknown, 0, false, hitDirection);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void KillPlayerServerRpc(int playerId, bool spawnBody, Vector3 bodyVelocity, int causeOfDeath, int deathAnimation, Vector3 positionOffset)
+            => KillPlayerClientRpc(playerId, spawnBody, bodyVelocity, causeOfDeath, deathAnimation, positionOffset);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void KillPlayer(Vector3 bodyVelocity, bool spawnBody = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, Vector3 positionOffset = default)
@@ -131,7 +152,7 @@ namespace GameNetcodeStuff
             isPlayerControlled = false;
             health = 0;
             this.causeOfDeath = causeOfDeath;
-            KillPlayerClientRpc((int)playerClientId, spawnBody, bodyVelocity, (int)causeOfDeath, deathAnimation, positionOffset);
+            KillPlayerServerRpc((int)playerClientId, spawnBody, bodyVelocity, (int)causeOfDeath, deathAnimation, positionOffset);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
