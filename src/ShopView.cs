@@ -2425,7 +2425,6 @@ namespace ZabkowySklep
         /// </summary>
         private readonly Dictionary<InteractTrigger, ProductDisplay> productsByTrigger = new Dictionary<InteractTrigger, ProductDisplay>();
         private readonly List<ShelfStock> stockedDisplays = new List<ShelfStock>();
-        internal static readonly ProductDisplay[] Displays = BuildDisplays();
         private static readonly Color Bright = new Color(0.62f, 0.91f, 0.6f), Steel = new Color(0.4f, 0.51f, 0.51f), Chilled = new Color(0.26f, 0.58f, 0.71f), Blue = new Color(0.14f, 0.33f, 0.54f), Green = new Color(0.16f, 0.52f, 0.29f), Cream = new Color(0.82f, 0.84f, 0.69f), Dark = new Color(0.1f, 0.16f, 0.15f);
         /// <summary>
         /// Insoles appears twice, once on a centre shelf and once on the +Z wall shelf.
@@ -2441,6 +2440,7 @@ namespace ZabkowySklep
             new ShelfOffer(ProductId.Gloves, 0.57f, 3.96f, 2.15f, -1),
             new ShelfOffer(ProductId.Insoles, -1.69f, 3.96f, 2.15f, -1)
         };
+        internal static readonly ProductDisplay[] Displays = BuildDisplays();
         /// <summary>
         /// Heights of the window band; several layout helpers also reuse these values as X or Z
         /// coordinates.

@@ -62,11 +62,34 @@ namespace GameNetcodeStuff
         private bool isJumping;
         private bool throwingObject;
 
-        // The game's movement step: gravity builds fallValue up to its clamp, the controller
-        // moves, and landing resets the fall.
+        // The game's own input: jump on space, interact on E, use item on the left mouse button.
+        // Only the owner's player acts on it.
+        private InputActionMap playerActions;
+        private void OnEnable()
+        {
+            if (playerActions == null)
+            {
+                playerActions = new InputActionMap("Movement");
+                Bind("Jump", "<Keyboard>/space", Jump_performed);
+                Bind("Interact", "<Keyboard>/e", Interact_performed);
+                Bind("ActivateItem", "<Mouse>/leftButton", ActivateItem_performed);
+            }
+            playerActions.Enable();
+        }
+        private void OnDisable() => playerActions?.Disable();
+        private void Bind(string name, string path, System.Action<InputAction.CallbackContext> handler)
+        {
+            InputAction action = playerActions.AddAction(name, InputActionType.Button);
+            action.AddBinding(path);
+            action.performed += context => { if (IsOwner && isPlayerControlled) handler(context); };
+        }
+
+        // The game's movement step: the owner's hover target is found, gravity builds fallValue
+        // up to its clamp, the controller moves, and landing resets the fall.
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void Update()
         {
+            if (IsOwner && isPlayerControlled && !isPlayerDead) SetHoverTipAndCurrentInteractTrigger();
             if (!isPlayerControlled || isPlayerDead || !thisController) return;
             if (thisController.isGrounded && !isJumping) fallValue = -7f;
             else fallValue = Mathf.Clamp(fallValue - 38f * Time.deltaTime, -150f, jumpForce);

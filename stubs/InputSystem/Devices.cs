@@ -1,6 +1,7 @@
 // Stand-in for Unity's Input System devices and controls (Keyboard, Mouse, InputControl and the
 // button, key, axis and vector controls): no hardware is read; the host presses keys and buttons
-// and sets the scroll, and a press counts as "this frame" in the frame in which it was made.
+// and sets the scroll, and a press counts as "this frame" in the frame in which it was made. A press
+// also performs every enabled action bound to the control's path, such as "<Keyboard>/f1".
 using UnityEngine.InputSystem.Controls;
 
 namespace UnityEngine.InputSystem
@@ -10,6 +11,7 @@ namespace UnityEngine.InputSystem
         internal InputControl(string name, InputDevice device) { this.name = name; this.device = device; }
         public string name { get; }
         public InputDevice device { get; }
+        public string path => "<" + device.GetType().Name + ">/" + name;
     }
 
     public class InputDevice
@@ -24,8 +26,11 @@ namespace UnityEngine.InputSystem
         public Keyboard()
         {
             eKey = Key("e"); escapeKey = Key("escape"); enterKey = Key("enter"); numpadEnterKey = Key("numpadEnter");
-            digit1Key = Key("1"); digit2Key = Key("2");
+            digit1Key = Key("1"); digit2Key = Key("2"); f1Key = Key("f1"); f2Key = Key("f2"); spaceKey = Key("space");
         }
+        public KeyControl f1Key { get; }
+        public KeyControl f2Key { get; }
+        public KeyControl spaceKey { get; }
         public KeyControl eKey { get; }
         public KeyControl escapeKey { get; }
         public KeyControl enterKey { get; }
@@ -50,7 +55,7 @@ namespace UnityEngine.InputSystem.Controls
         private int pressedFrame = -1;
         internal ButtonControl(string name, InputDevice device) : base(name, device) { }
         public bool wasPressedThisFrame => pressedFrame == Time.frameCount;
-        public void Press() => pressedFrame = Time.frameCount;
+        public void Press() { pressedFrame = Time.frameCount; InputAction.PressBound(this); }
     }
 
     public class KeyControl : ButtonControl

@@ -1,6 +1,6 @@
 // Stand-in for Unity's Input System actions (UnityEngine.InputSystem: InputAction, InputBinding,
 // InputActionMap, InputActionAsset): actions hold their bindings and remember the frame in which
-// they were last pressed; there is no input device behind them.
+// they were last pressed; a pressed device control presses the actions bound to its path.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -24,10 +24,11 @@ namespace UnityEngine.InputSystem
 
     public class InputAction
     {
+        private static readonly List<InputAction> all = new List<InputAction>();
         private readonly List<InputBinding> bindingList = new List<InputBinding>();
         private int pressedFrame = -1;
 
-        public InputAction(string name = null, InputActionType type = InputActionType.Value) { this.name = name; this.type = type; }
+        public InputAction(string name = null, InputActionType type = InputActionType.Value) { this.name = name; this.type = type; all.Add(this); }
         public string name { get; }
         public InputActionType type { get; }
         public bool enabled { get; private set; }
@@ -41,11 +42,17 @@ namespace UnityEngine.InputSystem
         public bool WasPressedThisFrame() => enabled && pressedFrame == Time.frameCount;
 
         // The key bound to this action went down in the current frame (the frame loop reports it).
-        public void Press()
+        public void Press(InputControl control = null)
         {
             if (!enabled) return;
             pressedFrame = Time.frameCount;
-            performed?.Invoke(new CallbackContext(this, InputActionPhase.Performed));
+            performed?.Invoke(new CallbackContext(this, InputActionPhase.Performed, control));
+        }
+
+        internal static void PressBound(InputControl control)
+        {
+            foreach (InputAction action in all.ToArray())
+                if (action.bindingList.Any(b => string.Equals(b.effectivePath, control.path, StringComparison.OrdinalIgnoreCase))) action.Press(control);
         }
 
         // "<Keyboard>/f1" shows as "F1": the control's name, capitalised.

@@ -27,7 +27,7 @@ namespace Unity.Netcode
         public int Capacity => buffer.Length;
         public void WriteValueSafe<T>(in T value) where T : unmanaged
         {
-            int size = Marshal.SizeOf<T>();
+            int size = System.Runtime.CompilerServices.Unsafe.SizeOf<T>();
             if (Position + size > buffer.Length)
             {
                 if (Position + size > maxSize) throw new OverflowException("Writing past the end of the buffer.");
@@ -50,7 +50,7 @@ namespace Unity.Netcode
         public int Length => buffer.Length;
         public void ReadValueSafe<T>(out T value) where T : unmanaged
         {
-            int size = Marshal.SizeOf<T>();
+            int size = System.Runtime.CompilerServices.Unsafe.SizeOf<T>();
             if (Position + size > buffer.Length) throw new OverflowException("Reading past the end of the buffer.");
             value = MemoryMarshal.Read<T>(buffer.AsSpan(Position));
             Position += size;

@@ -44,6 +44,12 @@ namespace UnityEngine
                 if (entry.due <= Time.time) { timedDestroys.Remove(entry); Destroy(entry.target); }
         }
         public static void DestroyImmediate(Object o) => Destroy(o);
+        // The object's root leaves its scene for one that no scene load or unload touches.
+        public static void DontDestroyOnLoad(Object target)
+        {
+            GameObject go = target as GameObject ?? (target as Component)?.gameObject;
+            if (go) go.transform.root.gameObject.ownScene = SceneManagement.SceneManager.dontDestroyOnLoad;
+        }
         internal virtual void OnDestroyed() { destroyed = true; Live.Remove(this); }
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
@@ -51,18 +57,26 @@ namespace UnityEngine
             Live.OfType<T>().Where(o => Alive(o) && (inactive == FindObjectsInactive.Include || !(o is Component c) || c.gameObject.activeInHierarchy)).ToArray();
         public static T FindObjectOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None).FirstOrDefault();
 
-        public static T Instantiate<T>(T original) where T : Object => (T)original.Clone(null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)original.Clone(parent);
+        public static T Instantiate<T>(T original) where T : Object => CopyOf(original, null);
+        public static T Instantiate<T>(T original, Transform parent) where T : Object => CopyOf(original, parent);
+        // A component is copied with its whole GameObject, and the copy's matching component is
+        // returned.
+        private static T CopyOf<T>(T original, Transform parent) where T : Object
+        {
+            if (!(original is Component component)) return (T)original.Clone(parent);
+            GameObject copy = (GameObject)component.gameObject.Clone(parent);
+            return (T)(Object)copy.components[component.gameObject.components.IndexOf(component)];
+        }
         // A copy placed under parent keeps its local pose, or its world pose when worldPositionStays.
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         {
-            T copy = (T)original.Clone(null);
+            T copy = CopyOf(original, null);
             (copy as GameObject ?? (copy as Component)?.gameObject)?.transform.SetParent(parent, worldPositionStays);
             return copy;
         }
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
-            T copy = (T)original.Clone(null);
+            T copy = CopyOf(original, null);
             (copy as GameObject ?? (copy as Component)?.gameObject)?.transform.SetPositionAndRotation(position, rotation);
             return copy;
         }
@@ -264,7 +278,7 @@ namespace UnityEngine
     public class Transform : Component, IEnumerable
     {
         internal Transform parentTransform;
-        internal readonly List<Transform> children = new List<Transform>();
+        internal List<Transform> children = new List<Transform>();
         public Vector3 localPosition { get; set; }
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
@@ -273,6 +287,14 @@ namespace UnityEngine
         public Transform root => parentTransform == null ? this : parentTransform.root;
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
+        // A copy starts with no children and no parent; GameObject's copy fills them in.
+        internal override Object Clone(Transform parent)
+        {
+            Transform copy = (Transform)base.Clone(parent);
+            copy.children = new List<Transform>();
+            copy.parentTransform = null;
+            return copy;
+        }
         public int GetSiblingIndex() => parentTransform == null ? 0 : parentTransform.children.IndexOf(this);
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
         internal IEnumerable<Transform> Walk() => new[] { this }.Concat(children.ToList().SelectMany(c => c.Walk()));

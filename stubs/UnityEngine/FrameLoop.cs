@@ -1,0 +1,47 @@
+// Stand-in for Unity's player loop: a plain frame loop that a host program calls. Each frame
+// calls Start once on new behaviours, then Update, the coroutines, LateUpdate, each camera's
+// render events and OnGUI (one Repaint event, with GUI.Drawn cleared first), runs the timed
+// destroys and advances Time. Only active and enabled behaviours get the messages; as in Unity,
+// an exception in one is logged and the frame goes on.
+using System.Linq;
+using UnityEngine.Rendering;
+
+namespace UnityEngine
+{
+    public static class FrameLoop
+    {
+        private static Behaviour[] Running() =>
+            Object.Live.OfType<MonoBehaviour>().Where(b => b.isActiveAndEnabled).ToArray<Behaviour>();
+
+        private static void Send(Behaviour behaviour, string message)
+        {
+            try { behaviour.Message(message); }
+            catch (System.Reflection.TargetInvocationException exception) { Debug.LogException(exception.InnerException); }
+        }
+
+        private static void Send(string message)
+        {
+            foreach (Behaviour behaviour in Running()) if (behaviour.isActiveAndEnabled) Send(behaviour, message);
+        }
+
+        public static void Run(int frames = 1)
+        {
+            for (int i = 0; i < frames; i++)
+            {
+                foreach (Behaviour behaviour in Running())
+                    if (!behaviour.started && behaviour.isActiveAndEnabled) { behaviour.started = true; Send(behaviour, "Start"); }
+                Send("Update");
+                Coroutines.Step();
+                Send("LateUpdate");
+                foreach (Camera camera in Object.Live.OfType<Camera>().Where(c => c.isActiveAndEnabled).ToArray()) RenderPipelineManager.RenderCamera(camera);
+                GUI.Drawn.Clear();
+                Event.current = new Event { type = EventType.Repaint };
+                Send("OnGUI");
+                Object.DestroyDue();
+                Time.time += Time.deltaTime;
+                Time.unscaledTime += Time.unscaledDeltaTime;
+                Time.frameCount++;
+            }
+        }
+    }
+}
