@@ -28,7 +28,6 @@ public sealed class Host
 
     readonly TextWriter output;
     readonly Dictionary<string, string> shown = new Dictionary<string, string>();
-    public NetworkManager Server { get; private set; }
     public NetworkManager OtherClient { get; private set; }
     public PlayerControllerB LocalPlayer { get; private set; }
     public ShopPlugin Plugin { get; private set; }
@@ -48,7 +47,7 @@ public sealed class Host
         var manager = new GameObject("BepInEx_Manager");
         UnityEngine.Object.DontDestroyOnLoad(manager);
         host.Plugin = manager.AddComponent<ShopPlugin>();
-        SceneManager.Builders[CompanyScene] = BuildCompany;
+        SceneManager.Builders[CompanyScene] = BuildFloor;
         SceneManager.LoadScene(CompanyScene, LoadSceneMode.Additive);
         host.Frames(1);
         return host;
@@ -56,8 +55,7 @@ public sealed class Host
 
     void BuildRound()
     {
-        Server = new GameObject("NetworkManager").AddComponent<NetworkManager>();
-        Server.StartHost();
+        new GameObject("NetworkManager").AddComponent<NetworkManager>().StartHost();
         OtherClient = new GameObject("Other player's NetworkManager").AddComponent<NetworkManager>();
         OtherClient.StartClient();
         var roundObject = new GameObject("StartOfRound", typeof(NetworkObject));
@@ -109,8 +107,8 @@ public sealed class Host
         return player;
     }
 
-    // What the scene file would hold: the floor of the company building.
-    static void BuildCompany(Scene scene)
+    // What a level's scene file would hold here: its floor.
+    static void BuildFloor(Scene scene)
     {
         var floor = new GameObject("Floor", typeof(BoxCollider));
         floor.transform.position = new Vector3(0f, FloorY - 0.5f, 0f);
@@ -220,7 +218,7 @@ public sealed class Host
         round.currentLevel = Level(scene);
         if (!SceneManager.GetSceneByName(scene).isLoaded)
         {
-            SceneManager.Builders.TryAdd(scene, BuildCompany);
+            SceneManager.Builders.TryAdd(scene, BuildFloor);
             SceneManager.LoadScene(scene, LoadSceneMode.Additive);
         }
         LocalPlayer.TeleportPlayer(Entrance);

@@ -5,6 +5,7 @@ namespace UnityEngine.Events
 {
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
+    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 
     public class UnityEvent
     {
@@ -23,9 +24,4 @@ namespace UnityEngine.Events
         public void RemoveAllListeners() => listeners.Clear();
         public void Invoke(T0 arg0) { foreach (UnityAction<T0> call in listeners.ToArray()) call(arg0); }
     }
-}
-
-namespace UnityEngine.Events
-{
-    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 }

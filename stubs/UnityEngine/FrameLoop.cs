@@ -10,8 +10,9 @@ namespace UnityEngine
 {
     public static class FrameLoop
     {
-        private static Behaviour[] Running() =>
-            Object.Live.OfType<MonoBehaviour>().Where(b => b.isActiveAndEnabled).ToArray<Behaviour>();
+        // A snapshot: behaviours added during a pass wait for the next one. Each is checked again
+        // as its turn comes, since an earlier one may have disabled or destroyed it.
+        private static Behaviour[] Running() => Object.Live.OfType<MonoBehaviour>().ToArray<Behaviour>();
 
         private static void Send(Behaviour behaviour, string message)
         {

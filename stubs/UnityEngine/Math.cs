@@ -278,10 +278,7 @@ namespace UnityEngine
             return (h ^ (h >> 16)) / (float)uint.MaxValue;
         }
     }
-}
 
-namespace UnityEngine
-{
     // A 4x4 matrix in Unity's layout (m<row><column>), for the GUI matrix and renderer transforms.
     public struct Matrix4x4
     {
