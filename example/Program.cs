@@ -95,11 +95,14 @@ public sealed class Host
         network.OwnerClientId = client;
         network.Spawn();
         body.transform.position = position;
+        body.layer = LayerMask.NameToLayer("Player");
+        var controller = body.GetComponent<CharacterController>();
+        controller.center = new Vector3(0f, controller.height / 2f, 0f);
         var player = body.AddComponent<PlayerControllerB>();
         player.playerClientId = player.actualClientId = client;
         player.playerUsername = name;
         player.isPlayerControlled = true;
-        player.thisController = body.GetComponent<CharacterController>();
+        player.thisController = controller;
         player.thisPlayerBody = body.transform;
         player.gameplayCamera = new GameObject(name + " camera", typeof(Camera)).GetComponent<Camera>();
         player.gameplayCamera.transform.SetParent(body.transform, false);
@@ -123,8 +126,8 @@ public sealed class Host
     static readonly string[] Help =
     {
         "help                  this list",
-        "key <name>            press a key: f1, f2 (shop abilities), e, space, enter, 1, 2, escape",
-        "click                 press the left mouse button",
+        "key <name>            press a key: f1, f2 (shop abilities), e, space, enter, 1, 2, escape, ctrl (crouch), g (drop)",
+        "click                 press and release the left mouse button",
         "scroll <amount>       turn the mouse wheel for one frame (120 a notch)",
         "move <x> <z>          step the player by x and z metres",
         "look <yaw> <pitch>    turn the player and its camera, in degrees",
@@ -154,8 +157,8 @@ public sealed class Host
         {
             case "help": foreach (string text in Help) output.WriteLine(text); return true;
             case "key": Key(rest).Press(); break;
-            case "click": Mouse.current.leftButton.Press(); break;
-            case "scroll": Mouse.current.scroll.y.Set(Number(1)); Frames(1); Mouse.current.scroll.y.Set(0f); frames = 0; break;
+            case "click": Mouse.current.leftButton.Press(); Frames(1); Mouse.current.leftButton.Release(); break;
+            case "scroll": Mouse.current.scroll.Set(new Vector2(0f, Number(1))); Frames(1); Mouse.current.scroll.Set(Vector2.zero); frames = 0; break;
             case "move": LocalPlayer.TeleportPlayer(LocalPlayer.transform.position + new Vector3(Number(1), 0f, Number(2))); break;
             case "look": Look(Number(1), Number(2)); break;
             case "goto": GoTo(Find(rest).transform.position); break;
@@ -186,6 +189,7 @@ public sealed class Host
         "f1" => Keyboard.current.f1Key, "f2" => Keyboard.current.f2Key, "e" => Keyboard.current.eKey,
         "space" => Keyboard.current.spaceKey, "enter" => Keyboard.current.enterKey, "1" => Keyboard.current.digit1Key,
         "2" => Keyboard.current.digit2Key, "escape" or "esc" => Keyboard.current.escapeKey,
+        "ctrl" => Keyboard.current.leftCtrlKey, "g" => Keyboard.current.gKey,
         _ => throw new ArgumentException("No key " + name + "."),
     };
 
@@ -264,7 +268,14 @@ public sealed class Host
         output.WriteLine(text.Length == 0 ? $"{what}: (none)" : text.Contains('\n') ? $"{what}:\n  {text}" : $"{what}: {text}");
     }
 
-    public void Stop() => UnityEngine.Object.Destroy(Plugin.gameObject);
+    // The game closes: the plug-in goes first, then the scenes and every object left.
+    public void Stop()
+    {
+        UnityEngine.Object.Destroy(Plugin.gameObject);
+        foreach (string scene in SceneManager.Builders.Keys) while (SceneManager.UnloadScene(scene)) { }
+        foreach (var kept in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None))
+            if (!kept.parent) UnityEngine.Object.Destroy(kept.gameObject);
+    }
 }
 
 public static class Program

@@ -366,7 +366,7 @@ public sealed partial class ShopPlugin : BaseUnityPlugin {
         // Snapped chalk blocks aren't owned by `room`.
         | ChalkSurfaceLayers)
         // Prop is usually a trigger and its collider span can wildly overestimate.
-        & ~PropsLayer;
+        & ~(1 << PropsLayer);
 
     internal bool IsProtected(PlayerControllerB player) {
         if (IsFrozen(player)) return true;

@@ -338,7 +338,8 @@ public sealed partial class ShopPlugin : BaseUnityPlugin
     /// <summary>
     /// CrewWallet is attached and its Paid event subscribed before anything else; OnDestroy undoes
     /// both. Polish strings are loaded only when the Polish terminal plugin is installed, from its
-    /// Resources folder. IO and argument errors are logged as warnings, so loading continues.
+    /// Resources folder. IO, argument and table format errors are logged as warnings, so loading
+    /// continues.
     /// Harmony patches are applied last, after settings and input exist.
     /// </summary>
     private void Awake()
@@ -351,6 +352,7 @@ public sealed partial class ShopPlugin : BaseUnityPlugin
                 System.IO.Path.GetDirectoryName(terminal.Location), "Resources", "Zalka.pl")); }
             catch (System.IO.IOException exception) { Logger.LogWarning("Could not load the Polish shop resources. " + exception.Message); }
             catch (ArgumentException exception) { Logger.LogWarning("Could not load the Polish shop resources. " + exception.Message); }
+            catch (System.IO.InvalidDataException exception) { Logger.LogWarning("Could not load the Polish shop resources. " + exception.Message); }
         BindSettings();
         abilityInput = new AbilityInput(Info.Metadata);
         SceneManager.sceneLoaded += OnSceneLoaded;

@@ -62,9 +62,11 @@ namespace GameNetcodeStuff
         private bool isJumping;
         private bool throwingObject;
 
-        // The game's own input: jump on space, interact on E, use item on the left mouse button.
-        // Only the owner's player acts on it.
+        // The game's own input: jump on space, interact on E, use item on the left mouse button
+        // (its release too), look with the mouse, crouch on left Ctrl, the quick menu on Escape,
+        // the item slots on the mouse wheel, discard on G. Only the owner's player acts on it.
         private InputActionMap playerActions;
+        private Vector2 lookInput;
         private void OnEnable()
         {
             if (playerActions == null)
@@ -72,30 +74,55 @@ namespace GameNetcodeStuff
                 playerActions = new InputActionMap("Movement");
                 Bind("Jump", "<Keyboard>/space", Jump_performed);
                 Bind("Interact", "<Keyboard>/e", Interact_performed);
-                Bind("ActivateItem", "<Mouse>/leftButton", ActivateItem_performed);
+                Bind("ActivateItem", "<Mouse>/leftButton", ActivateItem_performed).canceled += context => { if (IsOwner && isPlayerControlled) ActivateItem_canceled(context); };
+                Bind("Look", "<Mouse>/delta", Look_performed);
+                Bind("Crouch", "<Keyboard>/leftCtrl", Crouch_performed);
+                Bind("OpenMenu", "<Keyboard>/escape", _ => { if (quickMenuManager) quickMenuManager.OpenQuickMenu(); });
+                Bind("SwitchItem", "<Mouse>/scroll", ScrollMouse_performed);
+                Bind("Discard", "<Keyboard>/g", Discard_performed);
             }
             playerActions.Enable();
         }
         private void OnDisable() => playerActions?.Disable();
-        private void Bind(string name, string path, System.Action<InputAction.CallbackContext> handler)
+        private InputAction Bind(string name, string path, System.Action<InputAction.CallbackContext> handler)
         {
             InputAction action = playerActions.AddAction(name, InputActionType.Button);
             action.AddBinding(path);
             action.performed += context => { if (IsOwner && isPlayerControlled) handler(context); };
+            return action;
         }
 
-        // The game's movement step: the owner's hover target is found, gravity builds fallValue
-        // up to its clamp, the controller moves, and landing resets the fall.
+        // The mouse's movement in this frame, taken by the look step of Update.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void Look_performed(InputAction.CallbackContext context) { if (context.control is UnityEngine.InputSystem.Controls.Vector2Control delta) lookInput += delta.ReadValue(); }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void Crouch_performed(InputAction.CallbackContext context) { if (!isPlayerDead && !inSpecialInteractAnimation) Crouch(!isCrouching); }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void Discard_performed(InputAction.CallbackContext context) { if (!isPlayerDead && currentlyHeldObjectServer) DiscardHeldObject(); }
+
+        // The game's movement step: the owner looks with the mouse's movement and its hover target
+        // is found, gravity builds fallValue up to its clamp, the controller moves, and landing
+        // resets the fall; a hard landing hurts, the more the faster the fall.
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void Update()
         {
-            if (IsOwner && isPlayerControlled && !isPlayerDead) SetHoverTipAndCurrentInteractTrigger();
+            if (IsOwner && isPlayerControlled && !isPlayerDead)
+            {
+                if (lookInput != Vector2.zero) CalculateSmoothLookingInput(lookInput);
+                lookInput = Vector2.zero;
+                SetHoverTipAndCurrentInteractTrigger();
+            }
             if (!isPlayerControlled || isPlayerDead || !thisController) return;
+            bool wasGrounded = thisController.isGrounded;
             if (thisController.isGrounded && !isJumping) fallValue = -7f;
             else fallValue = Mathf.Clamp(fallValue - 38f * Time.deltaTime, -150f, jumpForce);
             fallValueUncapped = fallValue;
             Vector3 move = thisPlayerBody ? thisPlayerBody.rotation * new Vector3(moveInputVector.x, 0f, moveInputVector.y) * 4.6f : Vector3.zero;
             thisController.Move((move + Vector3.up * fallValue + externalForceAutoFade) * Time.deltaTime);
+            if (thisController.isGrounded && !wasGrounded && fallValueUncapped < -20f)
+                DamagePlayer(fallValueUncapped < -40f ? 100 : fallValueUncapped < -30f ? 50 : 20, true, true, CauseOfDeath.Gravity, 0, fallDamage: true);
             if (thisController.isGrounded && fallValue < 0f) isJumping = false;
             transform.localEulerAngles = new Vector3(0f, transform.localEulerAngles.y, 0f);
         }
@@ -118,6 +145,8 @@ namespace GameNetcodeStuff
             fallValue = jumpForce;
             fallValueUncapped = jumpForce;
             yield return null;
+            // The jump lasts until the player is on the ground again.
+            while (isJumping && thisController && !thisController.isGrounded) yield return null;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -221,7 +250,7 @@ namespace GameNetcodeStuff
         private void SetHoverTipAndCurrentInteractTrigger()
         {
             hoveringOverTrigger = null;
-            if (!gameplayCamera || !Physics.Raycast(new Ray(gameplayCamera.transform.position, gameplayCamera.transform.forward), out RaycastHit hit, 3f, Physics.AllLayers, QueryTriggerInteraction.Collide)) return;
+            if (!gameplayCamera || !Physics.Raycast(new Ray(gameplayCamera.transform.position, gameplayCamera.transform.forward), out RaycastHit hit, 3f, ~LayerMask.GetMask("Player"), QueryTriggerInteraction.Collide)) return;
             hoveringOverTrigger = hit.collider.GetComponent<InteractTrigger>();
         }
 

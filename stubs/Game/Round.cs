@@ -45,7 +45,7 @@ public class StartOfRound : NetworkBehaviour
     public bool inShipPhase = true;
     public bool isChallengeFile;
     public bool allowLocalPlayerDeath = true;
-    public int collidersAndRoomMaskAndDefault = Physics.AllLayers;
+    public int collidersAndRoomMaskAndDefault = LayerMask.GetMask("Default", "Room", "Colliders");
     public Transform elevatorTransform;
     public Transform propsContainer;
     public Collider shipBounds;

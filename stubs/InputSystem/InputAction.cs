@@ -1,6 +1,7 @@
 // Stand-in for Unity's Input System actions (UnityEngine.InputSystem: InputAction, InputBinding,
 // InputActionMap, InputActionAsset): actions hold their bindings and remember the frame in which
-// they were last pressed; a pressed device control presses the actions bound to its path.
+// they were last pressed; a pressed device control presses the actions bound to its path, and a
+// released one cancels them.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -34,6 +35,7 @@ namespace UnityEngine.InputSystem
         public bool enabled { get; private set; }
         public ReadOnlyArray<InputBinding> bindings => new ReadOnlyArray<InputBinding>(bindingList.ToArray());
         public event Action<CallbackContext> performed;
+        public event Action<CallbackContext> canceled;
 
         public void AddBinding(string path, string groups = null) => bindingList.Add(new InputBinding { path = path, groups = groups, name = name });
         public void Enable() => enabled = true;
@@ -49,10 +51,14 @@ namespace UnityEngine.InputSystem
             performed?.Invoke(new CallbackContext(this, InputActionPhase.Performed, control));
         }
 
-        internal static void PressBound(InputControl control)
+        internal static void PressBound(InputControl control, bool pressed = true)
         {
             foreach (InputAction action in all.ToArray())
-                if (action.bindingList.Any(b => string.Equals(b.effectivePath, control.path, StringComparison.OrdinalIgnoreCase))) action.Press(control);
+                if (action.bindingList.Any(b => string.Equals(b.effectivePath, control.path, StringComparison.OrdinalIgnoreCase)))
+                {
+                    if (pressed) action.Press(control);
+                    else if (action.enabled) action.canceled?.Invoke(new CallbackContext(action, InputActionPhase.Canceled, control));
+                }
         }
 
         // "<Keyboard>/f1" shows as "F1": the control's name, capitalised.

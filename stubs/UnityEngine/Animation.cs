@@ -79,7 +79,9 @@ namespace UnityEngine
     public class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh { get; set; }
-        public Transform[] bones { get; set; } = new Transform[0];
+        // Unity's property gets and sets copies of the array.
+        private Transform[] boneArray = new Transform[0];
+        public Transform[] bones { get => (Transform[])boneArray.Clone(); set => boneArray = (Transform[])value.Clone(); }
         public Transform rootBone { get; set; }
         public Bounds localBounds { get; set; }
         public void BakeMesh(Mesh mesh)

@@ -139,6 +139,7 @@ namespace UnityEngine
                 replacement.SetLocalPositionAndRotation(old.localPosition, old.localRotation);
                 replacement.localScale = old.localScale;
                 components[0] = replacement;
+                old.OnDestroyed();
                 return replacement;
             }
             components.Add(component);

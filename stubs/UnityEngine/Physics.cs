@@ -1,7 +1,7 @@
 // Stand-in for Unity's physics queries (UnityEngine.Physics, Collider and its box, sphere and
 // capsule kinds, CharacterController, Rigidbody, Ray, RaycastHit): rays, casts and overlaps are
 // answered against the colliders that exist in the scene, each taken as its world-space bounding
-// box. There is no simulation: CharacterController.Move slides the object, stopping at colliders.
+// box; spheres and capsules keep their round ends against it. There is no simulation: CharacterController.Move slides the object, stopping at colliders.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -35,8 +35,14 @@ namespace UnityEngine
         public int value;
         public static implicit operator int(LayerMask mask) => mask.value;
         public static implicit operator LayerMask(int value) => new LayerMask { value = value };
-        public static int GetMask(params string[] names) => names.Length == 0 ? 0 : ~0;
-        public static int NameToLayer(string name) => 0;
+        // The game's layers by name; an unknown name is -1 and adds no bit to a mask.
+        private static readonly Dictionary<string, int> layers = new Dictionary<string, int>
+        {
+            ["Default"] = 0, ["Player"] = 3, ["Props"] = 6, ["Room"] = 8, ["InteractableObject"] = 9, ["Colliders"] = 11,
+            ["Enemies"] = 19, ["PlayerRagdoll"] = 20, ["MapHazards"] = 21, ["MiscLevelGeometry"] = 24, ["Terrain"] = 25, ["Vehicle"] = 30,
+        };
+        public static int GetMask(params string[] names) => names.Select(NameToLayer).Where(layer => layer >= 0).Aggregate(0, (mask, layer) => mask | 1 << layer);
+        public static int NameToLayer(string name) => name != null && layers.TryGetValue(name, out int layer) ? layer : -1;
     }
 
     public class Collider : Component
@@ -189,12 +195,66 @@ namespace UnityEngine
             return true;
         }
 
-        private static bool Cast(Vector3 origin, Vector3 direction, float radius, out RaycastHit hit, float maxDistance, int mask, QueryTriggerInteraction triggers)
+        // The point of segment a-b nearest a box: the distance is convex along the segment, so a
+        // ternary search finds its least value.
+        private static Vector3 NearestOnSegment(Bounds box, Vector3 a, Vector3 b)
+        {
+            float low = 0f, high = 1f;
+            for (int step = 0; step < 30; step++)
+            {
+                float first = low + (high - low) / 3f, second = high - (high - low) / 3f;
+                if (box.SqrDistance(Vector3.Lerp(a, b, first)) <= box.SqrDistance(Vector3.Lerp(a, b, second))) high = second; else low = first;
+            }
+            return Vector3.Lerp(a, b, (low + high) * 0.5f);
+        }
+        private static float SegmentDistance(Bounds box, Vector3 a, Vector3 b) => Mathf.Sqrt(box.SqrDistance(NearestOnSegment(box, a, b)));
+
+        // A capsule (segment a-b thickened by radius; a sphere when a equals b) swept along direction
+        // against one collider's box: the first distance at which the segment comes within radius.
+        private static bool Sweep(Collider collider, Vector3 a, Vector3 b, float radius, Vector3 direction, float maxDistance, out RaycastHit hit)
+        {
+            hit = default;
+            direction = direction.normalized;
+            Vector3 middle = (a + b) * 0.5f;
+            float reach = (b - a).magnitude * 0.5f + radius;
+            if (!Intersect(collider, middle, direction, maxDistance, reach, out _)) return false;
+            Bounds box = collider.bounds;
+            float Gap(float distance) => SegmentDistance(box, a + direction * distance, b + direction * distance) - radius;
+            // Past this distance no point of the segment comes within radius of the box.
+            float low = 0f, high = Mathf.Min(maxDistance, (box.center - middle).magnitude + box.extents.magnitude + reach);
+            for (int step = 0; step < 30; step++)
+            {
+                float first = low + (high - low) / 3f, second = high - (high - low) / 3f;
+                if (Gap(first) <= Gap(second)) high = second; else low = first;
+            }
+            float closest = (low + high) * 0.5f;
+            if (Gap(closest) > 1e-4f) return false;
+            float outside = 0f, touching = closest;
+            if (Gap(0f) <= 0f) touching = 0f;
+            else for (int step = 0; step < 30; step++)
+            {
+                float half = (outside + touching) * 0.5f;
+                if (Gap(half) <= 0f) touching = half; else outside = half;
+            }
+            Vector3 centre = NearestOnSegment(box, a + direction * touching, b + direction * touching);
+            Vector3 point = box.ClosestPoint(centre);
+            Vector3 normal = (centre - point).sqrMagnitude > 1e-10f ? (centre - point).normalized : -direction;
+            hit = new RaycastHit { point = point, normal = normal, distance = touching, collider = collider };
+            return true;
+        }
+
+        private static bool Hits(Collider collider, Vector3 a, Vector3 b, Vector3 direction, float radius, float maxDistance, out RaycastHit hit) =>
+            radius > 0f ? Sweep(collider, a, b, radius, direction, maxDistance, out hit) : Intersect(collider, a, direction, maxDistance, 0f, out hit);
+
+        private static bool Cast(Vector3 origin, Vector3 direction, float radius, out RaycastHit hit, float maxDistance, int mask, QueryTriggerInteraction triggers) =>
+            Cast(origin, origin, direction, radius, out hit, maxDistance, mask, triggers);
+
+        private static bool Cast(Vector3 a, Vector3 b, Vector3 direction, float radius, out RaycastHit hit, float maxDistance, int mask, QueryTriggerInteraction triggers)
         {
             hit = default;
             bool found = false;
             foreach (Collider collider in Candidates(mask, triggers))
-                if (Intersect(collider, origin, direction, maxDistance, radius, out RaycastHit candidate) && (!found || candidate.distance < hit.distance)) { hit = candidate; found = true; }
+                if (Hits(collider, a, b, direction, radius, maxDistance, out RaycastHit candidate) && (!found || candidate.distance < hit.distance)) { hit = candidate; found = true; }
             return found;
         }
 
@@ -202,7 +262,7 @@ namespace UnityEngine
         {
             List<RaycastHit> hits = new List<RaycastHit>();
             foreach (Collider collider in Candidates(mask, triggers))
-                if (Intersect(collider, origin, direction, maxDistance, radius, out RaycastHit candidate)) hits.Add(candidate);
+                if (Hits(collider, origin, origin, direction, radius, maxDistance, out RaycastHit candidate)) hits.Add(candidate);
             return hits.ToArray();
         }
 
@@ -217,18 +277,11 @@ namespace UnityEngine
         public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => CastAll(ray.origin, ray.direction, radius, maxDistance, layerMask, queryTriggerInteraction);
         public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => CapsuleCast(point1, point2, radius, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
         public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            hitInfo = default;
-            bool found = false;
-            for (int i = 0; i <= 4; i++)
-                if (Cast(Vector3.Lerp(point1, point2, i / 4f), direction, radius, out RaycastHit candidate, maxDistance, layerMask, queryTriggerInteraction) && (!found || candidate.distance < hitInfo.distance)) { hitInfo = candidate; found = true; }
-            return found;
-        }
+            => Cast(point1, point2, direction, radius, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
 
         private static bool BoxOverlaps(Bounds a, Bounds b) => a.min.x <= b.max.x && a.max.x >= b.min.x && a.min.y <= b.max.y && a.max.y >= b.min.y && a.min.z <= b.max.z && a.max.z >= b.min.z;
-        private static Bounds Sweep(Vector3 a, Vector3 b, float radius) { Bounds box = new Bounds(a, Vector3.one * (2 * radius)); box.Encapsulate(b + Vector3.one * radius); box.Encapsulate(b - Vector3.one * radius); return box; }
         public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Candidates(layerMask, queryTriggerInteraction).Any(c => (c.ClosestPoint(position) - position).sqrMagnitude <= radius * radius);
-        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Candidates(layerMask, queryTriggerInteraction).Any(c => BoxOverlaps(c.bounds, Sweep(start, end, radius)));
+        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Candidates(layerMask, queryTriggerInteraction).Any(c => SegmentDistance(c.bounds, start, end) <= radius);
         public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => OverlapBox(center, halfExtents, orientation, layerMask, queryTriggerInteraction).Length > 0;
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Candidates(layerMask, queryTriggerInteraction).Where(c => BoxOverlaps(c.bounds, new Bounds(center, halfExtents * 2f))).ToArray();
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Candidates(layerMask, queryTriggerInteraction).Where(c => (c.ClosestPoint(position) - position).sqrMagnitude <= radius * radius).ToArray();

@@ -1,0 +1,44 @@
+using System;
+using System.IO;
+using ZabkowySklep.Example;
+
+namespace ZabkowySklep.Tests;
+
+// The example's host in a folder of its own, run with commands; what it prints is kept.
+sealed class Session : IDisposable
+{
+    readonly string folder = Path.Combine(Path.GetTempPath(), "ZabkowySklep.Tests." + Guid.NewGuid().ToString("N"));
+    readonly StringWriter output = new StringWriter();
+    public Host Host { get; }
+
+    public Session(params string[] commands)
+    {
+        Host = Host.Start(output, folder);
+        Run(commands);
+    }
+
+    public string Folder => folder;
+
+    // Runs the commands and returns what they printed.
+    public string Run(params string[] commands)
+    {
+        int start = output.GetStringBuilder().Length;
+        foreach (string command in commands) Host.Run(command);
+        return output.ToString().Substring(start);
+    }
+
+    // The crew lands at the company, meets the quota, is paid and buys the products on the
+    // shelves named, then the ship leaves.
+    public string Buy(params string[] shelves)
+    {
+        Run("land", "quota", "sell 20000", "frames 15");
+        foreach (string shelf in shelves) Run("goto " + shelf, "interact " + shelf);
+        return Run("goto Checkout", "interact Checkout", "key enter", "key escape", "leave");
+    }
+
+    public void Dispose()
+    {
+        Host.Stop();
+        Directory.Delete(folder, true);
+    }
+}
