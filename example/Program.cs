@@ -14,8 +14,10 @@ using Saltanis.Economy;
 using TMPro;
 using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.AI;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;
+using UnityEngine.Rendering.HighDefinition;
 using UnityEngine.SceneManagement;
 
 namespace ZabkowySklep.Example;
@@ -65,6 +67,8 @@ public sealed class Host
         roundObject.AddComponent<TimeOfDay>();
         round.currentLevel = Level(CompanyScene);
         round.allItemsList = ScriptableObject.CreateInstance<AllItemsList>();
+        round.allItemsList.itemsList.AddRange(new[] { Item("Large axle", true, 20, 50), Item("Brass bell", true, 30, 60), Item("Flashlight", false, 0, 0), Item("Boombox", true, 40, 80) });
+        round.allItemsList.itemsList[2].requiresBattery = true;
         var ship = new GameObject("Ship floor", typeof(BoxCollider));
         ship.transform.position = new Vector3(0f, -0.5f, 0f);
         ship.GetComponent<BoxCollider>().size = new Vector3(20f, 1f, 20f);
@@ -107,7 +111,72 @@ public sealed class Host
         player.gameplayCamera = new GameObject(name + " camera", typeof(Camera)).GetComponent<Camera>();
         player.gameplayCamera.transform.SetParent(body.transform, false);
         player.gameplayCamera.transform.localPosition = new Vector3(0f, 1.6f, 0f);
+        player.gameplayCamera.gameObject.AddComponent<HDAdditionalCameraData>();
         return player;
+    }
+
+    // One of the game's items, with its prefab: a NetworkObject and a GrabbableObject that points
+    // back at the item.
+    static Item Item(string name, bool scrap, int minValue, int maxValue)
+    {
+        var item = ScriptableObject.CreateInstance<Item>();
+        item.name = item.itemName = name;
+        item.isScrap = scrap;
+        item.minValue = minValue;
+        item.maxValue = maxValue;
+        item.verticalOffset = 0.1f;
+        var prefab = new GameObject(name, typeof(NetworkObject), typeof(BoxCollider)) { layer = LayerMask.NameToLayer("Props") };
+        prefab.GetComponent<BoxCollider>().size = new Vector3(0.4f, 0.2f, 0.4f);
+        prefab.AddComponent<GrabbableObject>().itemProperties = item;
+        item.spawnPrefab = GameObject.Prefab(prefab);
+        return item;
+    }
+
+    // The server spawns an item where the level puts it.
+    static GrabbableObject Spawn(Item item, Vector3 position)
+    {
+        var spawned = UnityEngine.Object.Instantiate(item.spawnPrefab, position + Vector3.up * item.verticalOffset, Quaternion.identity).GetComponent<GrabbableObject>();
+        spawned.NetworkObject.Spawn();
+        if (item.isScrap) spawned.SetScrapValue((item.minValue + item.maxValue) / 2);
+        return spawned;
+    }
+
+    // What a moon's scene holds here: its floor, a wall with a ledge on top, smoke, an enemy some
+    // metres from the entrance facing it, two pieces of loose scrap and a battery-powered item.
+    void BuildMoon(Scene scene)
+    {
+        BuildFloor(scene);
+        var wall = new GameObject("Wall", typeof(BoxCollider)) { layer = LayerMask.NameToLayer("Colliders") };
+        wall.transform.position = Entrance + new Vector3(7f, 1.5f, 0f);
+        wall.GetComponent<BoxCollider>().size = new Vector3(3f, 3f, 8f);
+        new GameObject("Smoke", typeof(ParticleSystem)).transform.position = Entrance + new Vector3(-8f, 1f, 8f);
+        var enemy = new GameObject("Crawler", typeof(NetworkObject), typeof(BoxCollider), typeof(MeshFilter), typeof(MeshRenderer)) { layer = LayerMask.NameToLayer("Enemies") };
+        enemy.transform.SetPositionAndRotation(Entrance + new Vector3(0f, 0f, 16f), Quaternion.Euler(0f, 180f, 0f));
+        enemy.GetComponent<BoxCollider>().center = Vector3.up;
+        enemy.GetComponent<BoxCollider>().size = new Vector3(1f, 2f, 1f);
+        var shape = GameObject.CreatePrimitive(PrimitiveType.Capsule);
+        enemy.GetComponent<MeshFilter>().sharedMesh = shape.GetComponent<MeshFilter>().sharedMesh;
+        UnityEngine.Object.Destroy(shape);
+        enemy.GetComponent<MeshRenderer>().sharedMaterials = new[] { new Material(Shader.Find("HDRP/Lit")), new Material(Shader.Find("HDRP/Lit")) };
+        var crawler = enemy.AddComponent<CrawlerAI>();
+        crawler.eye = new GameObject("Eye").transform;
+        crawler.eye.SetParent(enemy.transform, false);
+        crawler.eye.localPosition = new Vector3(0f, 1.6f, 0.4f);
+        var contact = new GameObject("Collision", typeof(BoxCollider)) { layer = enemy.layer };
+        contact.transform.SetParent(enemy.transform, false);
+        contact.GetComponent<BoxCollider>().isTrigger = true;
+        contact.GetComponent<BoxCollider>().center = Vector3.up;
+        contact.GetComponent<BoxCollider>().size = new Vector3(1.4f, 2f, 1.4f);
+        contact.AddComponent<EnemyAICollisionDetect>().mainScript = crawler;
+        crawler.creatureAnimator = enemy.AddComponent<Animator>();
+        crawler.agent = enemy.AddComponent<NavMeshAgent>();
+        crawler.agent.destination = enemy.transform.position;
+        enemy.GetComponent<NetworkObject>().Spawn();
+        var items = round.allItemsList.itemsList;
+        Spawn(items[0], Entrance + new Vector3(-2f, 0f, 1.5f));
+        Spawn(items[1], Entrance + new Vector3(-6f, 0f, 5f));
+        var flashlight = Spawn(items[2], Entrance + new Vector3(1.5f, 0f, 1f));
+        flashlight.insertedBattery = new Battery(false, 0.4f);
     }
 
     // What a level's scene file would hold here: its floor.
@@ -130,10 +199,16 @@ public sealed class Host
         "click                 press and release the left mouse button",
         "scroll <amount>       turn the mouse wheel for one frame (120 a notch)",
         "move <x> <z>          step the player by x and z metres",
-        "look <yaw> <pitch>    turn the player and its camera, in degrees",
-        "goto <name>           walk up to the object of that name and face it",
+        "walk <x> <z> <n>      hold the move input (right, forward) for n frames",
+        "look <yaw> <pitch>    turn the player and its camera to these degrees with the mouse",
+        "goto <name>           walk up to the object of that name, where the player fits and sees it, and face it",
         "interact <name>       use the trigger of that name",
         "triggers              list the triggers that can be used",
+        "grab <name>           pick up the item of that name into the first empty slot (g drops it)",
+        "damage <n> [cause]    the player is hurt (cause: unknown, mauling, gravity for a fall, ...)",
+        "hit <name> [force]    the player hits the enemy of that name",
+        "objects [text]        the names of the live objects (containing the text)",
+        "inspect <name>        one object: position, rotation, layer, active, its components' values",
         "frames <n>            run n frames (60 a second)",
         "land [scene]          the ship lands (at CompanyBuilding unless a moon's scene is named)",
         "leave                 the ship leaves, the moon's scene is unloaded and the dead revive",
@@ -160,8 +235,23 @@ public sealed class Host
             case "click": Mouse.current.leftButton.Press(); Frames(1); Mouse.current.leftButton.Release(); break;
             case "scroll": Mouse.current.scroll.Set(new Vector2(0f, Number(1))); Frames(1); Mouse.current.scroll.Set(Vector2.zero); frames = 0; break;
             case "move": LocalPlayer.TeleportPlayer(LocalPlayer.transform.position + new Vector3(Number(1), 0f, Number(2))); break;
-            case "look": Look(Number(1), Number(2)); break;
-            case "goto": GoTo(Find(rest).transform.position); break;
+            case "walk": LocalPlayer.moveInputVector = new Vector2(Number(1), Number(2)); Frames((int)Number(3)); LocalPlayer.moveInputVector = Vector2.zero; frames = 0; break;
+            case "look": TurnWithMouse(Number(1), Number(2)); frames = 0; break;
+            case "grab": Grab(Find(rest).GetComponent<GrabbableObject>()); break;
+            case "damage":
+                var cause = words.Length > 2 ? Enum.Parse<CauseOfDeath>(words[2], true) : CauseOfDeath.Unknown;
+                LocalPlayer.DamagePlayer((int)Number(1), true, true, cause, 0, cause == CauseOfDeath.Gravity);
+                break;
+            case "hit":
+                var enemy = Find(words[1]).GetComponent<EnemyAI>();
+                enemy.HitEnemyOnLocalClient(words.Length > 2 ? (int)Number(2) : 1, enemy.transform.position - LocalPlayer.transform.position, LocalPlayer, true);
+                break;
+            case "objects":
+                foreach (string name in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).Select(t => t.name).Where(n => n.Contains(rest, StringComparison.OrdinalIgnoreCase)).Distinct().OrderBy(n => n, StringComparer.Ordinal))
+                    output.WriteLine("  " + name);
+                return true;
+            case "inspect": Inspect(Find(rest)); return true;
+            case "goto": GoTo(Find(rest)); break;
             case "interact": Find(rest).GetComponent<InteractTrigger>().Interact(LocalPlayer.transform); break;
             case "triggers":
                 foreach (var trigger in UnityEngine.Object.FindObjectsByType<InteractTrigger>(FindObjectsSortMode.None)) output.WriteLine("  " + trigger.name);
@@ -197,23 +287,89 @@ public sealed class Host
         UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).FirstOrDefault(t => t.name == name)?.gameObject
         ?? throw new ArgumentException("No object named " + name + ".");
 
+    // The mouse moves for one frame, so the player's own look step turns it.
+    void TurnWithMouse(float yaw, float pitch)
+    {
+        float turn = Mathf.DeltaAngle(LocalPlayer.transform.eulerAngles.y, yaw);
+        float tilt = Mathf.DeltaAngle(pitch, LocalPlayer.gameplayCamera.transform.localEulerAngles.x);
+        Mouse.current.delta.Set(new Vector2(turn, tilt));
+        Frames(1);
+        Mouse.current.delta.Set(Vector2.zero);
+    }
+
+    // The game's grab: the item goes into the first empty slot and the player holds it.
+    void Grab(GrabbableObject item)
+    {
+        int slot = LocalPlayer.FirstEmptyItemSlot();
+        if (slot < 0 || !item.grabbable || item.isHeld) throw new ArgumentException("The player cannot grab " + item.name + ".");
+        LocalPlayer.SwitchToItemSlot(slot, item);
+        item.isHeld = true;
+        item.playerHeldBy = LocalPlayer;
+        item.parentObject = LocalPlayer.transform;
+        item.transform.SetParent(LocalPlayer.transform, false);
+        item.transform.localPosition = new Vector3(0.3f, 1.2f, 0.4f);
+    }
+
+    // An object's place and state, and each component's public values of plain types.
+    void Inspect(GameObject target)
+    {
+        var place = target.transform;
+        output.WriteLine($"  {target.name}: position {place.position.ToString("F2")} rotation {place.eulerAngles.ToString("F1")} layer {target.layer} {(target.activeInHierarchy ? "active" : "inactive")}");
+        foreach (var component in target.GetComponents<Component>().Where(c => !(c is Transform)))
+        {
+            var type = component.GetType();
+            var values = type.GetFields(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance)
+                .Where(f => Plain(f.FieldType)).Select(f => (f.Name, Value: f.GetValue(component)))
+                .Concat(type.GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance)
+                    .Where(p => Plain(p.PropertyType) && p.CanRead && p.GetIndexParameters().Length == 0 && !Inherited.Contains(p.DeclaringType))
+                    .Select(p => (p.Name, Value: TryRead(p, component))));
+            output.WriteLine($"    {type.Name}: " + string.Join(", ", values.Select(v => $"{v.Name} {Format(v.Value)}")));
+        }
+    }
+
+    static readonly Type[] Inherited = { typeof(UnityEngine.Object), typeof(Component), typeof(MonoBehaviour), typeof(NetworkBehaviour) };
+
+    static bool Plain(Type type) => type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(Vector2) || type == typeof(Vector3) || type == typeof(Quaternion) || type == typeof(Color);
+
+    static object TryRead(System.Reflection.PropertyInfo property, object target)
+    {
+        try { return property.GetValue(target); }
+        catch (System.Reflection.TargetInvocationException) { return "?"; }
+    }
+
+    static string Format(object value) => value switch
+    {
+        float number => number.ToString("0.###", CultureInfo.InvariantCulture),
+        double number => number.ToString("0.###", CultureInfo.InvariantCulture),
+        Vector3 vector => vector.ToString("F2"),
+        null => "null",
+        _ => value.ToString(),
+    };
+
     void Look(float yaw, float pitch)
     {
         LocalPlayer.transform.rotation = Quaternion.Euler(0f, yaw, 0f);
         LocalPlayer.gameplayCamera.transform.localRotation = Quaternion.Euler(pitch, 0f, 0f);
     }
 
-    // The player stops a metre short of the target, on the side it came from, and looks at it.
-    void GoTo(Vector3 target)
+    // The player stops a metre short of the target and looks at it: on the side it came from, or,
+    // where its body does not fit or its sight does not reach the target, the next side round.
+    void GoTo(GameObject target)
     {
-        Vector3 away = LocalPlayer.transform.position - target;
-        away.y = 0f;
-        away = away.sqrMagnitude < 0.01f ? Vector3.back : away.normalized;
-        LocalPlayer.TeleportPlayer(new Vector3(target.x, FloorY, target.z) + away);
-        Vector3 sight = target - LocalPlayer.gameplayCamera.transform.position;
-        float yaw = Mathf.Atan2(sight.x, sight.z) * Mathf.Rad2Deg;
-        float pitch = -Mathf.Atan2(sight.y, new Vector2(sight.x, sight.z).magnitude) * Mathf.Rad2Deg;
-        Look(yaw, pitch);
+        Vector3 centre = target.transform.position, away = LocalPlayer.transform.position - centre;
+        float start = away.x * away.x + away.z * away.z < 0.01f ? 180f : Mathf.Atan2(away.x, away.z) * Mathf.Rad2Deg;
+        for (int side = 0; side < 16; side++)
+        {
+            float angle = (start + (side % 2 == 0 ? 1 : -1) * ((side + 1) / 2) * 22.5f) * Mathf.Deg2Rad;
+            LocalPlayer.TeleportPlayer(new Vector3(centre.x + Mathf.Sin(angle), FloorY, centre.z + Mathf.Cos(angle)));
+            Vector3 sight = centre - LocalPlayer.gameplayCamera.transform.position;
+            Look(Mathf.Atan2(sight.x, sight.z) * Mathf.Rad2Deg, -Mathf.Atan2(sight.y, new Vector2(sight.x, sight.z).magnitude) * Mathf.Rad2Deg);
+            Vector3 feet = LocalPlayer.transform.position;
+            bool fits = !Physics.CheckCapsule(feet + Vector3.up * 0.6f, feet + Vector3.up * 1.5f, 0.45f, round.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore);
+            if (fits && Physics.Raycast(LocalPlayer.gameplayCamera.transform.position, sight, out RaycastHit hit, 3f, ~LayerMask.GetMask("Player"), QueryTriggerInteraction.Collide)
+                && hit.transform.IsChildOf(target.transform)) return;
+        }
+        LocalPlayer.TeleportPlayer(new Vector3(centre.x + Mathf.Sin(start * Mathf.Deg2Rad), FloorY, centre.z + Mathf.Cos(start * Mathf.Deg2Rad)));
     }
 
     void Land(string scene)
@@ -222,7 +378,7 @@ public sealed class Host
         round.currentLevel = Level(scene);
         if (!SceneManager.GetSceneByName(scene).isLoaded)
         {
-            SceneManager.Builders.TryAdd(scene, BuildFloor);
+            SceneManager.Builders.TryAdd(scene, BuildMoon);
             SceneManager.LoadScene(scene, LoadSceneMode.Additive);
         }
         LocalPlayer.TeleportPlayer(Entrance);
@@ -252,7 +408,10 @@ public sealed class Host
     // Prints what changed since the last print: hover tip, HUD tip, HUD texts and the IMGUI draws.
     void Show()
     {
-        Print("player", $"{LocalPlayer.transform.position.ToString("F1")} health {LocalPlayer.health}{(LocalPlayer.isPlayerDead ? " dead" : "")}");
+        var held = LocalPlayer.currentlyHeldObjectServer;
+        Print("player", $"{LocalPlayer.transform.position.ToString("F1")} health {LocalPlayer.health}{(LocalPlayer.isPlayerDead ? " dead" : "")}"
+            + $" stamina {LocalPlayer.sprintMeter.ToString("0.00", CultureInfo.InvariantCulture)}"
+            + (held ? $" holding {held.itemName}" + (held.itemProperties.requiresBattery ? $" charge {held.insertedBattery.charge.ToString("0.00", CultureInfo.InvariantCulture)}" : "") : ""));
         Print("hover", LocalPlayer.hoveringOverTrigger ? LocalPlayer.hoveringOverTrigger.name + ": " + LocalPlayer.hoveringOverTrigger.hoverTip : "");
         var hud = HUDManager.Instance;
         Print("tip", hud.tipHeader == null ? "" : hud.tipHeader + ": " + hud.tipBody);

@@ -1,6 +1,8 @@
 // Stand-ins for the game's items, enemies and triggers (Item, Battery, GrabbableObject, EnemyAI,
 // EnemyAICollisionDetect, InteractTrigger): plain components that hold state. An InteractTrigger
-// really calls the listeners of its onInteract event.
+// really calls the listeners of its onInteract event. On the server an enemy thinks every 0.2 s
+// (DoAIInterval); CrawlerAI, a plain stand-in for one of the game's enemies, chases the player it
+// sees, mauls the player it touches and dies when its hit points run out.
 using System.Runtime.CompilerServices;
 using GameNetcodeStuff;
 using Unity.Netcode;
@@ -62,6 +64,19 @@ public class EnemyAI : NetworkBehaviour
     public NavMeshAgent agent;
     public Animator creatureAnimator;
     public Vector3 lastHeardNoise;
+    public int enemyHP = 3;
+    public PlayerControllerB targetPlayer;
+    public float AIIntervalTime = 0.2f;
+    private float untilInterval;
+
+    public virtual void Update()
+    {
+        if (isEnemyDead || !IsServer) return;
+        untilInterval -= Time.deltaTime;
+        if (untilInterval > 0f) return;
+        untilInterval = AIIntervalTime;
+        DoAIInterval();
+    }
     public void DetectNoise(Vector3 noisePosition, float noiseLoudness, int timesPlayedInOneSpot = 0, int noiseID = 0) => lastHeardNoise = noisePosition;
 
     // Sight: a clear line from the eye, within range, to a living player.
@@ -129,8 +144,44 @@ public class EnemyAICollisionDetect : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnTriggerStay(Collider other)
     {
+        if (mainScript && !mainScript.isEnemyDead) mainScript.OnCollideWithPlayer(other);
+    }
+}
+
+public class CrawlerAI : EnemyAI
+{
+    public float timeSinceHittingPlayer = 1f;
+
+    public override void Update()
+    {
+        timeSinceHittingPlayer += Time.deltaTime;
+        base.Update();
+    }
+
+    // Keeps the player it sees as its target and walks there.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void DoAIInterval()
+    {
+        targetPlayer = CheckLineOfSightForPlayer(45f, 12);
+        if (targetPlayer && agent) agent.SetDestination(targetPlayer.transform.position);
+    }
+
+    // Mauls the player it touches, once a second.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void OnCollideWithPlayer(Collider other)
+    {
         PlayerControllerB player = other.GetComponent<PlayerControllerB>();
-        if (player && mainScript && !mainScript.isEnemyDead) player.DamagePlayer(20, true, true, CauseOfDeath.Mauling);
+        if (!player || timeSinceHittingPlayer < 1f) return;
+        timeSinceHittingPlayer = 0f;
+        player.DamagePlayer(20, true, true, CauseOfDeath.Mauling);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
+    {
+        if (isEnemyDead) return;
+        enemyHP -= force;
+        if (enemyHP <= 0 && IsOwner) KillEnemyOnOwnerClient();
     }
 }
 

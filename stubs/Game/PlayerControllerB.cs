@@ -161,7 +161,7 @@ namespace GameNetcodeStuff
         private void CalculateNormalLookingInput(Vector2 inputVector)
         {
             transform.Rotate(Vector3.up, inputVector.x);
-            if (gameplayCamera) gameplayCamera.transform.localEulerAngles = new Vector3(Mathf.Clamp(gameplayCamera.transform.localEulerAngles.x - inputVector.y, -85f, 85f), 0f, 0f);
+            if (gameplayCamera) gameplayCamera.transform.localEulerAngles = new Vector3(Mathf.Clamp(Mathf.DeltaAngle(0f, gameplayCamera.transform.localEulerAngles.x) - inputVector.y, -85f, 85f), 0f, 0f);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -1,5 +1,7 @@
 // Stand-in for Unity's player loop: a plain frame loop that a host program calls. Each frame
-// calls Start once on new behaviours, then Update, the coroutines, LateUpdate, each camera's
+// calls Start once on new behaviours, sends OnTriggerStay to the behaviours of each trigger that
+// a player's collider (a CharacterController) overlaps, then Update (navigation agents move in
+// theirs), the coroutines, LateUpdate, each camera's
 // render events and OnGUI (one Repaint event, with GUI.Drawn cleared first), runs the timed
 // destroys and advances Time. Only active and enabled behaviours get the messages; as in Unity,
 // an exception in one is logged and the frame goes on.
@@ -12,11 +14,11 @@ namespace UnityEngine
     {
         // A snapshot: behaviours added during a pass wait for the next one. Each is checked again
         // as its turn comes, since an earlier one may have disabled or destroyed it.
-        private static Behaviour[] Running() => Object.Live.OfType<MonoBehaviour>().ToArray<Behaviour>();
+        private static Behaviour[] Running() => Object.Live.OfType<Behaviour>().Where(b => b is MonoBehaviour || b is AI.NavMeshAgent).ToArray();
 
-        private static void Send(Behaviour behaviour, string message)
+        private static void Send(Behaviour behaviour, string message, Collider other = null)
         {
-            try { behaviour.Message(message); }
+            try { if (other) behaviour.Message(message, other); else behaviour.Message(message); }
             catch (System.Reflection.TargetInvocationException exception) { Debug.LogException(exception.InnerException); }
         }
 
@@ -31,6 +33,9 @@ namespace UnityEngine
             {
                 foreach (Behaviour behaviour in Running())
                     if (!behaviour.started && behaviour.isActiveAndEnabled) { behaviour.started = true; Send(behaviour, "Start"); }
+                foreach (var (trigger, other) in Physics.TriggerContacts())
+                    foreach (MonoBehaviour behaviour in trigger.GetComponents<MonoBehaviour>())
+                        if (behaviour.isActiveAndEnabled) Send(behaviour, "OnTriggerStay", other);
                 Send("Update");
                 Coroutines.Step();
                 Send("LateUpdate");

@@ -1,6 +1,7 @@
 // Stand-ins for Unity packages whose namespaces the plug-in opens (UnityEngine.AI,
 // UnityEngine.InputSystem.UI, UnityEngine.Rendering, UnityEngine.Rendering.HighDefinition):
-// plain components and values that hold their settings; no navigation or rendering is done.
+// plain components and values that hold their settings; no rendering is done, and a NavMeshAgent
+// walks straight toward its destination, with no navigation mesh.
 namespace UnityEngine.AI
 {
     public class NavMeshAgent : Behaviour
@@ -9,6 +10,19 @@ namespace UnityEngine.AI
         public float speed { get; set; } = 3.5f;
         public Vector3 velocity { get; set; }
         public bool isOnNavMesh { get; set; } = true;
+        public Vector3 destination { get; set; }
+        public bool SetDestination(Vector3 target) { destination = target; return true; }
+
+        // The frame loop moves the agent toward its destination at its speed, unless it is stopped.
+        private void Update()
+        {
+            Vector3 way = destination - transform.position;
+            way.y = 0f;
+            if (isStopped || way.sqrMagnitude < 1e-6f) { velocity = Vector3.zero; return; }
+            Vector3 step = Vector3.ClampMagnitude(way, speed * Time.deltaTime);
+            transform.position += step;
+            velocity = Time.deltaTime > 0f ? step / Time.deltaTime : Vector3.zero;
+        }
     }
 }
 

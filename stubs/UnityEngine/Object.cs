@@ -162,6 +162,14 @@ namespace UnityEngine
             return default;
         }
 
+        // Takes a built object out of the scenes, as a prefab asset is: no search or frame finds it,
+        // and Instantiate copies it into the active scene.
+        public static GameObject Prefab(GameObject built)
+        {
+            foreach (Transform part in built.transform.Walk()) { Live.Remove(part.gameObject); Live.RemoveAll(o => o is Component c && c.owner == part.gameObject); }
+            return built;
+        }
+
         public static GameObject Find(string name) => Live.OfType<GameObject>().FirstOrDefault(g => !g.destroyed && g.activeInHierarchy && g.name == name);
 
         internal override void OnDestroyed()
@@ -218,12 +226,13 @@ namespace UnityEngine
         public bool enabled { get => enabledSelf; set { enabledSelf = value; SendActivation(); } }
         public bool isActiveAndEnabled => enabledSelf && owner != null && owner.activeInHierarchy && !destroyed;
 
-        internal void Message(string method)
+        internal void Message(string method, params object[] arguments)
         {
             MethodInfo found = null;
+            Type[] types = arguments.Select(a => a.GetType()).ToArray();
             for (Type type = GetType(); type != null && found == null; type = type.BaseType)
-                found = type.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
-            found?.Invoke(this, null);
+                found = type.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, types, null);
+            found?.Invoke(this, arguments);
         }
 
         // Awake once the object is active; OnEnable/OnDisable as the enabled state changes.

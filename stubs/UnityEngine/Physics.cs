@@ -116,11 +116,13 @@ namespace UnityEngine
         protected override Vector3 LocalSize => new Vector3(radius * 2f, height, radius * 2f);
         protected override Vector3 LocalCenter => center;
 
-        // Moves as far as the colliders allow, axis by axis, and reports what it touched.
+        // Moves as far as the colliders allow, axis by axis, and reports what it touched. A collider
+        // it already overlaps does not hold it, so it can move out.
         public CollisionFlags Move(Vector3 motion)
         {
             CollisionFlags flags = CollisionFlags.None;
             Vector3 start = transform.position;
+            HashSet<Collider> already = Physics.Overlapping(this).ToHashSet();
             for (int axis = 0; axis < 3; axis++)
             {
                 if (motion[axis] == 0) continue;
@@ -128,7 +130,7 @@ namespace UnityEngine
                 step[axis] = motion[axis];
                 Vector3 before = transform.position;
                 transform.position = before + step;
-                if (Physics.Overlapping(this))
+                if (Physics.Overlapping(this).Any(c => !already.Contains(c)))
                 {
                     transform.position = before;
                     flags |= axis == 1 ? (motion.y < 0 ? CollisionFlags.Below : CollisionFlags.Above) : CollisionFlags.Sides;
@@ -291,8 +293,17 @@ namespace UnityEngine
         private static (int, int) Pair(Collider a, Collider b) { int x = a.GetInstanceID(), y = b.GetInstanceID(); return x < y ? (x, y) : (y, x); }
         public static void SyncTransforms() { }
 
-        internal static bool Overlapping(Collider mover) =>
-            Candidates(AllLayers, QueryTriggerInteraction.Ignore).Any(c => c != mover && !c.transform.IsChildOf(mover.transform) && !GetIgnoreCollision(c, mover) && BoxOverlaps(Shrunk(mover.bounds), c.bounds));
+        // Each enabled trigger with each player's collider (a CharacterController) that overlaps it.
+        internal static List<(Collider trigger, Collider other)> TriggerContacts()
+        {
+            List<Collider> live = Candidates(AllLayers, QueryTriggerInteraction.Collide).ToList();
+            return live.Where(c => c.isTrigger).SelectMany(trigger => live.OfType<CharacterController>()
+                .Where(other => !other.transform.IsChildOf(trigger.transform) && BoxOverlaps(trigger.bounds, other.bounds))
+                .Select(other => (trigger, (Collider)other))).ToList();
+        }
+
+        internal static IEnumerable<Collider> Overlapping(Collider mover) =>
+            Candidates(AllLayers, QueryTriggerInteraction.Ignore).Where(c => c != mover && !c.transform.IsChildOf(mover.transform) && !GetIgnoreCollision(c, mover) && BoxOverlaps(Shrunk(mover.bounds), c.bounds));
         private static Bounds Shrunk(Bounds b) { b.extents = Vector3.Max(Vector3.zero, b.extents - Vector3.one * 0.001f); return b; }
     }
 }
