@@ -378,7 +378,7 @@ public sealed class Host
         round.currentLevel = Level(scene);
         if (!SceneManager.GetSceneByName(scene).isLoaded)
         {
-            SceneManager.Builders.TryAdd(scene, BuildMoon);
+            SceneManager.Builders[scene] = BuildMoon;
             SceneManager.LoadScene(scene, LoadSceneMode.Additive);
         }
         LocalPlayer.TeleportPlayer(Entrance);

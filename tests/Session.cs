@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using GameNetcodeStuff;
+using UnityEngine;
 using ZabkowySklep.Example;
 
 namespace ZabkowySklep.Tests;
@@ -34,6 +36,26 @@ sealed class Session : IDisposable
         Run("land", "quota", "sell 20000", "frames 15");
         foreach (string shelf in shelves) Run("goto " + shelf, "interact " + shelf);
         return Run("goto Checkout", "interact Checkout", "key enter", "key escape", "leave");
+    }
+
+    // Buys the products, lands on a moon and faces its far end.
+    public string OnMoon(params string[] shelves)
+    {
+        Buy(shelves);
+        return Run("land Experimentation", "look 0 0");
+    }
+
+    public PlayerControllerB Player => Host.LocalPlayer;
+
+    // A live object of the round by name.
+    public static GameObject Find(string name) => GameObject.Find(name) ?? throw new ArgumentException("No object named " + name + ".");
+
+    // Runs frames one at a time and returns the highest the player's feet reached.
+    public float HighestIn(int frames)
+    {
+        float highest = Player.transform.position.y;
+        for (int i = 0; i < frames; i++) { Host.Frames(1); highest = Math.Max(highest, Player.transform.position.y); }
+        return highest;
     }
 
     public void Dispose()

@@ -183,6 +183,8 @@ namespace UnityEngine
         internal override Object Clone(Transform parent)
         {
             GameObject copy = new GameObject(name);
+            // The copied Transform takes the place of the one the new object made.
+            Live.Remove(copy.components[0]);
             copy.components.Clear();
             copy.active = active;
             copy.layer = layer;
@@ -256,11 +258,12 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        // Coroutines step once a frame (Coroutines.Step, called by the frame loop).
+        // Coroutines step once a frame (Coroutines.Step, called by the frame loop), from the frame
+        // after the one they started in.
         public bool useGUILayout { get; set; } = true;
         public Coroutine StartCoroutine(IEnumerator routine)
         {
-            Coroutine coroutine = new Coroutine { Routine = routine, Owner = this };
+            Coroutine coroutine = new Coroutine { Routine = routine, Owner = this, Started = Time.frameCount };
             Coroutines.Running.Add(coroutine);
             Coroutines.Advance(coroutine);
             return coroutine;
@@ -273,6 +276,7 @@ namespace UnityEngine
     {
         internal IEnumerator Routine;
         internal MonoBehaviour Owner;
+        internal int Started;
     }
 
     public static class Coroutines
@@ -282,7 +286,7 @@ namespace UnityEngine
         {
             if (!coroutine.Owner || !coroutine.Routine.MoveNext()) Running.Remove(coroutine);
         }
-        public static void Step() { foreach (Coroutine coroutine in Running.ToArray()) Advance(coroutine); }
+        public static void Step() { foreach (Coroutine coroutine in Running.ToArray()) if (coroutine.Started != Time.frameCount) Advance(coroutine); }
     }
 
     public class Transform : Component, IEnumerable
