@@ -34,6 +34,7 @@ public sealed class Host
     public PlayerControllerB LocalPlayer { get; private set; }
     public ShopPlugin Plugin { get; private set; }
     StartOfRound round;
+    readonly System.Random seeds = new System.Random(1);
 
     Host(TextWriter output) { this.output = output; }
 
@@ -75,6 +76,15 @@ public sealed class Host
         var hud = new GameObject("HUD").AddComponent<HUDManager>();
         hud.utilitySlotKeyText = new GameObject("UtilitySlotKey", typeof(RectTransform), typeof(TextMeshProUGUI)).GetComponent<TextMeshProUGUI>();
         hud.utilitySlotKeyText.transform.SetParent(hud.transform, false);
+        for (int slot = 0; slot < 4; slot++)
+        {
+            hud.itemSlotIconFrames[slot] = new GameObject("Item slot " + (slot + 1), typeof(RectTransform)).AddComponent<UnityEngine.UI.Image>();
+            hud.itemSlotIconFrames[slot].transform.SetParent(hud.transform, false);
+            hud.itemSlotIconFrames[slot].rectTransform.anchoredPosition = new Vector2(-76.5f + 51f * slot, -200f);
+            hud.itemSlotIcons[slot] = new GameObject("Item slot icon", typeof(RectTransform)).AddComponent<UnityEngine.UI.Image>();
+            hud.itemSlotIcons[slot].transform.SetParent(hud.itemSlotIconFrames[slot].transform, false);
+        }
+        round.playerRagdolls.Add(GameObject.Prefab(Suit("PlayerRagdoll").gameObject));
         var game = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
         LocalPlayer = Player(0, "Player 1", new Vector3(0f, 0.5f, 0f));
         round.allPlayerScripts = new[] { LocalPlayer, Player(OtherClient.LocalClientId, "Player 2", new Vector3(2f, 0.5f, 0f)) };
@@ -112,7 +122,56 @@ public sealed class Host
         player.gameplayCamera.transform.SetParent(body.transform, false);
         player.gameplayCamera.transform.localPosition = new Vector3(0f, 1.6f, 0f);
         player.gameplayCamera.gameObject.AddComponent<HDAdditionalCameraData>();
+        player.thisPlayerModel = Suit(name + " body");
+        player.thisPlayerModel.transform.SetParent(body.transform, false);
+        player.playerBodyAnimator = player.thisPlayerModel.gameObject.AddComponent<Animator>();
+        player.playerBodyAnimator.avatar = Humanoid;
         return player;
+    }
+
+    // The game's suit rig: each bone with its parent and place, and the humanoid bone it stands for.
+    static readonly (string Bone, string Parent, Vector3 Place, HumanBodyBones? Human)[] Rig =
+    {
+        ("spine", null, new Vector3(0f, 0.95f, 0f), HumanBodyBones.Hips),
+        ("thigh.L", "spine", new Vector3(-0.1f, -0.05f, 0f), HumanBodyBones.LeftUpperLeg), ("shin.L", "thigh.L", new Vector3(0f, -0.45f, 0f), HumanBodyBones.LeftLowerLeg),
+        ("thigh.R", "spine", new Vector3(0.1f, -0.05f, 0f), HumanBodyBones.RightUpperLeg), ("shin.R", "thigh.R", new Vector3(0f, -0.45f, 0f), HumanBodyBones.RightLowerLeg),
+        ("spine.001", "spine", new Vector3(0f, 0.15f, 0f), HumanBodyBones.Spine), ("spine.002", "spine.001", new Vector3(0f, 0.15f, 0f), HumanBodyBones.Chest),
+        ("spine.003", "spine.002", new Vector3(0f, 0.15f, 0f), HumanBodyBones.Neck), ("spine.004", "spine.003", new Vector3(0f, 0.2f, 0f), HumanBodyBones.Head),
+        ("shoulder.L", "spine.003", new Vector3(-0.08f, 0.1f, 0f), HumanBodyBones.LeftShoulder), ("arm.L_upper", "shoulder.L", new Vector3(-0.12f, 0f, 0f), HumanBodyBones.LeftUpperArm),
+        ("arm.L_lower", "arm.L_upper", new Vector3(0f, -0.28f, 0f), HumanBodyBones.LeftLowerArm), ("hand.L", "arm.L_lower", new Vector3(0f, -0.26f, 0f), HumanBodyBones.LeftHand),
+        ("shoulder.R", "spine.003", new Vector3(0.08f, 0.1f, 0f), HumanBodyBones.RightShoulder), ("arm.R_upper", "shoulder.R", new Vector3(0.12f, 0f, 0f), HumanBodyBones.RightUpperArm),
+        ("arm.R_lower", "arm.R_upper", new Vector3(0f, -0.28f, 0f), HumanBodyBones.RightLowerArm), ("hand.R", "arm.R_lower", new Vector3(0f, -0.26f, 0f), HumanBodyBones.RightHand),
+    };
+
+    static readonly Avatar Humanoid = MakeHumanoid();
+
+    static Avatar MakeHumanoid()
+    {
+        var avatar = new Avatar { isHuman = true };
+        foreach (var bone in Rig) if (bone.Human.HasValue) avatar.humanBones[bone.Human.Value] = bone.Bone;
+        return avatar;
+    }
+
+    // The suit: a skinned renderer on its root, over a box of a body 1.8 m tall, and the rig's bones.
+    static SkinnedMeshRenderer Suit(string name)
+    {
+        var suit = new GameObject(name).AddComponent<SkinnedMeshRenderer>();
+        var mesh = new Mesh { name = "Suit" };
+        mesh.vertices = Enumerable.Range(0, 8).Select(c => new Vector3((c & 1) == 0 ? -0.3f : 0.3f, (c & 2) == 0 ? 0f : 1.8f, (c & 4) == 0 ? -0.15f : 0.15f)).ToArray();
+        mesh.triangles = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
+        suit.sharedMesh = mesh;
+        suit.sharedMaterials = new[] { new Material(Shader.Find("HDRP/Lit")) };
+        var bones = new Dictionary<string, Transform>();
+        foreach (var bone in Rig)
+        {
+            var place = new GameObject(bone.Bone).transform;
+            place.SetParent(bone.Parent == null ? suit.transform : bones[bone.Parent], false);
+            place.localPosition = bone.Place;
+            bones[bone.Bone] = place;
+        }
+        suit.bones = bones.Values.ToArray();
+        suit.rootBone = bones["spine"];
+        return suit;
     }
 
     // One of the game's items, with its prefab: a NetworkObject and a GrabbableObject that points
@@ -210,9 +269,11 @@ public sealed class Host
         "objects [text]        the names of the live objects (containing the text)",
         "inspect <name>        one object: position, rotation, layer, active, its components' values",
         "frames <n>            run n frames (60 a second)",
-        "land [scene]          the ship lands (at CompanyBuilding unless a moon's scene is named)",
-        "leave                 the ship leaves, the moon's scene is unloaded and the dead revive",
+        "land [scene]          the ship lands (at CompanyBuilding unless a moon's scene is named) with a new map seed",
+        "leave                 the ship leaves, the moon's scene is unloaded, the dead revive and the day ends",
         "quota                 the profit quota is met",
+        "deadline              the quota deadline passes with the quota met: a new quota begins",
+        "fired                 the quota deadline passes with the quota not met: the save is reset",
         "sell <amount>         scrap sold at the desk pays the local player through the wallet mod",
         "death                 the local player dies",
         "save                  the game saves",
@@ -260,6 +321,8 @@ public sealed class Host
             case "land": Land(words.Length > 1 ? words[1] : CompanyScene); break;
             case "leave": Leave(); frames = 0; break;
             case "quota": TimeOfDay.Instance.quotaFulfilled = TimeOfDay.Instance.profitQuota; break;
+            case "deadline": Deadline(true); break;
+            case "fired": Deadline(false); break;
             case "sell": CrewWallet.Payout(CrewWallet.Key(LocalPlayer), (long)Number(1)); break;
             case "death": LocalPlayer.KillPlayer(Vector3.zero); break;
             case "save": GameNetworkManager.Instance.SaveGame(); break;
@@ -378,10 +441,11 @@ public sealed class Host
         round.currentLevel = Level(scene);
         if (!SceneManager.GetSceneByName(scene).isLoaded)
         {
-            SceneManager.Builders[scene] = BuildMoon;
+            SceneManager.Builders[scene] = scene == CompanyScene ? BuildFloor : BuildMoon;
             SceneManager.LoadScene(scene, LoadSceneMode.Additive);
         }
         LocalPlayer.TeleportPlayer(Entrance);
+        round.randomMapSeed = seeds.Next(1, 100000000);
         round.inShipPhase = false;
         round.shipHasLanded = true;
     }
@@ -402,7 +466,19 @@ public sealed class Host
             player.isPlayerControlled = true;
             player.health = 100;
         }
+        round.PassTimeToNextDay();
         Frames(1);
+    }
+
+    // The quota deadline passes: met, a new quota begins; not met, the crew is fired and the game
+    // resets its save.
+    void Deadline(bool met)
+    {
+        var time = TimeOfDay.Instance;
+        time.timesFulfilledQuota = met ? time.timesFulfilledQuota + 1 : 0;
+        time.quotaFulfilled = 0;
+        time.daysUntilDeadline = 3;
+        if (!met) GameNetworkManager.Instance.ResetSavedGameValues();
     }
 
     // Prints what changed since the last print: hover tip, HUD tip, HUD texts and the IMGUI draws.
