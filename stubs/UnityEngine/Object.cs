@@ -231,7 +231,7 @@ namespace UnityEngine
         internal void Message(string method, params object[] arguments)
         {
             MethodInfo found = null;
-            Type[] types = arguments.Select(a => a.GetType()).ToArray();
+            Type[] types = arguments.Length == 0 ? Type.EmptyTypes : Array.ConvertAll(arguments, a => a.GetType());
             for (Type type = GetType(); type != null && found == null; type = type.BaseType)
                 found = type.GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, types, null);
             found?.Invoke(this, arguments);

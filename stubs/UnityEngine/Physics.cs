@@ -197,18 +197,20 @@ namespace UnityEngine
             return true;
         }
 
-        // The point of segment a-b nearest a box: the distance is convex along the segment, so a
-        // ternary search finds its least value.
-        private static Vector3 NearestOnSegment(Bounds box, Vector3 a, Vector3 b)
+        // Where a convex function of one value is least between low and high: a ternary search.
+        private static float Least(Func<float, float> value, float low, float high)
         {
-            float low = 0f, high = 1f;
             for (int step = 0; step < 30; step++)
             {
                 float first = low + (high - low) / 3f, second = high - (high - low) / 3f;
-                if (box.SqrDistance(Vector3.Lerp(a, b, first)) <= box.SqrDistance(Vector3.Lerp(a, b, second))) high = second; else low = first;
+                if (value(first) <= value(second)) high = second; else low = first;
             }
-            return Vector3.Lerp(a, b, (low + high) * 0.5f);
+            return (low + high) * 0.5f;
         }
+
+        // The point of segment a-b nearest a box: the distance is convex along the segment.
+        private static Vector3 NearestOnSegment(Bounds box, Vector3 a, Vector3 b) =>
+            Vector3.Lerp(a, b, Least(t => box.SqrDistance(Vector3.Lerp(a, b, t)), 0f, 1f));
         private static float SegmentDistance(Bounds box, Vector3 a, Vector3 b) => Mathf.Sqrt(box.SqrDistance(NearestOnSegment(box, a, b)));
 
         // A capsule (segment a-b thickened by radius; a sphere when a equals b) swept along direction
@@ -223,13 +225,7 @@ namespace UnityEngine
             Bounds box = collider.bounds;
             float Gap(float distance) => SegmentDistance(box, a + direction * distance, b + direction * distance) - radius;
             // Past this distance no point of the segment comes within radius of the box.
-            float low = 0f, high = Mathf.Min(maxDistance, (box.center - middle).magnitude + box.extents.magnitude + reach);
-            for (int step = 0; step < 30; step++)
-            {
-                float first = low + (high - low) / 3f, second = high - (high - low) / 3f;
-                if (Gap(first) <= Gap(second)) high = second; else low = first;
-            }
-            float closest = (low + high) * 0.5f;
+            float closest = Least(Gap, 0f, Mathf.Min(maxDistance, (box.center - middle).magnitude + box.extents.magnitude + reach));
             if (Gap(closest) > 1e-4f) return false;
             float outside = 0f, touching = closest;
             if (Gap(0f) <= 0f) touching = 0f;
