@@ -201,7 +201,7 @@ public sealed class Host
     }
 
     // What a moon's scene holds here: its floor, a wall with a ledge on top, smoke, an enemy some
-    // metres from the entrance facing it, two pieces of loose scrap and a battery-powered item.
+    // metres from the entrance facing it, four pieces of loose scrap and a battery-powered item.
     void BuildMoon(Scene scene)
     {
         BuildFloor(scene);
@@ -236,6 +236,8 @@ public sealed class Host
         Spawn(items[1], Entrance + new Vector3(-6f, 0f, 5f));
         var flashlight = Spawn(items[2], Entrance + new Vector3(1.5f, 0f, 1f));
         flashlight.insertedBattery = new Battery(false, 0.4f);
+        Spawn(items[3], Entrance + new Vector3(-3f, 0f, -2f));
+        Spawn(items[1], Entrance + new Vector3(3f, 0f, -2f));
     }
 
     // What a level's scene file would hold here: its floor.
@@ -263,7 +265,7 @@ public sealed class Host
         "goto <name>           walk up to the object of that name, where the player fits and sees it, and face it",
         "interact <name>       use the trigger of that name",
         "triggers              list the triggers that can be used",
-        "grab <name>           pick up the item of that name into the first empty slot (g drops it)",
+        "grab <name>           pick up an item of that name not yet held into the first empty slot (g drops it)",
         "damage <n> [cause]    the player is hurt (cause: unknown, mauling, gravity for a fall, ...)",
         "hit <name> [force]    the player hits the enemy of that name",
         "objects [text]        the names of the live objects (containing the text)",
@@ -298,7 +300,7 @@ public sealed class Host
             case "move": LocalPlayer.TeleportPlayer(LocalPlayer.transform.position + new Vector3(Number(1), 0f, Number(2))); break;
             case "walk": LocalPlayer.moveInputVector = new Vector2(Number(1), Number(2)); Frames((int)Number(3)); LocalPlayer.moveInputVector = Vector2.zero; frames = 0; break;
             case "look": TurnWithMouse(Number(1), Number(2)); frames = 0; break;
-            case "grab": Grab(Find(rest).GetComponent<GrabbableObject>()); break;
+            case "grab": Grab(UnityEngine.Object.FindObjectsByType<GrabbableObject>(FindObjectsSortMode.None).FirstOrDefault(i => i.name == rest && !i.isHeld) ?? Find(rest).GetComponent<GrabbableObject>()); break;
             case "damage":
                 var cause = words.Length > 2 ? Enum.Parse<CauseOfDeath>(words[2], true) : CauseOfDeath.Unknown;
                 LocalPlayer.DamagePlayer((int)Number(1), true, true, cause, 0, cause == CauseOfDeath.Gravity);
