@@ -8,7 +8,9 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using BepInEx;
+using BepInEx.Bootstrap;
 using GameNetcodeStuff;
 using Saltanis.Economy;
 using TMPro;
@@ -39,7 +41,7 @@ public sealed class Host
     Host(TextWriter output) { this.output = output; }
 
     // The game's objects first, then the plug-in, as BepInEx starts it, then the company scene.
-    public static Host Start(TextWriter output, string folder)
+    public static Host Start(TextWriter output, string folder, params string[] mods)
     {
         Paths.BepInExRootPath = Path.Combine(folder, "BepInEx");
         ES3.Folder = Path.Combine(folder, "Saves");
@@ -49,11 +51,33 @@ public sealed class Host
         host.BuildRound();
         var manager = new GameObject("BepInEx_Manager");
         UnityEngine.Object.DontDestroyOnLoad(manager);
+        foreach (string mod in mods) Present(manager, mod);
         host.Plugin = manager.AddComponent<ShopPlugin>();
         SceneManager.Builders[CompanyScene] = BuildFloor;
         SceneManager.LoadScene(CompanyScene, LoadSceneMode.Additive);
         host.Frames(1);
         return host;
+    }
+
+    // Another mod that the plug-in reads, loaded as BepInEx would load it before the shop: polish
+    // (or polish=<file>, the terminal's file beside its Resources folder), emotes, gym (or
+    // gym=<training level>).
+    static void Present(GameObject manager, string mod)
+    {
+        string[] parts = mod.Split('=', 2);
+        switch (parts[0])
+        {
+            case "polish":
+                var terminal = manager.AddComponent<PolskiTerminal.Plugin>();
+                if (parts.Length > 1) terminal.Info.Location = Path.GetFullPath(parts[1]);
+                break;
+            case "emotes": manager.AddComponent<TooManyEmotes.Plugin>(); break;
+            case "gym":
+                var gym = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "CompanyGym.dll")).GetType("CompanyGym.GymTrainingPatches");
+                if (parts.Length > 1) gym.GetField("TrainingLevel").SetValue(null, int.Parse(parts[1], CultureInfo.InvariantCulture));
+                break;
+            default: throw new ArgumentException("Unknown mod " + mod + "; the example presents polish, emotes and gym.");
+        }
     }
 
     void BuildRound()
@@ -125,31 +149,8 @@ public sealed class Host
         player.thisPlayerModel = Suit(name + " body");
         player.thisPlayerModel.transform.SetParent(body.transform, false);
         player.playerBodyAnimator = player.thisPlayerModel.gameObject.AddComponent<Animator>();
-        player.playerBodyAnimator.avatar = Humanoid;
+        player.playerBodyAnimator.avatar = SuitRig.Humanoid;
         return player;
-    }
-
-    // The game's suit rig: each bone with its parent and place, and the humanoid bone it stands for.
-    static readonly (string Bone, string Parent, Vector3 Place, HumanBodyBones? Human)[] Rig =
-    {
-        ("spine", null, new Vector3(0f, 0.95f, 0f), HumanBodyBones.Hips),
-        ("thigh.L", "spine", new Vector3(-0.1f, -0.05f, 0f), HumanBodyBones.LeftUpperLeg), ("shin.L", "thigh.L", new Vector3(0f, -0.45f, 0f), HumanBodyBones.LeftLowerLeg),
-        ("thigh.R", "spine", new Vector3(0.1f, -0.05f, 0f), HumanBodyBones.RightUpperLeg), ("shin.R", "thigh.R", new Vector3(0f, -0.45f, 0f), HumanBodyBones.RightLowerLeg),
-        ("spine.001", "spine", new Vector3(0f, 0.15f, 0f), HumanBodyBones.Spine), ("spine.002", "spine.001", new Vector3(0f, 0.15f, 0f), HumanBodyBones.Chest),
-        ("spine.003", "spine.002", new Vector3(0f, 0.15f, 0f), HumanBodyBones.Neck), ("spine.004", "spine.003", new Vector3(0f, 0.2f, 0f), HumanBodyBones.Head),
-        ("shoulder.L", "spine.003", new Vector3(-0.08f, 0.1f, 0f), HumanBodyBones.LeftShoulder), ("arm.L_upper", "shoulder.L", new Vector3(-0.12f, 0f, 0f), HumanBodyBones.LeftUpperArm),
-        ("arm.L_lower", "arm.L_upper", new Vector3(0f, -0.28f, 0f), HumanBodyBones.LeftLowerArm), ("hand.L", "arm.L_lower", new Vector3(0f, -0.26f, 0f), HumanBodyBones.LeftHand),
-        ("shoulder.R", "spine.003", new Vector3(0.08f, 0.1f, 0f), HumanBodyBones.RightShoulder), ("arm.R_upper", "shoulder.R", new Vector3(0.12f, 0f, 0f), HumanBodyBones.RightUpperArm),
-        ("arm.R_lower", "arm.R_upper", new Vector3(0f, -0.28f, 0f), HumanBodyBones.RightLowerArm), ("hand.R", "arm.R_lower", new Vector3(0f, -0.26f, 0f), HumanBodyBones.RightHand),
-    };
-
-    static readonly Avatar Humanoid = MakeHumanoid();
-
-    static Avatar MakeHumanoid()
-    {
-        var avatar = new Avatar { isHuman = true };
-        foreach (var bone in Rig) if (bone.Human.HasValue) avatar.humanBones[bone.Human.Value] = bone.Bone;
-        return avatar;
     }
 
     // The suit: a skinned renderer on its root, over a box of a body 1.8 m tall, and the rig's bones.
@@ -161,14 +162,7 @@ public sealed class Host
         mesh.triangles = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 };
         suit.sharedMesh = mesh;
         suit.sharedMaterials = new[] { new Material(Shader.Find("HDRP/Lit")) };
-        var bones = new Dictionary<string, Transform>();
-        foreach (var bone in Rig)
-        {
-            var place = new GameObject(bone.Bone).transform;
-            place.SetParent(bone.Parent == null ? suit.transform : bones[bone.Parent], false);
-            place.localPosition = bone.Place;
-            bones[bone.Bone] = place;
-        }
+        var bones = SuitRig.Build(suit.transform);
         suit.bones = bones.Values.ToArray();
         suit.rootBone = bones["spine"];
         return suit;
@@ -509,6 +503,7 @@ public sealed class Host
     public void Stop()
     {
         UnityEngine.Object.Destroy(Plugin.gameObject);
+        Chainloader.PluginInfos.Clear();
         foreach (string scene in SceneManager.Builders.Keys) while (SceneManager.UnloadScene(scene)) { }
         foreach (var kept in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None))
             if (!kept.parent) UnityEngine.Object.Destroy(kept.gameObject);
@@ -517,9 +512,12 @@ public sealed class Host
 
 public static class Program
 {
-    public static int Main()
+    // Arguments: the other mods to present (polish, emotes, gym) and folder=<path> for the config
+    // and saves (the example's own folder by default).
+    public static int Main(string[] args)
     {
-        var host = Host.Start(Console.Out, AppContext.BaseDirectory);
+        string folder = args.Where(a => a.StartsWith("folder=", StringComparison.Ordinal)).Select(a => a.Substring(7)).LastOrDefault() ?? AppContext.BaseDirectory;
+        var host = Host.Start(Console.Out, folder, args.Where(a => !a.StartsWith("folder=", StringComparison.Ordinal)).ToArray());
         int failed = 0;
         string line;
         while ((line = Console.ReadLine()) != null)

@@ -13,10 +13,29 @@ sealed class Session : IDisposable
     readonly StringWriter output = new StringWriter();
     public Host Host { get; }
 
-    public Session(params string[] commands)
+    public Session(params string[] commands) : this(new string[0], commands) { }
+
+    // With the other mods named presented (see the example's arguments).
+    public Session(string[] mods, params string[] commands)
     {
-        Host = Host.Start(output, folder);
+        Host = Host.Start(output, folder, mods);
         Run(commands);
+    }
+
+    // The example as a process of its own with these arguments, for mods that the plug-in reads
+    // once per process; returns what it printed.
+    public static string Process(string arguments, params string[] commands)
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "ZabkowySklep.Tests." + Guid.NewGuid().ToString("N"));
+        var start = new System.Diagnostics.ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "ZabkowySklep.Example.dll")}\" folder={folder} {arguments}")
+            { RedirectStandardInput = true, RedirectStandardOutput = true };
+        using var process = System.Diagnostics.Process.Start(start);
+        process.StandardInput.Write(string.Join("\n", commands));
+        process.StandardInput.Close();
+        string printed = process.StandardOutput.ReadToEnd();
+        process.WaitForExit();
+        Directory.Delete(folder, true);
+        return printed;
     }
 
     public string Folder => folder;
