@@ -1,14 +1,17 @@
 // The host's part, done as BepInEx and the game do it, and no more: builds the round's objects
 // (two players, the host's NetworkManager with the other player's client joined), adds ShopPlugin
 // to a kept GameObject so that its Awake runs, loads the CompanyBuilding scene and runs frames
-// through the stand-in's frame loop. Each line of standard input is one command; after it the
-// frames run and what the plug-in shows is printed. `help` lists the commands.
+// through the stand-in's frame loop. Player 2's game is this part again, with its own copy of the
+// plug-in and the stand-ins, in a load context of its own (SecondGame). Each line of standard
+// input is one command; after it the frames run and what the plug-in shows is printed. `help`
+// lists the commands.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Loader;
 using BepInEx;
 using BepInEx.Bootstrap;
 using GameNetcodeStuff;
@@ -32,22 +35,37 @@ public sealed class Host
 
     readonly TextWriter output;
     readonly Dictionary<string, string> shown = new Dictionary<string, string>();
-    public NetworkManager OtherClient { get; private set; }
     public PlayerControllerB LocalPlayer { get; private set; }
     public ShopPlugin Plugin { get; private set; }
     StartOfRound round;
     readonly System.Random seeds = new System.Random(1);
+    NetworkManager network;
+    // The other game's end of the link: on the host Player 2's game, on Player 2's the host's.
+    Func<string, object, object> other;
 
-    Host(TextWriter output) { this.output = output; }
+    Host(TextWriter output, Func<string, object, object> other) { this.output = output; this.other = other; }
+
+    // The host's game and then Player 2's.
+    public static Host Start(TextWriter output, string folder, params string[] mods)
+    {
+        var host = Begin(output, folder, mods, null);
+        host.other = SecondGame.Join(new Prefixed(output, "p2 "), Path.Combine(folder, "Player 2"), mods, host.Call);
+        host.Frames(1);
+        return host;
+    }
+
+    // Player 2's game, started by the host's in a load context of its own; returns its end of the link.
+    public static Func<string, object, object> Join(TextWriter output, string folder, string[] mods, Func<string, object, object> host) =>
+        Begin(output, folder, mods, host).Call;
 
     // The game's objects first, then the plug-in, as BepInEx starts it, then the company scene.
-    public static Host Start(TextWriter output, string folder, params string[] mods)
+    static Host Begin(TextWriter output, string folder, string[] mods, Func<string, object, object> other)
     {
         Paths.BepInExRootPath = Path.Combine(folder, "BepInEx");
         ES3.Folder = Path.Combine(folder, "Saves");
         Keyboard.current = new Keyboard();
         Mouse.current = new Mouse();
-        var host = new Host(output);
+        var host = new Host(output, other);
         host.BuildRound();
         var manager = new GameObject("BepInEx_Manager");
         UnityEngine.Object.DontDestroyOnLoad(manager);
@@ -55,7 +73,6 @@ public sealed class Host
         host.Plugin = manager.AddComponent<ShopPlugin>();
         SceneManager.Builders[CompanyScene] = BuildFloor;
         SceneManager.LoadScene(CompanyScene, LoadSceneMode.Additive);
-        host.Frames(1);
         return host;
     }
 
@@ -82,9 +99,10 @@ public sealed class Host
 
     void BuildRound()
     {
-        new GameObject("NetworkManager").AddComponent<NetworkManager>().StartHost();
-        OtherClient = new GameObject("Other player's NetworkManager").AddComponent<NetworkManager>();
-        OtherClient.StartClient();
+        network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
+        Action<string, ulong, byte[]> link = (name, sender, bytes) => other?.Invoke("message", new object[] { name, sender, bytes });
+        if (other == null) { network.StartHost(); network.ConnectRemoteClient(link); network.OnSpawned += SpawnOnClient; }
+        else network.JoinRemoteHost(1, link);
         var roundObject = new GameObject("StartOfRound", typeof(NetworkObject));
         roundObject.GetComponent<NetworkObject>().Spawn();
         round = roundObject.AddComponent<StartOfRound>();
@@ -110,8 +128,8 @@ public sealed class Host
         }
         round.playerRagdolls.Add(GameObject.Prefab(Suit("PlayerRagdoll").gameObject));
         var game = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
-        LocalPlayer = Player(0, "Player 1", new Vector3(0f, 0.5f, 0f));
-        round.allPlayerScripts = new[] { LocalPlayer, Player(OtherClient.LocalClientId, "Player 2", new Vector3(2f, 0.5f, 0f)) };
+        round.allPlayerScripts = new[] { Player(0, "Player 1", new Vector3(0f, 0.5f, 0f)), Player(1, "Player 2", new Vector3(2f, 0.5f, 0f)) };
+        LocalPlayer = round.allPlayerScripts[network.LocalClientId];
         round.localPlayerController = game.localPlayerController = LocalPlayer;
         round.activeCamera = LocalPlayer.gameplayCamera;
         LocalPlayer.quickMenuManager = LocalPlayer.gameObject.AddComponent<QuickMenuManager>();
@@ -226,6 +244,8 @@ public sealed class Host
         crawler.agent.destination = enemy.transform.position;
         enemy.GetComponent<NetworkObject>().Spawn();
         var items = round.allItemsList.itemsList;
+        // The loose items are spawned by the host, and so on Player 2's side too.
+        if (!network.IsServer) return;
         Spawn(items[0], Entrance + new Vector3(-2f, 0f, 1.5f));
         Spawn(items[1], Entrance + new Vector3(-6f, 0f, 5f));
         var flashlight = Spawn(items[2], Entrance + new Vector3(1.5f, 0f, 1f));
@@ -242,9 +262,67 @@ public sealed class Host
         floor.GetComponent<BoxCollider>().size = new Vector3(200f, 1f, 200f);
     }
 
+    // Both games run one frame each per frame; Player 2's asks the host's to run them. After each
+    // frame each player's pose goes from its owner's side to the other.
     public void Frames(int count)
     {
-        for (int i = 0; i < count; i++) FrameLoop.Run();
+        if (!network.IsServer) { other("frames", count); return; }
+        for (int i = 0; i < count; i++)
+        {
+            FrameLoop.Run();
+            if (other == null) continue;
+            other("frame", null);
+            Pose(round.allPlayerScripts[1], (float[])other("pose", Pose(LocalPlayer)));
+        }
+    }
+
+    // What the other game asks of this one through the link.
+    object Call(string what, object value)
+    {
+        switch (what)
+        {
+            case "run": return Run((string)value);
+            case "frame": FrameLoop.Run(); return null;
+            case "frames": Frames((int)value); return null;
+            case "pose": Pose(round.allPlayerScripts[0], (float[])value); return Pose(LocalPlayer);
+            case "round": Round((string)value); return null;
+            case "message":
+                var message = (object[])value;
+                network.ReceiveFromLink((string)message[0], (ulong)message[1], (byte[])message[2]);
+                return null;
+            case "spawn":
+                var spawn = (object[])value;
+                var pose = (float[])spawn[2];
+                var prefab = round.allItemsList.itemsList.First(item => item.spawnPrefab.name == (string)spawn[0]).spawnPrefab;
+                UnityEngine.Object.Instantiate(prefab, new Vector3(pose[0], pose[1], pose[2]), new Quaternion(pose[3], pose[4], pose[5], pose[6])).GetComponent<NetworkObject>().SpawnAs((ulong)spawn[1]);
+                return null;
+            case "pay": CrewWallet.Payout(CrewWallet.Key(round.allPlayerScripts[1]), (long)value); return null;
+            case "stop": Stop(); return null;
+            default: throw new ArgumentException("No call " + what + ".");
+        }
+    }
+
+    // A player's place, its turn and its camera's tilt, as the game's netcode keeps them in step.
+    static float[] Pose(PlayerControllerB player)
+    {
+        Vector3 place = player.transform.position;
+        Quaternion turn = player.transform.rotation, tilt = player.gameplayCamera.transform.localRotation;
+        return new[] { place.x, place.y, place.z, turn.x, turn.y, turn.z, turn.w, tilt.x, tilt.y, tilt.z, tilt.w };
+    }
+
+    static void Pose(PlayerControllerB player, float[] pose)
+    {
+        player.transform.SetPositionAndRotation(new Vector3(pose[0], pose[1], pose[2]), new Quaternion(pose[3], pose[4], pose[5], pose[6]));
+        player.gameplayCamera.transform.localRotation = new Quaternion(pose[7], pose[8], pose[9], pose[10]);
+    }
+
+    // What the host spawns from the game's item prefabs is spawned on Player 2's side too, under the same id.
+    void SpawnOnClient(NetworkObject spawned)
+    {
+        if (other == null || !round.allItemsList.itemsList.Exists(item => item.spawnPrefab.name == spawned.name)) return;
+        Transform place = spawned.transform;
+        other("spawn", new object[] { spawned.name, spawned.NetworkObjectId,
+            new[] { place.position.x, place.position.y, place.position.z, place.rotation.x, place.rotation.y, place.rotation.z, place.rotation.w } });
     }
 
     static readonly string[] Help =
@@ -284,6 +362,9 @@ public sealed class Host
         string rest = string.Join(' ', words.Skip(1));
         float Number(int index) => float.Parse(words[index], CultureInfo.InvariantCulture);
         int frames = 1;
+        if (words[0] == "p2") return (bool)other("run", rest);
+        // The round's commands act on both games, through the host's.
+        if (!network.IsServer && words[0] is "land" or "leave" or "quota" or "deadline" or "fired" or "reload") return (bool)other("run", line);
         output.WriteLine("> " + line.Trim());
         switch (words[0])
         {
@@ -314,18 +395,16 @@ public sealed class Host
                 foreach (var trigger in UnityEngine.Object.FindObjectsByType<InteractTrigger>(FindObjectsSortMode.None)) output.WriteLine("  " + trigger.name);
                 return true;
             case "frames": frames = (int)Number(1); break;
-            case "land": Land(words.Length > 1 ? words[1] : CompanyScene); break;
-            case "leave": Leave(); frames = 0; break;
-            case "quota": TimeOfDay.Instance.quotaFulfilled = TimeOfDay.Instance.profitQuota; break;
-            case "deadline": Deadline(true); break;
-            case "fired": Deadline(false); break;
-            case "sell": CrewWallet.Payout(CrewWallet.Key(LocalPlayer), (long)Number(1)); break;
+            case "land": if (!round.shipHasLanded) Both($"land {(words.Length > 1 ? words[1] : CompanyScene)} {seeds.Next(1, 100000000)}"); break;
+            case "leave": Both("leaving"); Frames(30); Both("left"); break;
+            case "quota" or "deadline" or "fired": Both(words[0]); break;
+            case "sell":
+                if (network.IsServer) CrewWallet.Payout(CrewWallet.Key(LocalPlayer), (long)Number(1));
+                else other("pay", (long)Number(1));
+                break;
             case "death": LocalPlayer.KillPlayer(Vector3.zero); break;
             case "save": GameNetworkManager.Instance.SaveGame(); break;
-            case "reload":
-                GameNetworkManager.Instance.saveFileNum = (int)Number(1) - 1;
-                GameNetworkManager.Instance.currentSaveFileName = "LCSaveFile" + (int)Number(1);
-                break;
+            case "reload": Both("reload " + (int)Number(1)); break;
             default: output.WriteLine("unknown command; try help"); return false;
         }
         Frames(frames);
@@ -431,29 +510,55 @@ public sealed class Host
         LocalPlayer.TeleportPlayer(new Vector3(centre.x + Mathf.Sin(start * Mathf.Deg2Rad), FloorY, centre.z + Mathf.Cos(start * Mathf.Deg2Rad)));
     }
 
-    void Land(string scene)
+    // A step of the round, taken by Player 2's game first (so that what its scene places takes its
+    // ids before the host spawns more), then by the host's.
+    void Both(string step)
     {
-        if (round.shipHasLanded) return;
+        other?.Invoke("round", step);
+        Round(step);
+    }
+
+    void Round(string step)
+    {
+        string[] words = step.Split(' ');
+        switch (words[0])
+        {
+            case "land": Land(words[1], int.Parse(words[2], CultureInfo.InvariantCulture)); break;
+            case "leaving": round.shipIsLeaving = true; break;
+            case "left": Left(); break;
+            case "quota": TimeOfDay.Instance.quotaFulfilled = TimeOfDay.Instance.profitQuota; break;
+            case "deadline": Deadline(true); break;
+            case "fired": Deadline(false); break;
+            case "reload":
+                GameNetworkManager.Instance.saveFileNum = int.Parse(words[1], CultureInfo.InvariantCulture) - 1;
+                GameNetworkManager.Instance.currentSaveFileName = "LCSaveFile" + words[1];
+                break;
+        }
+    }
+
+    // Each player stands apart from the other: Player 2 two metres behind.
+    Vector3 Aside => Vector3.back * 2f * network.LocalClientId;
+
+    void Land(string scene, int seed)
+    {
         round.currentLevel = Level(scene);
         if (!SceneManager.GetSceneByName(scene).isLoaded)
         {
             SceneManager.Builders[scene] = scene == CompanyScene ? BuildFloor : BuildMoon;
             SceneManager.LoadScene(scene, LoadSceneMode.Additive);
         }
-        LocalPlayer.TeleportPlayer(Entrance);
-        round.randomMapSeed = seeds.Next(1, 100000000);
+        LocalPlayer.TeleportPlayer(Entrance + Aside);
+        round.randomMapSeed = seed;
         round.inShipPhase = false;
         round.shipHasLanded = true;
     }
 
-    // The ship takes off, the moon's scene goes, and the ship is back in orbit with the dead
-    // revived, as the game does at the end of a round.
-    void Leave()
+    // After 30 frames of leaving: the moon's scene goes, and the ship is back in orbit with the
+    // dead revived, as the game does at the end of a round.
+    void Left()
     {
-        round.shipIsLeaving = true;
-        Frames(30);
         SceneManager.UnloadScene(round.currentLevel.sceneName);
-        LocalPlayer.TeleportPlayer(new Vector3(0f, 0.5f, 0f));
+        LocalPlayer.TeleportPlayer(new Vector3(0f, 0.5f, 0f) + Aside);
         round.shipHasLanded = round.shipIsLeaving = false;
         round.inShipPhase = true;
         foreach (PlayerControllerB player in round.allPlayerScripts)
@@ -463,7 +568,6 @@ public sealed class Host
             player.health = 100;
         }
         round.PassTimeToNextDay();
-        Frames(1);
     }
 
     // The quota deadline passes: met, a new quota begins; not met, the crew is fired and the game
@@ -502,11 +606,63 @@ public sealed class Host
     // The game closes: the plug-in goes first, then the scenes and every object left.
     public void Stop()
     {
+        if (network.IsServer) other?.Invoke("stop", null);
         UnityEngine.Object.Destroy(Plugin.gameObject);
         Chainloader.PluginInfos.Clear();
         foreach (string scene in SceneManager.Builders.Keys) while (SceneManager.UnloadScene(scene)) { }
         foreach (var kept in UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None))
             if (!kept.parent) UnityEngine.Object.Destroy(kept.gameObject);
+    }
+}
+
+// Player 2's game: the example's host part, the plug-in and the stand-ins loaded again in a load
+// context of their own, so that their statics are its own; Harmony, the one real package, is
+// shared and patches each copy's methods.
+sealed class SecondGame : AssemblyLoadContext
+{
+    static readonly string[] Own = { "Stubs", "ZabkowySklep", "ZabkowySklep.Example" };
+
+    SecondGame() : base("Player 2") { }
+
+    // Harmony keeps its patches between calls by their module's version id and finds the module
+    // again by it, so each copy gets a version id of its own.
+    protected override Assembly Load(AssemblyName name)
+    {
+        if (!Own.Contains(name.Name)) return null;
+        byte[] image = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll"));
+        byte[] version;
+        using (var reader = new System.Reflection.PortableExecutable.PEReader(new MemoryStream(image)))
+        {
+            var metadata = System.Reflection.Metadata.PEReaderExtensions.GetMetadataReader(reader);
+            version = metadata.GetGuid(metadata.GetModuleDefinition().Mvid).ToByteArray();
+        }
+        byte[] own = Guid.NewGuid().ToByteArray();
+        for (int at = 0; (at = image.AsSpan(at).IndexOf(version) is int found and >= 0 ? at + found : -1) >= 0; at += version.Length)
+            own.CopyTo(image, at);
+        return LoadFromStream(new MemoryStream(image));
+    }
+
+    public static Func<string, object, object> Join(TextWriter output, string folder, string[] mods, Func<string, object, object> host) =>
+        (Func<string, object, object>)new SecondGame().LoadFromAssemblyName(typeof(Host).Assembly.GetName())
+            .GetType(typeof(Host).FullName).GetMethod(nameof(Host.Join)).Invoke(null, new object[] { output, folder, mods, host });
+}
+
+// Writes each line after a prefix: Player 2's printout.
+sealed class Prefixed : TextWriter
+{
+    readonly TextWriter inner;
+    readonly string prefix;
+    bool lineStart = true;
+
+    public Prefixed(TextWriter inner, string prefix) { this.inner = inner; this.prefix = prefix; }
+
+    public override System.Text.Encoding Encoding => inner.Encoding;
+
+    public override void Write(char value)
+    {
+        if (lineStart) inner.Write(prefix);
+        inner.Write(value);
+        lineStart = value == '\n';
     }
 }
 

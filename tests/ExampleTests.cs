@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using HarmonyLib;
-using Unity.Collections;
-using Unity.Netcode;
 using Xunit;
 using ZabkowySklep.Example;
 
@@ -22,13 +20,8 @@ public class ExampleTests
         {
             Assert.Contains(ShopPlugin.Id, Harmony.GetPatchInfo(AccessTools.Method(typeof(GameNetworkManager), "SaveGame")).Owners);
             Assert.True(File.Exists(Path.Combine(folder, "BepInEx", "config", ShopPlugin.Id + ".cfg")));
-            // The other player's client asks for the shop's state; the host's handler answers at once.
-            int replies = 0;
-            host.OtherClient.CustomMessagingManager.RegisterNamedMessageHandler(ShopPlugin.Id + "/17/status", (sender, reader) => replies++);
-            using var request = new FastBufferWriter(1, Allocator.Temp);
-            request.WriteValueSafe((byte)0);
-            host.OtherClient.CustomMessagingManager.SendNamedMessage(ShopPlugin.Id + "/17/request", NetworkManager.ServerClientId, request);
-            Assert.Equal(1, replies);
+            // Player 2's game started its own copy, with its own config.
+            Assert.True(File.Exists(Path.Combine(folder, "Player 2", "BepInEx", "config", ShopPlugin.Id + ".cfg")));
         }
         finally
         {

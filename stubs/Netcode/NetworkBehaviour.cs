@@ -1,7 +1,9 @@
 // Stand-in for Unity Netcode for GameObjects (Unity.Netcode) and Unity.Collections: a host and its
 // clients run in one process and reach each other over an in-process loopback. Named messages
 // carry the bytes that the sender wrote into a FastBufferWriter to the receiver's handler, which
-// reads them back with a FastBufferReader. Messages are delivered at once, in order.
+// reads them back with a FastBufferReader. Messages are delivered at once, in order. A game in
+// another load context of the process joins through a link that carries only names, ids and
+// bytes (JoinRemoteHost on its side, ConnectRemoteClient on the host's).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -71,8 +73,8 @@ namespace Unity.Netcode
         public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
         {
             NetworkManager peer = owner.Peer(clientId);
-            if (peer == null) return;
-            peer.CustomMessagingManager.Receive(messageName, owner.LocalClientId, messageStream.ToArray());
+            if (peer != null) peer.CustomMessagingManager.Receive(messageName, owner.LocalClientId, messageStream.ToArray());
+            else if (owner.links.TryGetValue(clientId, out Action<string, ulong, byte[]> link)) link(messageName, owner.LocalClientId, messageStream.ToArray());
         }
 
         public void SendNamedMessage(string messageName, IReadOnlyList<ulong> clientIds, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
@@ -113,6 +115,8 @@ namespace Unity.Netcode
         // The host of this process, which clients that start join.
         private static NetworkManager host;
         private readonly Dictionary<ulong, NetworkManager> peers = new Dictionary<ulong, NetworkManager>();
+        // Games in other load contexts, by client id (the host's, on a client): how bytes reach them.
+        internal readonly Dictionary<ulong, Action<string, ulong, byte[]>> links = new Dictionary<ulong, Action<string, ulong, byte[]>>();
         private ulong nextClientId = 1;
 
         public static NetworkManager Singleton { get; private set; }
@@ -159,14 +163,33 @@ namespace Unity.Netcode
         }
 
         // Adds a connected client that has no game of its own here: the host sees it, and what is
-        // sent to it is dropped.
-        public ulong ConnectRemoteClient()
+        // sent to it goes through the link (name, sender, bytes), or is dropped without one.
+        public ulong ConnectRemoteClient(Action<string, ulong, byte[]> link = null)
         {
             ulong id = nextClientId++;
             ConnectedClients[id] = new NetworkClient { ClientId = id };
+            if (link != null) links[id] = link;
             OnClientConnectedCallback?.Invoke(id);
             return id;
         }
+
+        // Joins, as the given client, a host whose game runs in another load context; what is sent
+        // to the server goes through the link.
+        public bool JoinRemoteHost(ulong clientId, Action<string, ulong, byte[]> link)
+        {
+            IsClient = true;
+            LocalClientId = clientId;
+            ConnectedClients[clientId] = new NetworkClient { ClientId = clientId };
+            links[ServerClientId] = link;
+            return true;
+        }
+
+        // What a link brings: a named message from the sender, delivered at once.
+        public void ReceiveFromLink(string name, ulong sender, byte[] bytes) => CustomMessagingManager.Receive(name, sender, bytes);
+
+        // Raised on the server for each object it spawns, so a link can spawn it on its client.
+        public event Action<NetworkObject> OnSpawned;
+        internal void Spawned(NetworkObject spawned) => OnSpawned?.Invoke(spawned);
 
         public void DisconnectClient(ulong clientId)
         {
@@ -180,6 +203,7 @@ namespace Unity.Netcode
             IsServer = IsClient = false;
             if (host == this) host = null;
             peers.Clear();
+            links.Clear();
             ConnectedClients.Clear();
         }
 
@@ -196,11 +220,22 @@ namespace Unity.Netcode
         public bool IsSpawned { get; private set; }
         public bool IsOwner => NetworkManager.Singleton && NetworkManager.Singleton.LocalClientId == OwnerClientId;
 
+        // On a client, an object that its own scene placed takes the next id, as the host's object
+        // placed in the same order has it.
         public void Spawn(bool destroyWithScene = false)
         {
             NetworkManager manager = NetworkManager.Singleton;
-            if (!manager || !manager.IsServer) throw new InvalidOperationException("Only the server can spawn objects.");
-            NetworkObjectId = manager.SpawnManager.nextId++;
+            if (!manager || !manager.IsListening) throw new InvalidOperationException("Only a started game can spawn objects.");
+            SpawnAs(manager.SpawnManager.nextId);
+            if (manager.IsServer) manager.Spawned(this);
+        }
+
+        // Spawns this object under the id that the host gave its own copy.
+        public void SpawnAs(ulong id)
+        {
+            NetworkManager manager = NetworkManager.Singleton;
+            NetworkObjectId = id;
+            manager.SpawnManager.nextId = Math.Max(manager.SpawnManager.nextId, id + 1);
             manager.SpawnManager.SpawnedObjects[NetworkObjectId] = this;
             IsSpawned = true;
         }
