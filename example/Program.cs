@@ -55,8 +55,11 @@ public sealed class Host
     }
 
     // Player 2's game, started by the host's in a load context of its own; returns its end of the link.
-    public static Func<string, object, object> Join(TextWriter output, string folder, string[] mods, Func<string, object, object> host) =>
-        Begin(output, folder, mods, host).Call;
+    public static Func<string, object, object> Join(TextWriter output, string folder, string[] mods, Func<string, object, object> host)
+    {
+        BepInEx.Logging.Logger.Output = output;
+        return Begin(output, folder, mods, host).Call;
+    }
 
     // The game's objects first, then the plug-in, as BepInEx starts it, then the company scene.
     static Host Begin(TextWriter output, string folder, string[] mods, Func<string, object, object> other)
@@ -341,7 +344,7 @@ public sealed class Host
         "damage <n> [cause]    the player is hurt (cause: unknown, mauling, gravity for a fall, ...)",
         "hit <name> [force]    the player hits the enemy of that name",
         "objects [text]        the names of the live objects (containing the text)",
-        "inspect <name>        one object: position, rotation, layer, active, its components' values",
+        "inspect <name>        one object (or name/child/... below it): position, rotation, layer, active, its components' values",
         "frames <n>            run n frames (60 a second)",
         "land [scene]          the ship lands (at CompanyBuilding unless a moon's scene is named) with a new map seed",
         "leave                 the ship leaves, the moon's scene is unloaded, the dead revive and the day ends",
@@ -352,6 +355,9 @@ public sealed class Host
         "death                 the local player dies",
         "save                  the game saves",
         "reload <slot>         the game loads save slot 1, 2 or 3",
+        "p2 <command>          a player command (keys, goto, walk, interact, grab, sell, damage ...) as Player 2, in its own game",
+        "                      with its own copy of the plug-in; its printout has the p2 prefix. The round's commands",
+        "                      (land, leave, quota, deadline, fired, reload) act on both games",
     };
 
     // Runs one command and the frame after it; false for an unknown command.
@@ -421,9 +427,13 @@ public sealed class Host
         _ => throw new ArgumentException("No key " + name + "."),
     };
 
-    static GameObject Find(string name) =>
-        UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).FirstOrDefault(t => t.name == name)?.gameObject
-        ?? throw new ArgumentException("No object named " + name + ".");
+    // An object by name, or by a path from a named object to one below it (name/child/...).
+    static GameObject Find(string name)
+    {
+        string[] path = name.Split('/', 2);
+        Transform found = UnityEngine.Object.FindObjectsByType<Transform>(FindObjectsSortMode.None).FirstOrDefault(t => t.name == path[0]);
+        return (path.Length > 1 ? found?.Find(path[1]) : found)?.gameObject ?? throw new ArgumentException("No object named " + name + ".");
+    }
 
     // The mouse moves for one frame, so the player's own look step turns it.
     void TurnWithMouse(float yaw, float pitch)

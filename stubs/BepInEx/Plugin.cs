@@ -79,7 +79,7 @@ namespace BepInEx.Logging
     {
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
         public string SourceName { get; }
-        public void Log(LogLevel level, object data) => Console.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
+        public void Log(LogLevel level, object data) => Logger.Output.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
         public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
@@ -90,6 +90,9 @@ namespace BepInEx.Logging
 
     public static class Logger
     {
+        // Where the log lines go: the console, or the writer a host sets.
+        public static TextWriter Output { get; set; } = Console.Out;
+
         public static ManualLogSource CreateLogSource(string sourceName) => new ManualLogSource(sourceName);
     }
 }
