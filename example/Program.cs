@@ -207,11 +207,12 @@ public sealed class Host
     }
 
     // The server spawns an item where the level puts it.
-    static GrabbableObject Spawn(Item item, Vector3 position)
+    static GrabbableObject Spawn(Item item, Vector3 position, float charge = 1f)
     {
         var spawned = UnityEngine.Object.Instantiate(item.spawnPrefab, position + Vector3.up * item.verticalOffset, Quaternion.identity).GetComponent<GrabbableObject>();
-        spawned.NetworkObject.Spawn();
         if (item.isScrap) spawned.SetScrapValue((item.minValue + item.maxValue) / 2);
+        if (item.requiresBattery) spawned.insertedBattery = new Battery(false, charge);
+        spawned.NetworkObject.Spawn();
         return spawned;
     }
 
@@ -251,8 +252,7 @@ public sealed class Host
         if (!network.IsServer) return;
         Spawn(items[0], Entrance + new Vector3(-2f, 0f, 1.5f));
         Spawn(items[1], Entrance + new Vector3(-6f, 0f, 5f));
-        var flashlight = Spawn(items[2], Entrance + new Vector3(1.5f, 0f, 1f));
-        flashlight.insertedBattery = new Battery(false, 0.4f);
+        Spawn(items[2], Entrance + new Vector3(1.5f, 0f, 1f), 0.4f);
         Spawn(items[3], Entrance + new Vector3(-3f, 0f, -2f));
         Spawn(items[1], Entrance + new Vector3(3f, 0f, -2f));
     }
@@ -297,7 +297,14 @@ public sealed class Host
                 var spawn = (object[])value;
                 var pose = (float[])spawn[2];
                 var prefab = round.allItemsList.itemsList.First(item => item.spawnPrefab.name == (string)spawn[0]).spawnPrefab;
-                UnityEngine.Object.Instantiate(prefab, new Vector3(pose[0], pose[1], pose[2]), new Quaternion(pose[3], pose[4], pose[5], pose[6])).GetComponent<NetworkObject>().SpawnAs((ulong)spawn[1]);
+                var copy = UnityEngine.Object.Instantiate(prefab, new Vector3(pose[0], pose[1], pose[2]), new Quaternion(pose[3], pose[4], pose[5], pose[6])).GetComponent<GrabbableObject>();
+                if (copy.itemProperties.isScrap) copy.SetScrapValue((int)spawn[3]);
+                if ((float)spawn[4] >= 0f) copy.insertedBattery = new Battery(false, (float)spawn[4]);
+                copy.NetworkObject.SpawnAs((ulong)spawn[1]);
+                return null;
+            case "grab":
+                var grab = (ulong[])value;
+                Grab(round.allPlayerScripts[grab[0]], network.SpawnManager.SpawnedObjects[grab[1]].GetComponent<GrabbableObject>());
                 return null;
             case "pay": CrewWallet.Payout(CrewWallet.Key(round.allPlayerScripts[1]), (long)value); return null;
             case "stop": Stop(); return null;
@@ -324,8 +331,10 @@ public sealed class Host
     {
         if (other == null || !round.allItemsList.itemsList.Exists(item => item.spawnPrefab.name == spawned.name)) return;
         Transform place = spawned.transform;
+        var item = spawned.GetComponent<GrabbableObject>();
         other("spawn", new object[] { spawned.name, spawned.NetworkObjectId,
-            new[] { place.position.x, place.position.y, place.position.z, place.rotation.x, place.rotation.y, place.rotation.z, place.rotation.w } });
+            new[] { place.position.x, place.position.y, place.position.z, place.rotation.x, place.rotation.y, place.rotation.z, place.rotation.w },
+            item.scrapValue, item.itemProperties.requiresBattery ? item.insertedBattery.charge : -1f });
     }
 
     static readonly string[] Help =
@@ -381,7 +390,7 @@ public sealed class Host
             case "move": LocalPlayer.TeleportPlayer(LocalPlayer.transform.position + new Vector3(Number(1), 0f, Number(2))); break;
             case "walk": LocalPlayer.moveInputVector = new Vector2(Number(1), Number(2)); Frames((int)Number(3)); LocalPlayer.moveInputVector = Vector2.zero; frames = 0; break;
             case "look": TurnWithMouse(Number(1), Number(2)); frames = 0; break;
-            case "grab": Grab(UnityEngine.Object.FindObjectsByType<GrabbableObject>(FindObjectsSortMode.None).FirstOrDefault(i => i.name == rest && !i.isHeld) ?? Find(rest).GetComponent<GrabbableObject>()); break;
+            case "grab": Grab(LocalPlayer, UnityEngine.Object.FindObjectsByType<GrabbableObject>(FindObjectsSortMode.None).FirstOrDefault(i => i.name == rest && !i.isHeld) ?? Find(rest).GetComponent<GrabbableObject>()); break;
             case "damage":
                 var cause = words.Length > 2 ? Enum.Parse<CauseOfDeath>(words[2], true) : CauseOfDeath.Unknown;
                 LocalPlayer.DamagePlayer((int)Number(1), true, true, cause, 0, cause == CauseOfDeath.Gravity);
@@ -445,17 +454,20 @@ public sealed class Host
         Mouse.current.delta.Set(Vector2.zero);
     }
 
-    // The game's grab: the item goes into the first empty slot and the player holds it.
-    void Grab(GrabbableObject item)
+    // The game's grab: the item goes into the first empty slot, the player holds it and owns it,
+    // on both games.
+    void Grab(PlayerControllerB player, GrabbableObject item)
     {
-        int slot = LocalPlayer.FirstEmptyItemSlot();
+        int slot = player.FirstEmptyItemSlot();
         if (slot < 0 || !item.grabbable || item.isHeld) throw new ArgumentException("The player cannot grab " + item.name + ".");
-        LocalPlayer.SwitchToItemSlot(slot, item);
+        player.SwitchToItemSlot(slot, item);
         item.isHeld = true;
-        item.playerHeldBy = LocalPlayer;
-        item.parentObject = LocalPlayer.transform;
-        item.transform.SetParent(LocalPlayer.transform, false);
+        item.playerHeldBy = player;
+        item.parentObject = player.transform;
+        item.transform.SetParent(player.transform, false);
         item.transform.localPosition = new Vector3(0.3f, 1.2f, 0.4f);
+        item.NetworkObject.OwnerClientId = player.playerClientId;
+        if (player == LocalPlayer) other?.Invoke("grab", new[] { player.playerClientId, item.NetworkObjectId });
     }
 
     // An object's place and state, and each component's public values of plain types.
