@@ -306,6 +306,8 @@ public sealed class Host
                 var grab = (ulong[])value;
                 Grab(round.allPlayerScripts[grab[0]], network.SpawnManager.SpawnedObjects[grab[1]].GetComponent<GrabbableObject>());
                 return null;
+            // The game's death call reaches the other game too.
+            case "died": round.allPlayerScripts[(ulong)value].KillPlayerClientRpc((int)(ulong)value, true, Vector3.zero, 0, 0, Vector3.zero); return null;
             case "pay": CrewWallet.Payout(CrewWallet.Key(round.allPlayerScripts[1]), (long)value); return null;
             case "stop": Stop(); return null;
             default: throw new ArgumentException("No call " + what + ".");
@@ -417,7 +419,10 @@ public sealed class Host
                 if (network.IsServer) CrewWallet.Payout(CrewWallet.Key(LocalPlayer), (long)Number(1));
                 else other("pay", (long)Number(1));
                 break;
-            case "death": LocalPlayer.KillPlayer(Vector3.zero); break;
+            case "death":
+                LocalPlayer.KillPlayer(Vector3.zero);
+                other?.Invoke("died", LocalPlayer.playerClientId);
+                break;
             case "save": GameNetworkManager.Instance.SaveGame(); break;
             case "reload": Both("reload " + (int)Number(1)); break;
             default: output.WriteLine("unknown command; try help"); return false;
