@@ -295,9 +295,9 @@ public sealed class Host
                 return null;
             case "spawn":
                 var spawn = (object[])value;
-                var pose = (float[])spawn[2];
+                var place = (float[])spawn[2];
                 var prefab = round.allItemsList.itemsList.First(item => item.spawnPrefab.name == (string)spawn[0]).spawnPrefab;
-                var copy = UnityEngine.Object.Instantiate(prefab, new Vector3(pose[0], pose[1], pose[2]), new Quaternion(pose[3], pose[4], pose[5], pose[6])).GetComponent<GrabbableObject>();
+                var copy = UnityEngine.Object.Instantiate(prefab, Position(place), Turn(place, 3)).GetComponent<GrabbableObject>();
                 if (copy.itemProperties.isScrap) copy.SetScrapValue((int)spawn[3]);
                 if ((float)spawn[4] >= 0f) copy.insertedBattery = new Battery(false, (float)spawn[4]);
                 copy.NetworkObject.SpawnAs((ulong)spawn[1]);
@@ -314,29 +314,33 @@ public sealed class Host
         }
     }
 
+    // An object's place and turn as plain numbers, for the link: x, y, z, then the turn's x, y, z, w.
+    static float[] Place(Transform place) =>
+        new[] { place.position.x, place.position.y, place.position.z, place.rotation.x, place.rotation.y, place.rotation.z, place.rotation.w };
+
+    static Vector3 Position(float[] place) => new Vector3(place[0], place[1], place[2]);
+
+    static Quaternion Turn(float[] place, int at) => new Quaternion(place[at], place[at + 1], place[at + 2], place[at + 3]);
+
     // A player's place, its turn and its camera's tilt, as the game's netcode keeps them in step.
     static float[] Pose(PlayerControllerB player)
     {
-        Vector3 place = player.transform.position;
-        Quaternion turn = player.transform.rotation, tilt = player.gameplayCamera.transform.localRotation;
-        return new[] { place.x, place.y, place.z, turn.x, turn.y, turn.z, turn.w, tilt.x, tilt.y, tilt.z, tilt.w };
+        Quaternion tilt = player.gameplayCamera.transform.localRotation;
+        return Place(player.transform).Concat(new[] { tilt.x, tilt.y, tilt.z, tilt.w }).ToArray();
     }
 
     static void Pose(PlayerControllerB player, float[] pose)
     {
-        player.transform.SetPositionAndRotation(new Vector3(pose[0], pose[1], pose[2]), new Quaternion(pose[3], pose[4], pose[5], pose[6]));
-        player.gameplayCamera.transform.localRotation = new Quaternion(pose[7], pose[8], pose[9], pose[10]);
+        player.transform.SetPositionAndRotation(Position(pose), Turn(pose, 3));
+        player.gameplayCamera.transform.localRotation = Turn(pose, 7);
     }
 
     // What the host spawns from the game's item prefabs is spawned on Player 2's side too, under the same id.
     void SpawnOnClient(NetworkObject spawned)
     {
         if (other == null || !round.allItemsList.itemsList.Exists(item => item.spawnPrefab.name == spawned.name)) return;
-        Transform place = spawned.transform;
         var item = spawned.GetComponent<GrabbableObject>();
-        other("spawn", new object[] { spawned.name, spawned.NetworkObjectId,
-            new[] { place.position.x, place.position.y, place.position.z, place.rotation.x, place.rotation.y, place.rotation.z, place.rotation.w },
-            item.scrapValue, item.itemProperties.requiresBattery ? item.insertedBattery.charge : -1f });
+        other("spawn", new object[] { spawned.name, spawned.NetworkObjectId, Place(spawned.transform), item.scrapValue, item.itemProperties.requiresBattery ? item.insertedBattery.charge : -1f });
     }
 
     static readonly string[] Help =

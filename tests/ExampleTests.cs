@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using HarmonyLib;
 using Xunit;
@@ -14,7 +13,7 @@ public class ExampleTests
     [Fact]
     public void ThePlugInStartsAsTheExampleJoinsIt()
     {
-        string folder = Path.Combine(Path.GetTempPath(), "ZabkowySklep.Tests." + Guid.NewGuid().ToString("N"));
+        string folder = Session.NewFolder();
         Host host = Host.Start(TextWriter.Null, folder);
         try
         {

@@ -49,8 +49,8 @@ public class ModTests
     [Fact]
     public void WithTheGymTheHotDogHealsToItsCapAndAPoweredJumpCountsItsFactor()
     {
-        string[] commands = { "land", "quota", "sell 20000", "frames 15", "goto Insoles III", "interact Insoles III", "goto HotDog III", "interact HotDog III",
-            "goto Checkout", "interact Checkout", "key enter", "key escape", "leave", "land Experimentation", "look 0 0", "damage 50", "key f2", "frames 5", "frames 120", "key f1" };
+        string[] commands = Session.Shopping("Insoles III", "HotDog III")
+            .Concat(new[] { "land Experimentation", "look 0 0", "damage 50", "key f2", "frames 5", "frames 120", "key f1" }).ToArray();
         string[] rising = Enumerable.Repeat("frames 5", 30).ToArray();
         string gym = Session.Process("gym=10", commands.Concat(rising).ToArray());
         Assert.Contains("health 200", gym);

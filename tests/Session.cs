@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using GameNetcodeStuff;
 using UnityEngine;
 using ZabkowySklep.Example;
@@ -9,7 +10,7 @@ namespace ZabkowySklep.Tests;
 // The example's host in a folder of its own, run with commands; what it prints is kept.
 sealed class Session : IDisposable
 {
-    readonly string folder = Path.Combine(Path.GetTempPath(), "ZabkowySklep.Tests." + Guid.NewGuid().ToString("N"));
+    readonly string folder = NewFolder();
     readonly StringWriter output = new StringWriter();
     public Host Host { get; }
 
@@ -26,7 +27,7 @@ sealed class Session : IDisposable
     // once per process; returns what it printed.
     public static string Process(string arguments, params string[] commands)
     {
-        string folder = Path.Combine(Path.GetTempPath(), "ZabkowySklep.Tests." + Guid.NewGuid().ToString("N"));
+        string folder = NewFolder();
         var start = new System.Diagnostics.ProcessStartInfo("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "ZabkowySklep.Example.dll")}\" folder={folder} {arguments}")
             { RedirectStandardInput = true, RedirectStandardOutput = true };
         using var process = System.Diagnostics.Process.Start(start);
@@ -40,6 +41,9 @@ sealed class Session : IDisposable
 
     public string Folder => folder;
 
+    // A temporary folder of a test's own for the config and saves.
+    public static string NewFolder() => Path.Combine(Path.GetTempPath(), "ZabkowySklep.Tests." + Guid.NewGuid().ToString("N"));
+
     // Runs the commands and returns what they printed.
     public string Run(params string[] commands)
     {
@@ -50,12 +54,13 @@ sealed class Session : IDisposable
 
     // The crew lands at the company, meets the quota, is paid and buys the products on the
     // shelves named, then the ship leaves.
-    public string Buy(params string[] shelves)
-    {
-        Run("land", "quota", "sell 20000", "frames 15");
-        foreach (string shelf in shelves) Run("goto " + shelf, "interact " + shelf);
-        return Run("goto Checkout", "interact Checkout", "key enter", "key escape", "leave");
-    }
+    public string Buy(params string[] shelves) => Run(Shopping(shelves));
+
+    // The commands of Buy.
+    public static string[] Shopping(params string[] shelves) =>
+        new[] { "land", "quota", "sell 20000", "frames 15" }
+            .Concat(shelves.SelectMany(shelf => new[] { "goto " + shelf, "interact " + shelf }))
+            .Concat(new[] { "goto Checkout", "interact Checkout", "key enter", "key escape", "leave" }).ToArray();
 
     // Buys the products, lands on a moon and faces its far end.
     public string OnMoon(params string[] shelves)
