@@ -104,8 +104,9 @@ public sealed class Host
     {
         network = new GameObject("NetworkManager").AddComponent<NetworkManager>();
         Action<string, ulong, byte[]> link = (name, sender, bytes) => other?.Invoke("message", new object[] { name, sender, bytes });
-        if (other == null) { network.StartHost(); network.ConnectRemoteClient(link); network.OnSpawned += SpawnOnClient; }
-        else network.JoinRemoteHost(1, link);
+        Action<ulong, string, object[]> rpcs = (id, method, values) => other?.Invoke("rpc", new object[] { id, method, values });
+        if (other == null) { network.StartHost(); network.ConnectRemoteClient(link, rpcs); network.OnSpawned += SpawnOnClient; }
+        else network.JoinRemoteHost(1, link, rpcs);
         var roundObject = new GameObject("StartOfRound", typeof(NetworkObject));
         roundObject.GetComponent<NetworkObject>().Spawn();
         round = roundObject.AddComponent<StartOfRound>();
@@ -266,7 +267,8 @@ public sealed class Host
     }
 
     // Both games run one frame each per frame; Player 2's asks the host's to run them. After each
-    // frame each player's pose goes from its owner's side to the other.
+    // frame each player's pose goes from its owner's side to the other, and each enemy's place
+    // from the host's to Player 2's.
     public void Frames(int count)
     {
         if (!network.IsServer) { other("frames", count); return; }
@@ -276,6 +278,7 @@ public sealed class Host
             if (other == null) continue;
             other("frame", null);
             Pose(round.allPlayerScripts[1], (float[])other("pose", Pose(LocalPlayer)));
+            other("enemies", UnityEngine.Object.FindObjectsByType<EnemyAI>(FindObjectsSortMode.None).ToDictionary(enemy => enemy.NetworkObjectId, enemy => Place(enemy.transform)));
         }
     }
 
@@ -293,6 +296,14 @@ public sealed class Host
                 var message = (object[])value;
                 network.ReceiveFromLink((string)message[0], (ulong)message[1], (byte[])message[2]);
                 return null;
+            case "rpc":
+                var rpc = (object[])value;
+                network.ReceiveRpc((ulong)rpc[0], (string)rpc[1], (object[])rpc[2]);
+                return null;
+            case "enemies":
+                foreach (var (id, where) in (Dictionary<ulong, float[]>)value)
+                    if (network.SpawnManager.SpawnedObjects.TryGetValue(id, out var enemy)) enemy.transform.SetPositionAndRotation(Position(where), Turn(where, 3));
+                return null;
             case "spawn":
                 var spawn = (object[])value;
                 var place = (float[])spawn[2];
@@ -301,13 +312,12 @@ public sealed class Host
                 if (copy.itemProperties.isScrap) copy.SetScrapValue((int)spawn[3]);
                 if ((float)spawn[4] >= 0f) copy.insertedBattery = new Battery(false, (float)spawn[4]);
                 copy.NetworkObject.SpawnAs((ulong)spawn[1]);
+                if (SceneManager.GetSceneByName((string)spawn[5]).isLoaded) SceneManager.MoveGameObjectToScene(copy.gameObject, SceneManager.GetSceneByName((string)spawn[5]));
                 return null;
             case "grab":
                 var grab = (ulong[])value;
                 Grab(round.allPlayerScripts[grab[0]], network.SpawnManager.SpawnedObjects[grab[1]].GetComponent<GrabbableObject>());
                 return null;
-            // The game's death call reaches the other game too.
-            case "died": round.allPlayerScripts[(ulong)value].KillPlayerClientRpc((int)(ulong)value, true, Vector3.zero, 0, 0, Vector3.zero); return null;
             case "pay": CrewWallet.Payout(CrewWallet.Key(round.allPlayerScripts[1]), (long)value); return null;
             case "stop": Stop(); return null;
             default: throw new ArgumentException("No call " + what + ".");
@@ -335,12 +345,13 @@ public sealed class Host
         player.gameplayCamera.transform.localRotation = Turn(pose, 7);
     }
 
-    // What the host spawns from the game's item prefabs is spawned on Player 2's side too, under the same id.
+    // What the host spawns from the game's item prefabs is spawned on Player 2's side too, under the
+    // same id and in the scene of the same name.
     void SpawnOnClient(NetworkObject spawned)
     {
         if (other == null || !round.allItemsList.itemsList.Exists(item => item.spawnPrefab.name == spawned.name)) return;
         var item = spawned.GetComponent<GrabbableObject>();
-        other("spawn", new object[] { spawned.name, spawned.NetworkObjectId, Place(spawned.transform), item.scrapValue, item.itemProperties.requiresBattery ? item.insertedBattery.charge : -1f });
+        other("spawn", new object[] { spawned.name, spawned.NetworkObjectId, Place(spawned.transform), item.scrapValue, item.itemProperties.requiresBattery ? item.insertedBattery.charge : -1f, spawned.gameObject.scene.name });
     }
 
     static readonly string[] Help =
@@ -367,7 +378,7 @@ public sealed class Host
         "deadline              the quota deadline passes with the quota met: a new quota begins",
         "fired                 the quota deadline passes with the quota not met: the save is reset",
         "sell <amount>         scrap sold at the desk pays the local player through the wallet mod",
-        "death                 the local player dies",
+        "death [cause]         the local player dies (cause as for damage)",
         "save                  the game saves",
         "reload <slot>         the game loads save slot 1, 2 or 3",
         "p2 <command>          a player command (keys, goto, walk, interact, grab, sell, damage ...) as Player 2, in its own game",
@@ -423,10 +434,7 @@ public sealed class Host
                 if (network.IsServer) CrewWallet.Payout(CrewWallet.Key(LocalPlayer), (long)Number(1));
                 else other("pay", (long)Number(1));
                 break;
-            case "death":
-                LocalPlayer.KillPlayer(Vector3.zero);
-                other?.Invoke("died", LocalPlayer.playerClientId);
-                break;
+            case "death": LocalPlayer.KillPlayer(Vector3.zero, true, words.Length > 1 ? Enum.Parse<CauseOfDeath>(words[1], true) : CauseOfDeath.Unknown); break;
             case "save": GameNetworkManager.Instance.SaveGame(); break;
             case "reload": Both("reload " + (int)Number(1)); break;
             default: output.WriteLine("unknown command; try help"); return false;

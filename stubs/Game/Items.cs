@@ -52,7 +52,13 @@ public class GrabbableObject : NetworkBehaviour
     public string itemName => itemProperties ? itemProperties.itemName : name;
 
     public void SetScrapValue(int setValueTo) => scrapValue = setValueTo;
-    public void SyncBatteryServerRpc(int charge) { insertedBattery.charge = charge / 100f; insertedBattery.empty = charge <= 0; }
+    public void SyncBatteryServerRpc(int charge) { if (!Relay(nameof(SyncBatteryServerRpc), charge)) SyncBatteryClientRpc(charge); }
+    public void SyncBatteryClientRpc(int charge)
+    {
+        Relay(nameof(SyncBatteryClientRpc), charge);
+        insertedBattery.charge = charge / 100f;
+        insertedBattery.empty = charge <= 0;
+    }
     public void UseItemOnClient(bool buttonDown = true) => isBeingUsed = buttonDown;
     public void FallToGround(bool randomizePosition = false) { startFallingPosition = transform.position; fallTime = 0f; hasHitGround = false; }
 }

@@ -1,7 +1,8 @@
 // Stand-in for the game's player (GameNetcodeStuff.PlayerControllerB): a plain component that
 // holds the player's state, with small bodies for the methods the plug-in patches or calls
 // (movement with gravity, jumping, damage, death, item slots), so Harmony patches have real code
-// to act on. The game's own logic is not rebuilt.
+// to act on. Its RPCs reach the other games through the Netcode stand-in's Relay. The game's own
+// logic is not rebuilt.
 using System.Collections;
 using System.Runtime.CompilerServices;
 using Unity.Netcode;
@@ -177,10 +178,14 @@ namespace GameNetcodeStuff
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void DamagePlayerServerRpc(int damageNumber, int newHealthAmount) => DamagePlayerClientRpc(damageNumber, newHealthAmount);
+        public void DamagePlayerServerRpc(int damageNumber, int newHealthAmount) { if (!Relay(nameof(DamagePlayerServerRpc), damageNumber, newHealthAmount)) DamagePlayerClientRpc(damageNumber, newHealthAmount); }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void DamagePlayerClientRpc(int damageNumber, int newHealthAmount) { if (!IsOwner) health = newHealthAmount; }
+        public void DamagePlayerClientRpc(int damageNumber, int newHealthAmount)
+        {
+            Relay(nameof(DamagePlayerClientRpc), damageNumber, newHealthAmount);
+            if (!IsOwner) health = newHealthAmount;
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void DamagePlayerFromOtherClientServerRpc(int damageAmount, Vector3 hitDirection, int playerWhoHit)
@@ -194,7 +199,10 @@ namespace GameNetcodeStuff
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void KillPlayerServerRpc(int playerId, bool spawnBody, Vector3 bodyVelocity, int causeOfDeath, int deathAnimation, Vector3 positionOffset)
-            => KillPlayerClientRpc(playerId, spawnBody, bodyVelocity, causeOfDeath, deathAnimation, positionOffset);
+        {
+            if (!Relay(nameof(KillPlayerServerRpc), playerId, spawnBody, bodyVelocity, causeOfDeath, deathAnimation, positionOffset))
+                KillPlayerClientRpc(playerId, spawnBody, bodyVelocity, causeOfDeath, deathAnimation, positionOffset);
+        }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void KillPlayer(Vector3 bodyVelocity, bool spawnBody = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, Vector3 positionOffset = default)
@@ -204,12 +212,15 @@ namespace GameNetcodeStuff
             isPlayerControlled = false;
             health = 0;
             this.causeOfDeath = causeOfDeath;
+            DropAllHeldItems();
             KillPlayerServerRpc((int)playerClientId, spawnBody, bodyVelocity, (int)causeOfDeath, deathAnimation, positionOffset);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void KillPlayerClientRpc(int playerId, bool spawnBody, Vector3 bodyVelocity, int causeOfDeath, int deathAnimation, Vector3 positionOffset)
         {
+            Relay(nameof(KillPlayerClientRpc), playerId, spawnBody, bodyVelocity, causeOfDeath, deathAnimation, positionOffset);
+            if (!IsOwner) DropAllHeldItems();
             isPlayerDead = true;
             isPlayerControlled = false;
         }
@@ -279,12 +290,38 @@ namespace GameNetcodeStuff
         {
             if (!currentlyHeldObjectServer) return;
             GrabbableObject held = currentlyHeldObjectServer;
-            ItemSlots[currentItemSlot] = null;
-            currentlyHeldObjectServer = null;
-            held.isHeld = false;
-            held.playerHeldBy = null;
-            held.transform.SetParent(null);
-            if (placeObject) held.transform.position = placePosition;
+            SetObjectAsNoLongerHeld(held, placeObject ? placePosition : held.transform.position);
+            ThrowObjectServerRpc(held.NetworkObjectId, held.transform.position);
+        }
+
+        // On a death every held item falls where the player stands.
+        public void DropAllHeldItems(bool itemsFall = true, bool disconnecting = false)
+        {
+            foreach (GrabbableObject item in ItemSlots) if (item) SetObjectAsNoLongerHeld(item, transform.position);
+        }
+
+        // The item leaves the player's slot and hand and lies at the place given.
+        private void SetObjectAsNoLongerHeld(GrabbableObject item, Vector3 targetFloorPosition)
+        {
+            int slot = System.Array.IndexOf(ItemSlots, item);
+            if (slot >= 0) ItemSlots[slot] = null;
+            if (currentlyHeldObjectServer == item) currentlyHeldObjectServer = null;
+            item.isHeld = false;
+            item.playerHeldBy = null;
+            item.parentObject = null;
+            item.transform.SetParent(null);
+            item.transform.position = targetFloorPosition;
+        }
+
+        // A drop reaches the other games, where the player lets go of the item too.
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void ThrowObjectServerRpc(ulong item, Vector3 targetFloorPosition) { if (!Relay(nameof(ThrowObjectServerRpc), item, targetFloorPosition)) ThrowObjectClientRpc(item, targetFloorPosition); }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void ThrowObjectClientRpc(ulong item, Vector3 targetFloorPosition)
+        {
+            Relay(nameof(ThrowObjectClientRpc), item, targetFloorPosition);
+            if (!IsOwner && NetworkManager.SpawnManager.SpawnedObjects.TryGetValue(item, out NetworkObject thrown)) SetObjectAsNoLongerHeld(thrown.GetComponent<GrabbableObject>(), targetFloorPosition);
         }
 
         public void SetItemInElevator(bool droppedInShipRoom, bool droppedInElevator, GrabbableObject gObject) { gObject.isInShipRoom = droppedInShipRoom; gObject.isInElevator = droppedInElevator; }

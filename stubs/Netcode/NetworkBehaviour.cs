@@ -3,7 +3,8 @@
 // carry the bytes that the sender wrote into a FastBufferWriter to the receiver's handler, which
 // reads them back with a FastBufferReader. Messages are delivered at once, in order. A game in
 // another load context of the process joins through a link that carries only names, ids and
-// bytes (JoinRemoteHost on its side, ConnectRemoteClient on the host's).
+// bytes (JoinRemoteHost on its side, ConnectRemoteClient on the host's), and RPCs as an object
+// id, a method name and plain values.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -117,6 +118,7 @@ namespace Unity.Netcode
         private readonly Dictionary<ulong, NetworkManager> peers = new Dictionary<ulong, NetworkManager>();
         // Games in other load contexts, by client id (the host's, on a client): how bytes reach them.
         internal readonly Dictionary<ulong, Action<string, ulong, byte[]>> links = new Dictionary<ulong, Action<string, ulong, byte[]>>();
+        internal readonly Dictionary<ulong, Action<ulong, string, object[]>> rpcLinks = new Dictionary<ulong, Action<ulong, string, object[]>>();
         private ulong nextClientId = 1;
 
         public static NetworkManager Singleton { get; private set; }
@@ -164,28 +166,45 @@ namespace Unity.Netcode
 
         // Adds a connected client that has no game of its own here: the host sees it, and what is
         // sent to it goes through the link (name, sender, bytes), or is dropped without one.
-        public ulong ConnectRemoteClient(Action<string, ulong, byte[]> link = null)
+        public ulong ConnectRemoteClient(Action<string, ulong, byte[]> link = null, Action<ulong, string, object[]> rpcs = null)
         {
             ulong id = nextClientId++;
             ConnectedClients[id] = new NetworkClient { ClientId = id };
             if (link != null) links[id] = link;
+            if (rpcs != null) rpcLinks[id] = rpcs;
             OnClientConnectedCallback?.Invoke(id);
             return id;
         }
 
         // Joins, as the given client, a host whose game runs in another load context; what is sent
         // to the server goes through the link.
-        public bool JoinRemoteHost(ulong clientId, Action<string, ulong, byte[]> link)
+        public bool JoinRemoteHost(ulong clientId, Action<string, ulong, byte[]> link, Action<ulong, string, object[]> rpcs = null)
         {
             IsClient = true;
             LocalClientId = clientId;
             ConnectedClients[clientId] = new NetworkClient { ClientId = clientId };
             links[ServerClientId] = link;
+            if (rpcs != null) rpcLinks[ServerClientId] = rpcs;
             return true;
         }
 
         // What a link brings: a named message from the sender, delivered at once.
         public void ReceiveFromLink(string name, ulong sender, byte[] bytes) => CustomMessagingManager.Receive(name, sender, bytes);
+
+        // An RPC that a link brings runs on this game's copy of the object; a Vector3 comes as
+        // three floats.
+        public void ReceiveRpc(ulong objectId, string method, object[] values)
+        {
+            if (!SpawnManager.SpawnedObjects.TryGetValue(objectId, out NetworkObject target) || !target) return;
+            foreach (NetworkBehaviour behaviour in target.GetComponents<NetworkBehaviour>())
+            {
+                var called = behaviour.GetType().GetMethod(method, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                if (called == null) continue;
+                var types = called.GetParameters();
+                called.Invoke(behaviour, values.Select((value, at) => value is float[] xyz && types[at].ParameterType == typeof(Vector3) ? new Vector3(xyz[0], xyz[1], xyz[2]) : value).ToArray());
+                return;
+            }
+        }
 
         // Raised on the server for each object it spawns, so a link can spawn it on its client.
         public event Action<NetworkObject> OnSpawned;
@@ -204,6 +223,7 @@ namespace Unity.Netcode
             if (host == this) host = null;
             peers.Clear();
             links.Clear();
+            rpcLinks.Clear();
             ConnectedClients.Clear();
         }
 
@@ -267,6 +287,21 @@ namespace Unity.Netcode
         public bool IsServer => NetworkManager.Singleton && NetworkManager.Singleton.IsServer;
         public bool IsHost => NetworkManager.Singleton && NetworkManager.Singleton.IsHost;
         public bool IsClient => NetworkManager.Singleton && NetworkManager.Singleton.IsClient;
+
+        // What Netcode does with an RPC called in this game: a server RPC called on a client goes
+        // to the server and runs only there (true: its body is not to run here); a client RPC
+        // called on the server runs here and goes to each linked client as well.
+        protected bool Relay(string method, params object[] values)
+        {
+            NetworkManager manager = NetworkManager.Singleton;
+            bool toServer = method.EndsWith("ServerRpc", StringComparison.Ordinal);
+            if (!manager || !IsSpawned || toServer == manager.IsServer) return false;
+            object[] plain = values.Select(value => value is Vector3 v ? new[] { v.x, v.y, v.z } : value).ToArray();
+            bool sent = false;
+            foreach (var link in manager.rpcLinks)
+                if (!toServer || link.Key == NetworkManager.ServerClientId) { link.Value(NetworkObjectId, method, plain); sent = true; }
+            return toServer && sent;
+        }
     }
 }
 
