@@ -95,6 +95,7 @@ public sealed class Host
             case "gym":
                 var gym = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "CompanyGym.dll")).GetType("CompanyGym.GymTrainingPatches");
                 if (parts.Length > 1) gym.GetField("TrainingLevel").SetValue(null, int.Parse(parts[1], CultureInfo.InvariantCulture));
+                gym.GetMethod("Apply").Invoke(null, new object[] { typeof(PlayerControllerB) });
                 break;
             default: throw new ArgumentException("Unknown mod " + mod + "; the example presents polish, emotes and gym.");
         }

@@ -154,8 +154,11 @@ public class AbilityTests
     public void HotDogWaterAndEnergyDrinkRestoreHealthAndStamina()
     {
         using var session = new Session();
-        session.OnMoon("HotDog I", "Water III");
+        // Player 2 buys a hot dog too; the host, which decides its healing, sees its damage.
+        session.Run(Session.Shopping("HotDog I", "Water III").SkipLast(1)
+            .Concat(new[] { "p2 sell 20000", "p2 goto HotDog I", "p2 interact HotDog I", "p2 goto Checkout", "p2 interact Checkout", "p2 key enter", "leave", "land Experimentation" }).ToArray());
         Assert.Contains("health 85", session.Run("damage 30", "key f1", "frames 5"));
+        Assert.Matches("p2 player: .* health 85", session.Run("p2 damage 30", "p2 key f1", "p2 frames 5"));
         Assert.Contains("health 93", session.Run("frames 900"));
         // A new save slot has its own two purchases.
         session.Run("leave", "reload 2");
@@ -185,11 +188,13 @@ public class AbilityTests
         Assert.Equal(150, session.Player.health);
         session.Run("damage 120");
         Assert.Equal(30, session.Player.health);
-        session.Run("key f1", "frames 10", "damage 20 gravity");
+        session.Run("key f1", "frames 10", "damage 20 gravity", "death gravity");
         Assert.Equal(30, session.Player.health);
         session.Run("damage 10 mauling");
         Assert.Equal(20, session.Player.health);
         session.HighestIn(150);
         Assert.Equal(20, session.Player.health);
+        session.Run("death gravity");
+        Assert.True(session.Player.isPlayerDead);
     }
 }

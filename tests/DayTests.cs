@@ -47,7 +47,7 @@ public class DayTests
     }
 
     [Fact]
-    public void TheToteBagsFifthSlotHoldsAnItemAndDropsItOnRevival()
+    public void TheToteBagsFifthSlotHoldsAnItemThatFallsOnDeathAndGoesOnRevival()
     {
         using var session = new Session();
         session.OnMoon("Bag I");
@@ -55,8 +55,10 @@ public class DayTests
         Assert.Equal(5, session.Player.ItemSlots.Length);
         GrabbableObject bagged = session.Player.ItemSlots[4];
         Assert.True(bagged && bagged.isHeld);
-        session.Run("death", "leave", "frames 30");
-        Assert.Equal(4, session.Player.ItemSlots.Length);
+        session.Run("death");
         Assert.False(bagged.isHeld);
+        Assert.Equal("Experimentation", bagged.gameObject.scene.name);
+        session.Run("leave", "frames 30");
+        Assert.Equal(4, session.Player.ItemSlots.Length);
     }
 }

@@ -47,17 +47,18 @@ public class ModTests
         Regex.Matches(printed, @"player: \([-\d.]+, ([-\d.]+),").Select(m => float.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture)).Max();
 
     [Fact]
-    public void WithTheGymTheHotDogHealsToItsCapAndAPoweredJumpCountsItsFactor()
+    public void WithTheGymTheHotDogHealsToItsCapAndAPoweredJumpKeepsItsHeight()
     {
         string[] commands = Session.Shopping("Insoles III", "HotDog III")
-            .Concat(new[] { "land Experimentation", "look 0 0", "damage 50", "key f2", "frames 5", "frames 120", "key f1" }).ToArray();
+            .Concat(new[] { "land Experimentation", "look 0 0", "damage 50", "key f2", "frames 5", "frames 120", "damage 10", "key f1" }).ToArray();
         string[] rising = Enumerable.Repeat("frames 5", 30).ToArray();
         string gym = Session.Process("gym=10", commands.Concat(rising).ToArray());
         Assert.Contains("health 200", gym);
+        Assert.Contains("health 190", gym);
         string plain = Session.Process("", commands.Concat(rising).ToArray());
         Assert.DoesNotContain("health 200", plain);
-        // A factor of 1.5 that the gym applies leaves the shop 1/1.5 of the jump force to add.
+        // The gym applies a factor of 1.5 to the jump; the shop adds only what is left of its own.
         float gymPeak = Peak(gym.Substring(gym.LastIndexOf("> key f1"))), plainPeak = Peak(plain.Substring(plain.LastIndexOf("> key f1")));
-        Assert.True(gymPeak < plainPeak * 0.7f, $"gym {gymPeak}, plain {plainPeak}");
+        Assert.True(gymPeak > plainPeak - 0.5f, $"gym {gymPeak}, plain {plainPeak}");
     }
 }
