@@ -295,7 +295,7 @@ namespace GameNetcodeStuff
         }
 
         // On a death every held item falls where the player stands.
-        public void DropAllHeldItems(bool itemsFall = true, bool disconnecting = false)
+        public void DropAllHeldItems()
         {
             foreach (GrabbableObject item in ItemSlots) if (item) SetObjectAsNoLongerHeld(item, transform.position);
         }
