@@ -394,6 +394,7 @@ public sealed class Host
         if (words.Length == 0 || words[0].StartsWith('#')) return true;
         string rest = string.Join(' ', words.Skip(1));
         float Number(int index) => float.Parse(words[index], CultureInfo.InvariantCulture);
+        CauseOfDeath Cause(int index) => words.Length > index ? Enum.Parse<CauseOfDeath>(words[index], true) : CauseOfDeath.Unknown;
         int frames = 1;
         if (words[0] == "p2") return (bool)other("run", rest);
         // The round's commands act on both games, through the host's.
@@ -410,7 +411,7 @@ public sealed class Host
             case "look": TurnWithMouse(Number(1), Number(2)); frames = 0; break;
             case "grab": Grab(LocalPlayer, UnityEngine.Object.FindObjectsByType<GrabbableObject>(FindObjectsSortMode.None).FirstOrDefault(i => i.name == rest && !i.isHeld) ?? Find(rest).GetComponent<GrabbableObject>()); break;
             case "damage":
-                var cause = words.Length > 2 ? Enum.Parse<CauseOfDeath>(words[2], true) : CauseOfDeath.Unknown;
+                var cause = Cause(2);
                 LocalPlayer.DamagePlayer((int)Number(1), true, true, cause, 0, cause == CauseOfDeath.Gravity);
                 break;
             case "hit":
@@ -435,7 +436,7 @@ public sealed class Host
                 if (network.IsServer) CrewWallet.Payout(CrewWallet.Key(LocalPlayer), (long)Number(1));
                 else other("pay", (long)Number(1));
                 break;
-            case "death": LocalPlayer.KillPlayer(Vector3.zero, true, words.Length > 1 ? Enum.Parse<CauseOfDeath>(words[1], true) : CauseOfDeath.Unknown); break;
+            case "death": LocalPlayer.KillPlayer(Vector3.zero, true, Cause(1)); break;
             case "save": GameNetworkManager.Instance.SaveGame(); break;
             case "reload": Both("reload " + (int)Number(1)); break;
             default: output.WriteLine("unknown command; try help"); return false;

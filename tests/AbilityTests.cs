@@ -155,8 +155,8 @@ public class AbilityTests
     {
         using var session = new Session();
         // Player 2 buys a hot dog too; the host, which decides its healing, sees its damage.
-        session.Run(Session.Shopping("HotDog I", "Water III").SkipLast(1)
-            .Concat(new[] { "p2 sell 20000", "p2 goto HotDog I", "p2 interact HotDog I", "p2 goto Checkout", "p2 interact Checkout", "p2 key enter", "leave", "land Experimentation" }).ToArray());
+        session.Run(Session.Shopping("HotDog I", "Water III").SkipLast(1).Append("p2 sell 20000")
+            .Concat(Session.Order("p2 ", "HotDog I")).Concat(new[] { "leave", "land Experimentation" }).ToArray());
         Assert.Contains("health 85", session.Run("damage 30", "key f1", "frames 5"));
         Assert.Matches("p2 player: .* health 85", session.Run("p2 damage 30", "p2 key f1", "p2 frames 5"));
         Assert.Contains("health 93", session.Run("frames 900"));

@@ -13,7 +13,7 @@ public class CrewTests
         using var session = new Session("land", "quota", "p2 sell 20000", "frames 15");
         // The wallet mod keeps its balances for the whole process, other tests' included.
         long before = CrewWallet.Balance(StartOfRound.Instance.allPlayerScripts[1]);
-        string shown = session.Run("p2 goto Soda II", "p2 interact Soda II", "p2 goto Checkout", "p2 interact Checkout", "p2 key enter");
+        string shown = session.Run(Session.Order("p2 ", "Soda II"));
         Assert.Contains("p2 hud: [F1] Slop-Cola", shown);
         Assert.Equal(before - 2500, CrewWallet.Balance(StartOfRound.Instance.allPlayerScripts[1]));
     }

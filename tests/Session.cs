@@ -58,9 +58,13 @@ sealed class Session : IDisposable
 
     // The commands of Buy.
     public static string[] Shopping(params string[] shelves) =>
-        new[] { "land", "quota", "sell 20000", "frames 15" }
-            .Concat(shelves.SelectMany(shelf => new[] { "goto " + shelf, "interact " + shelf }))
-            .Concat(new[] { "goto Checkout", "interact Checkout", "key enter", "key escape", "leave" }).ToArray();
+        new[] { "land", "quota", "sell 20000", "frames 15" }.Concat(Order("", shelves)).Concat(new[] { "key escape", "leave" }).ToArray();
+
+    // A player (the command prefix: "" or "p2 ") takes the products from the shelves named and
+    // pays for them at the register.
+    public static string[] Order(string player, params string[] shelves) =>
+        shelves.SelectMany(shelf => new[] { "goto " + shelf, "interact " + shelf }).Concat(new[] { "goto Checkout", "interact Checkout", "key enter" })
+            .Select(command => player + command).ToArray();
 
     // Buys the products, lands on a moon and faces its far end.
     public string OnMoon(params string[] shelves)
