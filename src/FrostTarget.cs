@@ -32,11 +32,11 @@ sealed class FrostTarget(ShopPlugin plugin)
     {
         // Not spawned: true if it was already applied and has since despawned, false while still
         // waiting for it to spawn.
-        if (!network.SpawnManager.SpawnedObjects.TryGetValue(id, out var spawned)) return target != null;
+        if (!network.SpawnManager.SpawnedObjects.TryGetValue(id, out var spawned)) return target is not null;
         if (target != spawned)
         {
             // The id now names a different object than the one frozen, so the freeze is over.
-            if (target != null) return true;
+            if (target is not null) return true;
             Apply(spawned);
         }
         // True means the target is destroyed, dead or no longer player-controlled; false keeps the

@@ -41,7 +41,7 @@ namespace ZabkowySklep
             chalkMaterial.SetTexture("_UnlitColorMap", chalkTexture);
             chalkMaterial.SetTexture("_EmissiveColorMap", chalkTexture);
             chalkMaterial.SetColor("_UnlitColor", new Color(.58f, .58f, .58f, 1));
-            chalkMaterial.SetColor("_EmissiveColor", new Color(DodgeDuration, SodaSettleTime, .14f, 1));
+            chalkMaterial.SetColor("_EmissiveColor", new Color(.26f, .22f, .14f, 1));
             // With a weight of 0, the emissive color does not depend on scene exposure.
             chalkMaterial.SetFloat("_EmissiveExposureWeight", 0);
             chalkMaterial.SetFloat("_EnableFogOnTransparent", 0);
@@ -104,7 +104,7 @@ namespace ZabkowySklep
                     lightObject.transform.localPosition = new Vector3(0, 1.05f, 0);
                     existing = lightObject.AddComponent<Light>();
                     existing.type = LightType.Point;
-                    existing.color = new Color(.78f, .98f, DefaultMusicVolume);
+                    existing.color = new Color(.78f, .98f, .68f);
                     existing.shadows = LightShadows.None;
                     var data = lightObject.AddComponent<HDAdditionalLightData>();
                     data.volumetricDimmer = 0;
@@ -595,7 +595,7 @@ namespace ZabkowySklep
                 frostCoatingMaterial.SetTexture("_BaseColorMap", frostCoatingTexture);
                 frostCoatingMaterial.SetFloat("_Smoothness", .76f);
                 frostCoatingMaterial.SetFloat("_Metallic", .12f);
-                frostCoatingMaterial.SetColor("_EmissiveColor", new Color(.035f, .15f, SodaSettleTime));
+                frostCoatingMaterial.SetColor("_EmissiveColor", new Color(.035f, .15f, .22f));
                 frostCoatingMaterial.SetFloat("_EmissiveExposureWeight", 0);
                 HDMaterial.ValidateMaterial(frostCoatingMaterial);
             }

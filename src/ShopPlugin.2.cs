@@ -149,7 +149,7 @@ public sealed partial class ShopPlugin : BaseUnityPlugin
         // of chalk left on the floor.
         chalkMaterial.SetColor(
             "_EmissiveColor",
-            new Color(DodgeDuration, SodaSettleTime, 0.14f, 1f));
+            new Color(0.26f, 0.22f, 0.14f, 1f));
         // These textures are sRGB. Keep their authored brightness; exposure
         // compensation otherwise leaves HDRP reading darkened source pixels.
         chalkMaterial.SetFloat("_EmissiveExposureWeight", 0f);
@@ -234,7 +234,7 @@ public sealed partial class ShopPlugin : BaseUnityPlugin
                 parent.transform.localPosition = new Vector3(0f, 1.05f, 0f);
                 light = parent.AddComponent<Light>();
                 light.type = LightType.Point;
-                light.color = new Color(0.78f, 0.98f, DefaultMusicVolume);
+                light.color = new Color(0.78f, 0.98f, 0.68f);
                 light.shadows = LightShadows.None;
                 // A volumetric dimmer of 0 keeps the light out of volumetric fog.
                 parent.AddComponent<HDAdditionalLightData>().volumetricDimmer = 0f;

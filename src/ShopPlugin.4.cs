@@ -201,12 +201,12 @@ public sealed partial class ShopPlugin : BaseUnityPlugin
         }
 
         // Probes from 0.38 above to 0.26 below the feet. It accepts only surfaces whose normal's
-        // dot with up exceeds PullDuration, and snaps to them only along a clear sweep.
+        // dot with up exceeds 0.55, and snaps to them only along a clear sweep.
         RaycastHit floor;
         if (Physics.Raycast(
             position + up * 0.38f, -up, out floor,
             0.64f, mask, QueryTriggerInteraction.Ignore) &&
-            Vector3.Dot(up, floor.normal) > PullDuration)
+            Vector3.Dot(up, floor.normal) > 0.55f)
         {
             Vector3 grounded = floor.point + up * SurfaceGap(controller);
             if (CanSweepPose(
@@ -262,11 +262,11 @@ public sealed partial class ShopPlugin : BaseUnityPlugin
                     Vector3 position = center - rotation * localCenter;
                     RaycastHit hit;
                     // The line runs from the middle to 0.1 below the new feet. Ground whose
-                    // normal.y exceeds PullDuration puts the feet 0.06 above the hit.
+                    // normal.y exceeds 0.55 puts the feet 0.06 above the hit.
                     if (Physics.Linecast(
                         center, position + Vector3.down * 0.1f,
                         out hit, GripGeometry, QueryTriggerInteraction.Ignore) &&
-                        hit.normal.y > PullDuration)
+                        hit.normal.y > 0.55f)
                     {
                         position.y = hit.point.y + 0.06f;
                     }

@@ -118,7 +118,7 @@ namespace ZabkowySklep
             // The throw starts from a hand offset to the right, down and forward, but only when
             // that sphere is free and the line to it is clear, so the offset never puts the can
             // into geometry.
-            var throwHand = origin + right * 0.24f - player.transform.up * SodaSettleTime + direction * 0.18f;
+            var throwHand = origin + right * 0.24f - player.transform.up * 0.22f + direction * 0.18f;
             if (!Physics.CheckSphere(throwHand, SodaBallRadius, ToolGeometry, QueryTriggerInteraction.Ignore) &&
                 !Physics.Linecast(origin, throwHand, ToolGeometry, QueryTriggerInteraction.Ignore))
             {

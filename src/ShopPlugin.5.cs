@@ -444,7 +444,7 @@ public sealed partial class ShopPlugin : BaseUnityPlugin {
         if (Physics.Raycast(start, direction, out var window, 6, physics, QueryTriggerInteraction.Ignore))
             aimed = window.point - direction * .2f;
         // The ball's bottom lands on the floor below the aim.
-        if (!Physics.Raycast(aimed + Vector3.up * PullDuration, Vector3.down,
+        if (!Physics.Raycast(aimed + Vector3.up * .55f, Vector3.down,
             out var hit, 9, physics, QueryTriggerInteraction.Ignore)) return false;
         // If no floor is found below the aim, false is returned and the cast is left unchanged.
         // End is the ball's centre resting on that floor, and Impact and ImpactAt default to the

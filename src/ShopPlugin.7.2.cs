@@ -562,12 +562,12 @@ public sealed partial class ShopPlugin : BaseUnityPlugin
             waterHealing = healing;
             // The countdown restarts whenever the perk strength changes, so a new strength waits a
             // full interval before its first heal.
-            waterRegenRemaining = ScrollStepAngle;
+            waterRegenRemaining = 15f;
         }
         if (healing == 0 || !CanDrawOnMoon) return;
         waterRegenRemaining -= elapsed;
         if (waterRegenRemaining > 0) return;
-        waterRegenRemaining += ScrollStepAngle;
+        waterRegenRemaining += 15f;
         RecoverHealth(player, healing);
     }
 

@@ -364,7 +364,7 @@ namespace ZabkowySklep
             useGesture.transform.localRotation = gestureProduct == ProductId.Energy
                 ? Quaternion.Euler(-29f * lift, 12f, -21f * lift)
                 : Quaternion.Euler(-13f * lift, -58f + lift * 21f, -11f);
-            useGesture.transform.localScale = Vector3.one * DefaultMusicVolume;
+            useGesture.transform.localScale = Vector3.one * 0.68f;
         }
 
         /// <summary>

@@ -143,12 +143,12 @@ internal sealed class FrostTarget
     {
         // If the id is not spawned, the freeze ends when a target was already applied (it
         // despawned); otherwise Tick keeps waiting for the spawn.
-        if (!network.SpawnManager.SpawnedObjects.TryGetValue(id, out var spawned)) return target != null;
+        if (!network.SpawnManager.SpawnedObjects.TryGetValue(id, out var spawned)) return target is not null;
         if (target != spawned)
         {
             // A different object under the same id ends the freeze instead of freezing the new
             // object.
-            if (target != null) return true;
+            if (target is not null) return true;
             Apply(spawned);
         }
         if (!target || (enemy && enemy.isEnemyDead) || (player && (player.isPlayerDead || !player.isPlayerControlled))) return true;

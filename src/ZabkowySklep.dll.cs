@@ -181,9 +181,9 @@ namespace ZabkowySklep
         {
             // The cheap squared distance test runs before the linecast.
             if ((player.transform.position - point).sqrMagnitude > rangeSquared) return false;
-            // The line of sight starts 0.9 above the feet when crouching, otherwise FrostEndRadius
+            // The line of sight starts 0.9 above the feet when crouching, otherwise 1.5
             // above. Trigger colliders are ignored.
-            var origin = player.transform.position + Vector3.up * (player.isCrouching ? 0.9f : FrostEndRadius);
+            var origin = player.transform.position + Vector3.up * (player.isCrouching ? 0.9f : 1.5f);
             return !Physics.Linecast(origin, point, round.collidersAndRoomMaskAndDefault, QueryTriggerInteraction.Ignore);
         }
         Vector3? FindShopPosition(Scene scene)
@@ -243,7 +243,7 @@ namespace ZabkowySklep
             shop?.UpdateCashierPose();
         }
         /// <summary>
-        /// Heals on a fixed interval of ScrollStepAngle while the Water perk is active. The amount
+        /// Heals on a fixed interval of 15 s while the Water perk is active. The amount
         /// healed on each tick is the perk strength.
         /// </summary>
         void UpdateWaterRegeneration(PlayerControllerB player, float elapsed)
@@ -254,14 +254,14 @@ namespace ZabkowySklep
             if (waterHealing != rate)
             {
                 waterHealing = rate;
-                waterRegenRemaining = ScrollStepAngle;
+                waterRegenRemaining = 15f;
             }
             if (rate == 0 || !CanUseShopAbilities) return;
             waterRegenRemaining -= elapsed;
             if (waterRegenRemaining > 0f) return;
             // The interval is added rather than reset, so leftover time carries over. With an
             // interval of 2 and frames totalling 2.3, the next tick comes after 1.7 more.
-            waterRegenRemaining += ScrollStepAngle;
+            waterRegenRemaining += 15f;
             RecoverHealth(player, rate);
         }
         void ApplyStatus(ShopStatus snapshot)
