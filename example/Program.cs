@@ -313,7 +313,8 @@ public sealed class Host
                 if (copy.itemProperties.isScrap) copy.SetScrapValue((int)spawn[3]);
                 if ((float)spawn[4] >= 0f) copy.insertedBattery = new Battery(false, (float)spawn[4]);
                 copy.NetworkObject.SpawnAs((ulong)spawn[1]);
-                if (SceneManager.GetSceneByName((string)spawn[5]).isLoaded) SceneManager.MoveGameObjectToScene(copy.gameObject, SceneManager.GetSceneByName((string)spawn[5]));
+                var scene = SceneManager.GetSceneByName((string)spawn[5]);
+                if (scene.isLoaded) SceneManager.MoveGameObjectToScene(copy.gameObject, scene);
                 return null;
             case "grab":
                 var grab = (ulong[])value;

@@ -18,7 +18,7 @@ public class ModTests
         Assert.Contains("[E] Dodaj do koszyka", polish);
         Assert.Contains("200,00 BM", polish);
 
-        string folder = Path.Combine(Path.GetTempPath(), "ZabkowySklep.Tests.Polish");
+        string folder = Session.NewFolder();
         Directory.CreateDirectory(Path.Combine(folder, "Resources", "Zalka.pl"));
         File.WriteAllText(Path.Combine(folder, "Resources", "Zalka.pl", "Strings.tsv"), "Total\tRazem\nno tab\n");
         string english = Session.Process("polish=" + Path.Combine(folder, "PolskiTerminal.dll"), Shelf);
@@ -50,12 +50,12 @@ public class ModTests
     public void WithTheGymTheHotDogHealsToItsCapAndAPoweredJumpKeepsItsHeight()
     {
         string[] commands = Session.Shopping("Insoles III", "HotDog III")
-            .Concat(new[] { "land Experimentation", "look 0 0", "damage 50", "key f2", "frames 5", "frames 120", "damage 10", "key f1" }).ToArray();
-        string[] rising = Enumerable.Repeat("frames 5", 30).ToArray();
-        string gym = Session.Process("gym=10", commands.Concat(rising).ToArray());
+            .Concat(new[] { "land Experimentation", "look 0 0", "damage 50", "key f2", "frames 5", "frames 120", "damage 10", "key f1" })
+            .Concat(Enumerable.Repeat("frames 5", 30)).ToArray();
+        string gym = Session.Process("gym=10", commands);
         Assert.Contains("health 200", gym);
         Assert.Contains("health 190", gym);
-        string plain = Session.Process("", commands.Concat(rising).ToArray());
+        string plain = Session.Process("", commands);
         Assert.DoesNotContain("health 200", plain);
         // The gym applies a factor of 1.5 to the jump; the shop adds only what is left of its own.
         float gymPeak = Peak(gym.Substring(gym.LastIndexOf("> key f1"))), plainPeak = Peak(plain.Substring(plain.LastIndexOf("> key f1")));
