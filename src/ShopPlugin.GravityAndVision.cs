@@ -742,11 +742,11 @@ public sealed partial class ShopPlugin : BaseUnityPlugin
             if (!particle || !particle.enabled ||
                 !particle.gameObject.activeInHierarchy)
                 continue;
-            for (Transform object_ = particle.transform;
-                 object_;
-                 object_ = object_.parent)
+            for (Transform ancestor = particle.transform;
+                 ancestor;
+                 ancestor = ancestor.parent)
             {
-                string name = object_.name;
+                string name = ancestor.name;
                 if (name.IndexOf(
                         "smoke", StringComparison.OrdinalIgnoreCase) >= 0 ||
                     name.IndexOf(

@@ -73,7 +73,7 @@ public sealed partial class ShopPlugin : BaseUnityPlugin
     /// </summary>
     private void ReceiveOrder(ulong client, FastBufferReader reader)
     {
-        if (!network.IsServer || !network.ConnectedClients.ContainsKey(client) || reader.Length - reader.Position != 20) return;
+        if (!network.IsServer || !network.ConnectedClients.ContainsKey(client) || reader.Length - reader.Position != OrderSize) return;
         reader.ReadValueSafe(out ulong sequence);
         reader.ReadValueSafe(out uint visit);
         reader.ReadValueSafe(out int cycle);
@@ -129,7 +129,7 @@ public sealed partial class ShopPlugin : BaseUnityPlugin
     /// </summary>
     private void SendOrder()
     {
-        using var writer = new FastBufferWriter(20, Allocator.Temp, -1);
+        using var writer = new FastBufferWriter(OrderSize, Allocator.Temp, -1);
         writer.WriteValueSafe(in pendingOrder);
         writer.WriteValueSafe(in pendingVisit);
         writer.WriteValueSafe(in pendingTarget);
@@ -386,10 +386,10 @@ public sealed partial class ShopPlugin : BaseUnityPlugin
                 // marker, when it is 0.16 and the file has the v0.3.2 marker, or when an [Audio]
                 // section already exists. Clamp01 keeps a copied value inside the 0–1 range of the
                 // new setting.
-                bool natural = previousFile.Contains("\u017balka v0.4.0") &&
+                bool default040 = previousFile.Contains("\u017balka v0.4.0") &&
                     Mathf.Approximately(old.Value, 0.52f);
-                bool v032 = previousFile.Contains("\u017babkowy Sklep v0.3.2") && Mathf.Approximately(old.Value, 0.16f);
-                if (!natural && !v032 && !previousFile.Contains("[Audio]"))
+                bool default032 = previousFile.Contains("\u017babkowy Sklep v0.3.2") && Mathf.Approximately(old.Value, 0.16f);
+                if (!default040 && !default032 && !previousFile.Contains("[Audio]"))
                     musicVolume.Value = Mathf.Clamp01(old.Value);
                 Config.Remove(old.Definition);
                 migrated = true;

@@ -515,7 +515,7 @@ public sealed partial class ShopPlugin : BaseUnityPlugin
             TryBreatheIce(network.LocalClientId, frostSeed.Value);
             return;
         }
-        using var writer = new FastBufferWriter(4, Unity.Collections.Allocator.Temp);
+        using var writer = new FastBufferWriter(FrostRequestSize, Unity.Collections.Allocator.Temp);
         int seed = frostSeed.Value;
         writer.WriteValueSafe(in seed);
         messenger.SendNamedMessage(FrostRequest, NetworkManager.ServerClientId, writer);
@@ -684,7 +684,7 @@ public sealed partial class ShopPlugin : BaseUnityPlugin
     void SendFrostTarget(ulong client, ulong id, double until)
     {
         // The 20 bytes are a 4-byte seed, an 8-byte id and an 8-byte expiry.
-        using var writer = new FastBufferWriter(20, Unity.Collections.Allocator.Temp);
+        using var writer = new FastBufferWriter(FrostTargetSize, Unity.Collections.Allocator.Temp);
         int seed = frostSeed.Value;
         writer.WriteValueSafe(in seed);
         writer.WriteValueSafe(in id);
@@ -695,7 +695,7 @@ public sealed partial class ShopPlugin : BaseUnityPlugin
     {
         // Accepted only from the server and only at exactly 20 bytes.
         if (client != NetworkManager.ServerClientId || !CanUseShopAbilities
-            || reader.Length - reader.Position != 20) return;
+            || reader.Length - reader.Position != FrostTargetSize) return;
         reader.ReadValueSafe(out int seed);
         if (seed != round.randomMapSeed) return;
         // Resets frost state left from another landing before the freeze is applied.

@@ -715,8 +715,8 @@ internal sealed class ShopView : IDisposable
             case ProductId.HotDog: HotDog(Vector3.up * 0.092f, level, parent); break;
             case ProductId.Soda: DrinkCan(Vector3.up * 0.160f, false, level, parent); break;
             case ProductId.IceCream: IceCreamCone(Vector3.up * 0.121f, level, parent); break;
-            case ProductId.Gum: Skaneran(level, parent); break;
-            case ProductId.Bandages: Viagra(level, parent); break;
+            case ProductId.Gum: ScanadolCarton(level, parent); break;
+            case ProductId.Bandages: LiftagraCarton(level, parent); break;
             case ProductId.Gloves: Slippers(level, parent); break;
             case ProductId.Insoles: Cookies(level, parent); break;
             case ProductId.Bag: ToteBag(parent); break;
@@ -739,13 +739,13 @@ internal sealed class ShopView : IDisposable
     /// </summary>
     private static byte EntranceDrinkLevel(int row) => (byte)(2 - row % 2);
 
-    private void Skaneran(byte level, Transform parent)
+    private void ScanadolCarton(byte level, Transform parent)
     {
         MedicineCarton("Scanadol", "etykieta_guma", new Vector3(0.082f, 0.137f, 0.249f),
             new Color(0.87f, 0.92f, 0.81f), level, parent);
     }
 
-    private void Viagra(byte level, Transform parent)
+    private void LiftagraCarton(byte level, Transform parent)
     {
         MedicineCarton("Liftagra", "etykieta_plastry", new Vector3(0.066f, 0.179f, 0.218f),
             new Color(0.15f, 0.31f, 0.57f), level, parent);
