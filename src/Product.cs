@@ -216,7 +216,7 @@ namespace ZabkowySklep
         /// Clears the product's bits first, so a product never holds two levels; level 2 stores 1
         /// &lt;&lt; shift.
         /// </summary>
-        internal ulong WithLevel(ulong selection, byte level) => Without(selection) | presence | (((ulong)level - 1UL) << shift & levelBits);
+        internal ulong WithLevel(ulong selection, byte level) => Without(selection) | presence | ((level - 1UL) << shift & levelBits);
         internal ulong Without(ulong selection) => selection & ~(presence | levelBits);
         /// <summary>
         /// Returns null for an id that is not in the catalogue.

@@ -170,7 +170,7 @@ namespace ZabkowySklep
             updated.GetOrCreate(key).Balance = CrewWallet.Balance(player);
             var result = updated.BuyBasket(key, basket.Items, basket.FirstAbility);
             if (result != PurchaseResult.Bought) return result;
-            long paidTotal = (long)Product.Total(basket.Items);
+            long paidTotal = Product.Total(basket.Items);
             // The wallet charge is given the serialized updated campaign. Only when it succeeds
             // does the copy replace the live campaign and the basket get cleared.
             if (!CrewWallet.TryPurchase(player, paidTotal, SaveKey, JsonUtility.ToJson(updated))) return PurchaseResult.InsufficientFunds;
@@ -502,7 +502,7 @@ namespace ZabkowySklep
                 // A live boost keeps its end time, and a missing or expired one gets 60 seconds
                 // from the cast time.
                 if (!hotDogBoosts.TryGetValue(cast.Target, out var endsAt) || endsAt <= cast.Time)
-                    hotDogBoosts[cast.Target] = endsAt = cast.Time + 60d;
+                    hotDogBoosts[cast.Target] = endsAt = cast.Time + HotDogDuration;
                 cast.EndsAt = endsAt;
             }
             return true;

@@ -361,8 +361,7 @@ public sealed partial class ShopPlugin : BaseUnityPlugin
         foreach (KeyValuePair<ulong, GravityRun> entry in gravityRuns)
         {
             GravityRun run = entry.Value;
-            GravityRun verified;
-            if (!TryGetGravity(entry.Key, out verified))
+            if (!TryGetGravity(entry.Key, out _))
             {
                 ReleaseGravity(run);
                 expiredGravityRuns.Add(entry.Key);
@@ -783,18 +782,18 @@ public sealed partial class ShopPlugin : BaseUnityPlugin
             usedCustomSettings = scannerCameraSettings.customRenderingSettings;
             usedFogOverride = scannerCameraSettings
                 .renderingPathCustomFrameSettingsOverrideMask
-                .mask[(uint)FrameSettingsField.AtmosphericScattering];
+                .mask[(uint)CameraFog];
             renderedFog = scannerCameraSettings.renderingPathCustomFrameSettings
-                .IsEnabled(FrameSettingsField.AtmosphericScattering);
+                .IsEnabled(CameraFog);
             usedVolumeOverride = scannerCameraSettings
                 .renderingPathCustomFrameSettingsOverrideMask
-                .mask[(uint)FrameSettingsField.Volumetrics];
+                .mask[(uint)CameraVolumes];
             renderedVolumes = scannerCameraSettings.renderingPathCustomFrameSettings
-                .IsEnabled(FrameSettingsField.Volumetrics);
+                .IsEnabled(CameraVolumes);
             scannerCameraSettings.customRenderingSettings = true;
-            SetFogFrameSetting(FrameSettingsField.AtmosphericScattering, true, false);
+            SetFogFrameSetting(CameraFog, true, false);
             SetFogFrameSetting(
-                FrameSettingsField.Volumetrics, true, false);
+                CameraVolumes, true, false);
         }
 
         GameObject lamp = new("Scanadol night vision");
@@ -868,9 +867,9 @@ public sealed partial class ShopPlugin : BaseUnityPlugin
         {
             scannerCameraSettings.customRenderingSettings = usedCustomSettings;
             SetFogFrameSetting(
-                FrameSettingsField.AtmosphericScattering, usedFogOverride, renderedFog);
+                CameraFog, usedFogOverride, renderedFog);
             SetFogFrameSetting(
-                FrameSettingsField.Volumetrics,
+                CameraVolumes,
                 usedVolumeOverride, renderedVolumes);
         }
         scannerCamera = null;

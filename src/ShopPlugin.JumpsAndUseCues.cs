@@ -489,11 +489,11 @@ namespace ZabkowySklep
                 if (cast.Product != ProductId.Soda) continue;
                 // A cloud counts from 0.22 s after the toss impact (cast.Time + ImpactAt *
                 // TossDuration) until EndsAt.
-                if (now < cast.Time + cast.ImpactAt * TossDuration + 0.22f || now >= cast.EndsAt) continue;
+                if (now < cast.Time + cast.ImpactAt * TossDuration + SodaSettleTime || now >= cast.EndsAt) continue;
                 // The cloud is an ellipsoid with the foam radius across and 1.35 up. Scaling by
                 // the inverse sizes turns it into a unit sphere, so the test becomes a segment
                 // against a unit sphere.
-                float radius = Product.FoamRadius(cast.Grade), height = 1.35f;
+                float radius = Product.FoamRadius(cast.Grade), height = FoamHalfHeight;
                 Vector3 scale = new Vector3(1f / radius, 1f / height, 1f / radius);
                 Vector3 center = FoamCenter(cast);
                 Vector3 start = Vector3.Scale(from - center, scale);
@@ -533,7 +533,7 @@ namespace ZabkowySklep
             form.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
             ParticleSystem.MainModule main = form.main;
             // Emission lasts as long as the soda's strength for this grade.
-            main.duration = (float)Product.Find(ProductId.Soda).Strength(cast.Grade, true);
+            main.duration = Product.Find(ProductId.Soda).Strength(cast.Grade, true);
             main.loop = false;
             main.startLifetime = new ParticleSystem.MinMaxCurve(1.10f, 1.80f);
             main.startSpeed = new ParticleSystem.MinMaxCurve(0.13f, 0.38f);

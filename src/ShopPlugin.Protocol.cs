@@ -33,7 +33,7 @@ public sealed partial class ShopPlugin : BaseUnityPlugin
     /// </summary>
     private void RequestInitialState()
     {
-        if ((object)messenger == null || !network.IsConnectedClient) return;
+        if (messenger == null || !network.IsConnectedClient) return;
         // Resending with the same sequence is harmless, because EvaluateOrder sends back the
         // stored reply for a repeated sequence and does not apply the action a second time.
         if (pendingOrder != 0UL && Time.unscaledTime - pendingSince >= 2f)
@@ -110,7 +110,7 @@ public sealed partial class ShopPlugin : BaseUnityPlugin
     /// </summary>
     internal void SendBasketAction(BasketAction action, ProductId item = ProductId.None, byte level = 0)
     {
-        if (pendingOrder != 0UL || !status.HasShop || !network || (object)messenger == null) return;
+        if (pendingOrder != 0UL || !status.HasShop || !network || messenger == null) return;
         pendingOrder = ++nextOrder;
         pendingVisit = status.Visit;
         pendingTarget = status.Target;
@@ -171,7 +171,7 @@ public sealed partial class ShopPlugin : BaseUnityPlugin
             Glow = glowGrades, BinPending = PlayerNumber(binPending),
             BinOccupant = PlayerNumber(binOccupant),
             BagOwners = bagOwners,
-            RoofScrap = (ulong)(roofScrap != null && roofScrap.IsSpawned ? roofScrap.NetworkObjectId : 0),
+            RoofScrap = roofScrap != null && roofScrap.IsSpawned ? roofScrap.NetworkObjectId : 0,
             RoofScrapValue = roofScrap != null && roofScrap.IsSpawned ? roofScrap.scrapValue : 0
         };
     }
@@ -182,7 +182,7 @@ public sealed partial class ShopPlugin : BaseUnityPlugin
     /// </summary>
     private void SendChangedStatus()
     {
-        if ((object)messenger == null) return;
+        if (messenger == null) return;
         foreach (ulong client in network.ConnectedClientsIds)
         {
             ShopStatus current = StatusFor(client);
@@ -587,7 +587,7 @@ public sealed partial class ShopPlugin : BaseUnityPlugin
     /// </summary>
     private void WalletPaid(string key, long amount)
     {
-        if (!network || !network.IsServer || (object)messenger == null) return;
+        if (!network || !network.IsServer || messenger == null) return;
         foreach (ulong client in network.ConnectedClientsIds)
             if (PlayerKey(PlayerFromClient(client)) == key)
                 SendStatus(client, StatusFor(client), payout: amount);

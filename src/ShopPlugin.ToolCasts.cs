@@ -135,14 +135,14 @@ public sealed partial class ShopPlugin : BaseUnityPlugin {
             // The dodge is horizontal only. A steep aim leaves a planar length under about .89 and
             // is dropped, as is a new dodge while this caster's last one is still running. The
             // start is the host's player position, not the reported origin. A free distance under
-            // .65 m is reported as BlockedDodge. EndsAt matches the DodgeDuration + 1 window used
+            // .65 m is reported as BlockedDodge. EndsAt matches the DodgeDuration + DodgeRecovery window used
             // by IsProtected.
             direction = Vector3.ProjectOnPlane(direction, Vector3.up);
             if (direction.sqrMagnitude < .8f || toolEffects.Exists(effect => effect.Cast is { Product: ProductId.Gloves } active && active.Caster == client && cast.Time < active.EndsAt)) return;
             cast.Start = player.transform.position;
             var dodge = AvailableDodgeDistance(player, direction.normalized, strength);
             if (dodge < .65f) cast.Outcome = ToolOutcome.BlockedDodge;
-            cast.End = cast.Start + direction.normalized * dodge; cast.EndsAt = now + DodgeDuration + 1; break;
+            cast.End = cast.Start + direction.normalized * dodge; cast.EndsAt = now + DodgeDuration + DodgeRecovery; break;
         case ProductId.Batteries:
             // Only one pending recharge per client is allowed. The held item must be rechargeable
             // and owned by the caster. With a pool, EndsAt becomes infinite before TrySpend, and
@@ -373,11 +373,11 @@ public sealed partial class ShopPlugin : BaseUnityPlugin {
         // Frozen players are protected no matter what, even when abilities are off.
         if (!player || !network || !CanUseShopAbilities || toolEffects.Count == 0) return false;
         var now = network.ServerTime.Time;
-        // A dodge protects its caster from cast time until DodgeDuration + 1 seconds later, the
+        // A dodge protects its caster from cast time until DodgeDuration + DodgeRecovery seconds later, the
         // same span that UpdateDodge keeps the effect alive.
         foreach (var effect in toolEffects)
             if (effect.Cast is { Product: ProductId.Gloves } active &&
-                active.Caster == player.actualClientId && now < active.Time + DodgeDuration + 1) return true;
+                active.Caster == player.actualClientId && now < active.Time + DodgeDuration + DodgeRecovery) return true;
         return false;
     }
 
@@ -411,7 +411,7 @@ public sealed partial class ShopPlugin : BaseUnityPlugin {
             player.thisController.Move(step + Vector3.up * lift);
             effect.Progress = progress;
         }
-        return age < DodgeDuration + 1;
+        return age < DodgeDuration + DodgeRecovery;
     }
 
     // Test the character volume, not a one-unit ray. Room colliders are thin

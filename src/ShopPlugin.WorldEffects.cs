@@ -323,7 +323,7 @@ public sealed partial class ShopPlugin : BaseUnityPlugin
         {
             binPending = player;
             // Unscaled time keeps the three-second delay independent of timeScale.
-            binReadyAt = Time.unscaledTime + 3f;
+            binReadyAt = Time.unscaledTime + HideDuration;
         }
         SendChangedStatus();
     }
@@ -597,7 +597,7 @@ public sealed partial class ShopPlugin : BaseUnityPlugin
         }
         // A 5-unit area from the body. The overlap collects candidates on every layer, triggers
         // included, into a set the hit tests below check against.
-        var area = new FrostArea(localBody.position, tilt, 5f, FrostEndRadius);
+        var area = new FrostArea(localBody.position, tilt, FrostRange, FrostEndRadius);
         var cone = new HashSet<Collider>(Physics.OverlapBox(area.Center, area.HalfSize,
             area.Rotation, ~0, QueryTriggerInteraction.Collide));
         foreach (PlayerControllerB target in round.allPlayerScripts)

@@ -785,7 +785,7 @@ namespace ZabkowySklep
                 if (material.HasProperty("_Smoothness")) material.SetFloat("_Smoothness", smoothness);
                 graphics.Add(asset, material);
             }
-            ((MeshRenderer)MeshPart(name, mesh, position, size, rotation, parent).GetComponent<MeshRenderer>())
+            MeshPart(name, mesh, position, size, rotation, parent).GetComponent<MeshRenderer>()
                 .sharedMaterial = material;
         }
 
