@@ -87,21 +87,21 @@ namespace ZabkowySklep
         /// </summary>
         internal static readonly Product[] Catalog =
         {
-            new((ProductId)(1UL << 0), "Dimacell Batteries", "Hold a battery-powered item and press {2} to restore {0}% of a full charge.", new[] { 7, 25, 70 }, new[] { 15, 55, 100 }),
-            new((ProductId)(1UL << 1), "Bubster Energy", "Press {2} to immediately refill {0}% of your stamina bar.", new[] { 8, 27, 80 }, new[] { 20, 55, 100 }),
-            new((ProductId)(1UL << 2), "Hot Dog", new[] { "Press {2} to recover up to {0} HP, or aim at a crewmate within 2.5 m to feed them.", "Press {2} to recover up to {0} HP, or aim at a crewmate within 2.5 m to feed them.", "Press {2} to eat or feed a crewmate within 2.5 m. Restores up to {0} HP and allows 150 HP for 60 s." }, new[] { 10, 34, 98 }, new[] { 15, 65, 150 }),
-            new((ProductId)(1UL << 3), "Slop-Cola", "Press {2} to throw a can that can be heard up to {0} m away. Foam blocks sight within {3} m for {1} s.", new[] { 7, 25, 73 }, new[] { 7, 15, 24 }, new[] { 3, 8, 16 }),
-            new((ProductId)(1UL << 4), "FrostBites Ice Cream", "Press {2} to breathe ice. Targets in a 5 m by 3 m area ahead freeze and become invulnerable for {0} s.", new[] { 9, 32, 95 }, new[] { 5, 13, 22 }),
-            new((ProductId)(1UL << 5), "Scanadol Tablets", "Press {2} to see in the dark and through smoke for {0} s.", new[] { 5, 22, 65 }, new[] { 10, 45, 120 }),
-            new((ProductId)(1UL << 6), "Liftagra", "Press {2} to pull the nearest loose scrap within {0} m to your feet, even through walls.", new[] { 6, 25, 90 }, new[] { 3, 9, 30 }),
-            new((ProductId)(1UL << 7), "Skedaddles", "Press {2} to dodge up to {0} m. Hold left or right to dodge sideways, or dodge back.", new[] { 8, 25, 74 }, new[] { 1, 3, 5 }),
-            new((ProductId)(1UL << 8), "Hopscotch Cookies", "Ordinary jumps gain {1}% height. Press {2} to jump {0}x as high and gain protection against impact and fall damage until landing. The strongest jump bonus applies.", new[] { 8, 28, 82 }, new[] { 150, 260, 400 }, new[] { 5, 15, 30 }),
-            new((ProductId)(1UL << 9), "Bagzilla Tote", new[] { "Adds one inventory slot from checkout through the first workday.", "Adds one inventory slot from checkout through the first two workdays.", "Adds one inventory slot from checkout through all three workdays." }, new[] { 12, 23, 48 }, new[] { 1, 2, 3 }),
-            new((ProductId)(1UL << 10), "Barely Water", "Regain {0} HP every 15 s.", new[] { 5, 18, 60 }, new[] { 1, 3, 8 }),
-            new((ProductId)(1UL << 11), "Violent Fizz", "Aim at a creature within {1} m and press {2} to mark it for {0} s. The whole crew sees the mark, even through walls.", new[] { 6, 21, 63 }, new[] { 6, 18, 45 }, new[] { 7, 10, 16 }),
-            new((ProductId)(1UL << 12), "Gravi-Chips", "Press {2} and run onto walls or ceilings for {0} s. Jump to let go.", new[] { 7, 29, 88 }, new[] { 4, 18, 60 }),
-            new((ProductId)(1UL << 13), "Glow Drops", "Light up your surroundings for the whole crew. Light radius: {0} m.", new[] { 7, 23, 74 }, new[] { 2, 6, 20 }, new[] { 220, 660, 1300 }),
-            new((ProductId)(1UL << 14), "Trail Mix Crayons", "Aim at a surface and press {0}. Draw up to {1} arrows per day. The crew can see them until takeoff.", new[] { 5, 18, 55 }, new[] { 3, 9, 20 })
+            new(ProductId.Batteries, "Dimacell Batteries", "Hold a battery-powered item and press {2} to restore {0}% of a full charge.", new[] { 7, 25, 70 }, new[] { 15, 55, 100 }),
+            new(ProductId.Energy, "Bubster Energy", "Press {2} to immediately refill {0}% of your stamina bar.", new[] { 8, 27, 80 }, new[] { 20, 55, 100 }),
+            new(ProductId.HotDog, "Hot Dog", new[] { "Press {2} to recover up to {0} HP, or aim at a crewmate within 2.5 m to feed them.", "Press {2} to recover up to {0} HP, or aim at a crewmate within 2.5 m to feed them.", "Press {2} to eat or feed a crewmate within 2.5 m. Restores up to {0} HP and allows 150 HP for 60 s." }, new[] { 10, 34, 98 }, new[] { 15, 65, 150 }),
+            new(ProductId.Soda, "Slop-Cola", "Press {2} to throw a can that can be heard up to {0} m away. Foam blocks sight within {3} m for {1} s.", new[] { 7, 25, 73 }, new[] { 7, 15, 24 }, new[] { 3, 8, 16 }),
+            new(ProductId.IceCream, "FrostBites Ice Cream", "Press {2} to breathe ice. Targets in a 5 m by 3 m area ahead freeze and become invulnerable for {0} s.", new[] { 9, 32, 95 }, new[] { 5, 13, 22 }),
+            new(ProductId.Gum, "Scanadol Tablets", "Press {2} to see in the dark and through smoke for {0} s.", new[] { 5, 22, 65 }, new[] { 10, 45, 120 }),
+            new(ProductId.Bandages, "Liftagra", "Press {2} to pull the nearest loose scrap within {0} m to your feet, even through walls.", new[] { 6, 25, 90 }, new[] { 3, 9, 30 }),
+            new(ProductId.Gloves, "Skedaddles", "Press {2} to dodge up to {0} m. Hold left or right to dodge sideways, or dodge back.", new[] { 8, 25, 74 }, new[] { 1, 3, 5 }),
+            new(ProductId.Insoles, "Hopscotch Cookies", "Ordinary jumps gain {1}% height. Press {2} to jump {0}x as high and gain protection against impact and fall damage until landing. The strongest jump bonus applies.", new[] { 8, 28, 82 }, new[] { 150, 260, 400 }, new[] { 5, 15, 30 }),
+            new(ProductId.Bag, "Bagzilla Tote", new[] { "Adds one inventory slot from checkout through the first workday.", "Adds one inventory slot from checkout through the first two workdays.", "Adds one inventory slot from checkout through all three workdays." }, new[] { 12, 23, 48 }, new[] { 1, 2, 3 }),
+            new(ProductId.Water, "Barely Water", "Regain {0} HP every 15 s.", new[] { 5, 18, 60 }, new[] { 1, 3, 8 }),
+            new(ProductId.Sparkling, "Violent Fizz", "Aim at a creature within {1} m and press {2} to mark it for {0} s. The whole crew sees the mark, even through walls.", new[] { 6, 21, 63 }, new[] { 6, 18, 45 }, new[] { 7, 10, 16 }),
+            new(ProductId.Chips, "Gravi-Chips", "Press {2} and run onto walls or ceilings for {0} s. Jump to let go.", new[] { 7, 29, 88 }, new[] { 4, 18, 60 }),
+            new(ProductId.Candy, "Glow Drops", "Light up your surroundings for the whole crew. Light radius: {0} m.", new[] { 7, 23, 74 }, new[] { 2, 6, 20 }, new[] { 220, 660, 1300 }),
+            new(ProductId.Chalk, "Trail Mix Crayons", "Aim at a surface and press {0}. Draw up to {1} arrows per day. The crew can see them until takeoff.", new[] { 5, 18, 55 }, new[] { 3, 9, 20 })
         };
 
         internal readonly ProductId Id;

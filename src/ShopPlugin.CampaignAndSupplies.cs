@@ -146,7 +146,7 @@ namespace ZabkowySklep
                 // The limit counts purchased and basketed products together: one bought plus two
                 // in the basket gives 3 > 2, so Limit is returned. The updated basket is stored
                 // back only once this check passes.
-                if (Product.Count(purchased | basket.Items) > 2) return PurchaseResult.Limit;
+                if (Product.Count(purchased | basket.Items) > Campaign.Limit) return PurchaseResult.Limit;
                 baskets[client] = basket;
                 return previous == 0 ? PurchaseResult.Added : PurchaseResult.LevelChanged;
             }

@@ -177,7 +177,7 @@ public sealed partial class ShopPlugin : BaseUnityPlugin
         var active = status.Ordered | status.Basket;
         var first = status.FirstOrderedAbility != ProductId.None
             ? status.FirstOrderedAbility : status.FirstBasketAbility;
-        if (product.LevelIn(active) == 0 && Product.Count(active) < 2)
+        if (product.LevelIn(active) == 0 && Product.Count(active) < Campaign.Limit)
             active = product.WithLevel(active, 1);
         var slots = new AbilitySlots(active, first);
         if (slots.First == product.Id) return abilityInput.BindingName(true);

@@ -1227,7 +1227,7 @@ namespace ZabkowySklep
         private void FillIceCreamFreezer(float x, float z, Transform stock)
         {
             Block("Freezer rim", new Vector3(x, 1.105f, z + 0.45f), new Vector3(2.4f, 0.1f, 0.09f), Aluminium, false);
-            for (byte level = 1; level <= 3; level++)
+            for (byte level = 1; level <= Product.LevelCount; level++)
             {
                 float lane = FreezerLaneX(level);
                 if (level < 3)
@@ -1567,7 +1567,7 @@ namespace ZabkowySklep
                 Block("Warmer roller", new Vector3(-5.9f + roller * 0.1f, 1.24f, WindowTop), new Vector3(0.055f, 0.045f, 1.16f), Dark, false);
             }
             Transform hotDogs = Stocked(ProductId.HotDog, new Vector3(-5.405f, 1.47f, WindowTop), 1.06f);
-            for (byte level = 1; level <= 3; level++)
+            for (byte level = 1; level <= Product.LevelCount; level++)
             {
                 // HotDogZ spaces the tiers 0.37 apart around 3.15 (the WindowTop value): 2.78,
                 // 3.15 and 3.52.
@@ -2273,7 +2273,7 @@ namespace ZabkowySklep
             Sign("Bagzilla sign", "polka_torbex", new Vector3(stand, 0.72f, 3.419f), 1.14f, 0.23f, 0f);
 
             Transform stock = Stocked(ProductId.Bag, new Vector3(stand, 1.19f, 3.48f), 1.09f, 0f);
-            for (byte level = 1; level <= 3; level++)
+            for (byte level = 1; level <= Product.LevelCount; level++)
             {
                 float x = BagX(level);
                 LevelSign(level, new Vector3(x, FloorTop + 0.86f, 3.399f), 0f, stock);

@@ -72,9 +72,9 @@ internal sealed class Campaign
 
     internal PurchaseResult BuyBasket(string player, ulong basket, ProductId firstBasketAbility = ProductId.None)
     {
-        // A basket with no bit inside the fixed mask is rejected, and the same mask limits the
+        // A basket with no bit inside the presence mask is rejected, and the same mask limits the
         // duplicate check below.
-        if ((basket & 31004295679UL) == 0) return PurchaseResult.EmptyBasket;
+        if ((basket & Product.PresenceMask) == 0) return PurchaseResult.EmptyBasket;
         foreach (var item in Product.Catalog)
             if (IsSoldOut(item.Id) && item.LevelIn(basket) != 0) return PurchaseResult.SoldOut;
         var wallet = Find(player);
@@ -83,7 +83,7 @@ internal sealed class Campaign
         // it.
         int cycle = Cycle + 1;
         ulong orders = wallet.OrdersFor(cycle);
-        if ((orders & basket & 31004295679UL) != 0) return PurchaseResult.AlreadyBought;
+        if ((orders & basket & Product.PresenceMask) != 0) return PurchaseResult.AlreadyBought;
         // Old and new orders count together: with one product already ordered, a two-product
         // basket gives 3 > Limit and is refused.
         if (Product.Count(orders | basket) > Limit) return PurchaseResult.Limit;
