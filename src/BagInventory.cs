@@ -56,23 +56,23 @@ sealed class BagInventory {
             // Retirement of a non-owner's slot waits for hasRoster. Until then the slot is left as
             // it is.
             if (!hasRoster || !slots.TryGetValue(player, out int index)) continue;
-            GrabbableObject[] array = player.ItemSlots;
+            GrabbableObject[] itemSlots = player.ItemSlots;
             // A slot index past the end of the array means the slot is already gone, so only the
             // record and the HUD frame are removed.
-            if (index >= array.Length) {
+            if (index >= itemSlots.Length) {
                 slots.Remove(player);
                 if (player == local) RemoveHud();
                 continue;
             }
             // Only the last slot is cut off, because Array.Resize drops elements from the end. An
             // empty slot in the middle keeps its record and only has its local frame hidden.
-            if (!array[index] && player.currentItemSlot != index) {
-                if (index == array.Length - 1) {
+            if (!itemSlots[index] && player.currentItemSlot != index) {
+                if (index == itemSlots.Length - 1) {
                     Array.Resize(ref player.ItemSlots, index);
                     slots.Remove(player);
                     if (player == local) RemoveHud();
                 } else if (player == local && bagFrame && bagFrame.gameObject.activeSelf) bagFrame.gameObject.SetActive(false);
-            } else if (player == local && player.IsOwner) RetireLocalSlot(player, index, array[index]);
+            } else if (player == local && player.IsOwner) RetireLocalSlot(player, index, itemSlots[index]);
         }
     }
 
@@ -125,22 +125,22 @@ sealed class BagInventory {
     /// enough, a hidden bag frame is shown again. Any other count refuses.
     /// </summary>
     bool EnsureHud(int index) {
-        HUDManager value = HUDManager.Instance;
-        if (!value || value.itemSlotIcons == null || value.itemSlotIconFrames == null) return false;
-        if (value.itemSlotIcons.Length > index && value.itemSlotIconFrames.Length > index) {
-            if (bagFrame && value.itemSlotIconFrames[index] == bagFrame && !bagFrame.gameObject.activeSelf) bagFrame.gameObject.SetActive(true);
+        HUDManager current = HUDManager.Instance;
+        if (!current || current.itemSlotIcons == null || current.itemSlotIconFrames == null) return false;
+        if (current.itemSlotIcons.Length > index && current.itemSlotIconFrames.Length > index) {
+            if (bagFrame && current.itemSlotIconFrames[index] == bagFrame && !bagFrame.gameObject.activeSelf) bagFrame.gameObject.SetActive(true);
             return true;
         }
-        if (value.itemSlotIcons.Length != index || value.itemSlotIconFrames.Length != index) return false;
-        Image utilityFrame = value.itemSlotIconFrames[index - 1], utilityIcon = value.itemSlotIcons[index - 1];
+        if (current.itemSlotIcons.Length != index || current.itemSlotIconFrames.Length != index) return false;
+        Image utilityFrame = current.itemSlotIconFrames[index - 1], utilityIcon = current.itemSlotIcons[index - 1];
         if (!utilityFrame || !utilityIcon || utilityIcon.transform.parent != utilityFrame.transform) return false;
-        hud = value;
+        hud = current;
         bagFrame = UnityEngine.Object.Instantiate(utilityFrame, utilityFrame.transform.parent, false);
         bagFrame.name = "Bag slot";
         Vector2 position = utilityFrame.rectTransform.anchoredPosition;
         // The spacing copies the gap between the last two frames: frames at x -100 and -49 put the
         // bag at 2. With a single frame it falls back to 51.
-        float spacing = index > 1 ? position.x - value.itemSlotIconFrames[index - 2].rectTransform.anchoredPosition.x : 51f;
+        float spacing = index > 1 ? position.x - current.itemSlotIconFrames[index - 2].rectTransform.anchoredPosition.x : 51f;
         bagFrame.rectTransform.anchoredPosition = position + Vector2.right * spacing;
         // The icon child is found at the same sibling index as the original icon under its frame.
         Image icon = bagFrame.transform.GetChild(utilityIcon.transform.GetSiblingIndex()).GetComponent<Image>();

@@ -535,7 +535,7 @@ public sealed partial class ShopPlugin : BaseUnityPlugin
                 mask, QueryTriggerInteraction.Ignore) || Vector3.Dot(corner.normal, top.normal) < 0.84f)
             return false;
         // Landing keeps the same SurfaceGap above the new surface that the player had on the wall.
-        GravityLedge value = new GravityLedge
+        GravityLedge candidate = new GravityLedge
         {
             Start = root.position, StartRotation = root.rotation, Pivot = pivot,
             WallUp = up, RoofUp = top.normal, Landing = corner.point + top.normal * gap,
@@ -547,12 +547,12 @@ public sealed partial class ShopPlugin : BaseUnityPlugin
         // would pass through geometry.
         for (int step = 1; step <= 14; step++)
         {
-            value.PoseAt((float)step / 14, out Vector3 position, out Quaternion rotation);
+            candidate.PoseAt((float)step / 14, out Vector3 position, out Quaternion rotation);
             if (!CanSweepPose(controller, previousPosition, previousRotation, position, rotation, mask)) return false;
             previousPosition = position;
             previousRotation = rotation;
         }
-        ledge = value;
+        ledge = candidate;
         return true;
     }
 
@@ -569,7 +569,7 @@ public sealed partial class ShopPlugin : BaseUnityPlugin
         ledge.LastFrame = Time.frameCount;
         ledge.Elapsed += Time.deltaTime;
         // Example: after 0.18 s, progress is 0.5 and the pose is halfway along the arc.
-        float progress = Mathf.Clamp01(ledge.Elapsed / 0.36f);
+        float progress = Mathf.Clamp01(ledge.Elapsed / GravityLedge.Duration);
         ledge.PoseAt(progress, out Vector3 position, out Quaternion rotation);
         Transform root = run.Player.transform;
         if (!CanSweepPose(controller, root.position, root.rotation, position, rotation, GripGeometry))

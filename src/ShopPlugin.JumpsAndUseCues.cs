@@ -31,7 +31,7 @@ namespace ZabkowySklep
     {
         private readonly Dictionary<(string, ProductId), AbilityCharges> abilityCharges = new Dictionary<(string, ProductId), AbilityCharges>();
         private readonly AbilityHud abilityHud = new AbilityHud();
-        private readonly Dictionary<ulong, (AbilityCharges Stock, double Expires)> pendingBatteries = new Dictionary<ulong, (AbilityCharges, double)>();
+        private readonly Dictionary<ulong, (AbilityCharges Stock, double Ticket)> pendingBatteries = new Dictionary<ulong, (AbilityCharges, double)>();
         private readonly List<ulong> expiredBatteries = new List<ulong>();
 
         private readonly HashSet<ulong> shopVisitors = new HashSet<ulong>();

@@ -642,7 +642,7 @@ public sealed partial class ShopPlugin : BaseUnityPlugin
         // NetworkObject still holds that id.
         if (IsFrozen(target)
             || target is EnemyAI && frostImmunity.TryGetValue(id, out var same)
-                && same.Item1 == target.NetworkObject && same.Item2 > network.ServerTime.Time)
+                && same.Object == target.NetworkObject && same.Expires > network.ServerTime.Time)
             return;
         // Nothing is sent unless the freeze was applied or extended.
         if (!ApplyFrost(id, until)) return;

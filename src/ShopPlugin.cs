@@ -246,9 +246,9 @@ public sealed partial class ShopPlugin : BaseUnityPlugin
     {
         if (!network.IsServer) return;
         foreach (var pending in pendingBatteries)
-            if (now >= pending.Value.Item2 + 5.0)
+            if (now >= pending.Value.Ticket + 5.0)
                 expiredBatteries.Add(pending.Key);
-        foreach (var client in expiredBatteries) ResolveBattery(client, pendingBatteries[client].Item2, false);
+        foreach (var client in expiredBatteries) ResolveBattery(client, pendingBatteries[client].Ticket, false);
         expiredBatteries.Clear();
     }
     /// <summary>
@@ -284,9 +284,9 @@ public sealed partial class ShopPlugin : BaseUnityPlugin
     /// </summary>
     void ResolveBattery(ulong client, double ticket, bool applied)
     {
-        if (!pendingBatteries.TryGetValue(client, out var pending) || pending.Item2 != ticket) return;
+        if (!pendingBatteries.TryGetValue(client, out var pending) || pending.Ticket != ticket) return;
         pendingBatteries.Remove(client);
-        pending.Item1.Resolve(ticket, network.ServerTime.Time, !applied);
+        pending.Stock.Resolve(ticket, network.ServerTime.Time, !applied);
     }
 
     const string RequestMessage = Id + "/17/request";
