@@ -150,7 +150,7 @@ namespace ZabkowySklep
                 baskets[client] = basket;
                 return previous == 0 ? PurchaseResult.Added : PurchaseResult.LevelChanged;
             }
-            if (!CanReach(player, ShopView.RegisterAt(shopPosition.Value), 9f))
+            if (!CanReach(player, ShopView.RegisterAt(shopPosition.Value), RegisterRangeSquared))
                 return PurchaseResult.TooFar;
             if (action == BasketAction.Remove)
             {

@@ -1123,8 +1123,8 @@ namespace ZabkowySklep
 
             foreach (int side in new[] { -1, 1 })
             {
-                // The vents sit at z = ±3.15, the value of WindowTop.
-                float z = side * WindowTop;
+                // The vents sit at z = ±3.15.
+                float z = side * 3.15f;
                 Block("Vent housing", new Vector3(2.15f, 4.15f, z), new Vector3(0.73f, 0.12f, 0.49f), Dark, false);
                 for (int louvre = -2; louvre <= 2; louvre++)
                 {
@@ -1167,9 +1167,7 @@ namespace ZabkowySklep
                 else
                 {
                     // Keep the bumper on the panelled parts either side of the side window.
-                    SideBumper(-6.775f, WindowBottom, sideZ);
-                    // WindowBottom and SideWindowStart share the value 1.08, so the first bumper
-                    // stops where the side window starts.
+                    SideBumper(-6.775f, SideWindowStart, sideZ);
                     SideBumper(SideWindowEnd, 6.775f, sideZ);
                 }
                 Block("Wall baseboard", new Vector3(0f, 0.16f, sideZ), new Vector3(13.8f, 0.16f, 0.07f), Dark, false);
@@ -1400,16 +1398,16 @@ namespace ZabkowySklep
             float panelEnd = x + 1.99f * 0.5f;
             // The -Z wall has no window, and panels wholly before or after the window range need
             // no cutting.
-            if (side < 0 || panelEnd <= WindowBottom || panelStart >= SideWindowEnd)
+            if (side < 0 || panelEnd <= SideWindowStart || panelStart >= SideWindowEnd)
             {
                 Surface(title, asset, new Vector3(x, y, z), new Vector2(1.99f, height), rotation, true);
                 return;
             }
 
-            if (panelStart < WindowBottom) PanelSection(title, asset, panelStart, WindowBottom, y, z, height, rotation);
+            if (panelStart < SideWindowStart) PanelSection(title, asset, panelStart, SideWindowStart, y, z, height, rotation);
             if (panelEnd > SideWindowEnd) PanelSection(title, asset, SideWindowEnd, panelEnd, y, z, height, rotation);
             float bottom = y - height * 0.5f, top = y + height * 0.5f;
-            float start = Mathf.Max(panelStart, WindowBottom), end = Mathf.Min(panelEnd, SideWindowEnd);
+            float start = Mathf.Max(panelStart, SideWindowStart), end = Mathf.Min(panelEnd, SideWindowEnd);
             if (bottom < WindowBottom) PanelSection(title, asset, start, end, (WindowBottom + bottom) * 0.5f, z, WindowBottom - bottom, rotation);
             if (top > WindowTop) PanelSection(title, asset, start, end, (WindowTop + top) * 0.5f, z, top - WindowTop, rotation);
         }
@@ -1501,7 +1499,7 @@ namespace ZabkowySklep
             // The floor block spans local y 0 to FloorTop (0.09) and the roof block RoofBottom to
             // 4.35, both over the full 14 by 9 footprint.
             Block("Floor", new Vector3(0f, 0.045f, 0f), new Vector3(HalfDepth * 2f, FloorTop, HalfWidth * 2f), Dark, true);
-            Block("Roof", new Vector3(0f, (RoofBottom + 4.35f) * 0.5f, 0f), new Vector3(HalfDepth * 2f, 4.35f - RoofBottom, HalfWidth * 2f), Cream, true);
+            Block("Roof", new Vector3(0f, (RoofBottom + Height) * 0.5f, 0f), new Vector3(HalfDepth * 2f, Height - RoofBottom, HalfWidth * 2f), Cream, true);
 
             Wall("Back wall", -front, 0f, 0.18f, HalfWidth * 2f, FloorTop, RoofBottom);
             foreach (int side in new[] { -1, 1 })
@@ -1561,16 +1559,15 @@ namespace ZabkowySklep
 
             Block("Snack counter", new Vector3(-5.78f, 0.53f, 3.26f), new Vector3(0.86f, 0.88f, 1.8f), Green);
             Block("Snack worktop", new Vector3(-5.78f, FloorTop + 0.91f, 3.26f), new Vector3(0.93f, 0.09f, 1.86f), Cream);
-            Block("Hot dog warmer", new Vector3(-5.7f, 1.13f, WindowTop), new Vector3(0.55f, 0.18f, 1.22f), Steel, false);
+            Block("Hot dog warmer", new Vector3(-5.7f, 1.13f, 3.15f), new Vector3(0.55f, 0.18f, 1.22f), Steel, false);
             for (int roller = 0; roller < 5; roller++)
             {
-                Block("Warmer roller", new Vector3(-5.9f + roller * 0.1f, 1.24f, WindowTop), new Vector3(0.055f, 0.045f, 1.16f), Dark, false);
+                Block("Warmer roller", new Vector3(-5.9f + roller * 0.1f, 1.24f, 3.15f), new Vector3(0.055f, 0.045f, 1.16f), Dark, false);
             }
-            Transform hotDogs = Stocked(ProductId.HotDog, new Vector3(-5.405f, 1.47f, WindowTop), 1.06f);
+            Transform hotDogs = Stocked(ProductId.HotDog, new Vector3(-5.405f, 1.47f, 3.15f), 1.06f);
             for (byte level = 1; level <= Product.LevelCount; level++)
             {
-                // HotDogZ spaces the tiers 0.37 apart around 3.15 (the WindowTop value): 2.78,
-                // 3.15 and 3.52.
+                // HotDogZ spaces the tiers 0.37 apart around 3.15: 2.78, 3.15 and 3.52.
                 float z = HotDogZ(level);
                 Transform model = new GameObject("Hot dog model " + Product.LevelLabel(level)).transform;
                 model.SetParent(hotDogs, false);
@@ -1578,7 +1575,7 @@ namespace ZabkowySklep
                 BuildProductModel(ProductId.HotDog, level, model);
                 LevelSign(level, new Vector3(-5.414f, 1.145f, z), -90f, hotDogs);
             }
-            Sign("Hot dogs", "polka_hotdog", new Vector3(-5.305f, 0.77f, WindowTop), 1.19f, 0.28f, -90f);
+            Sign("Hot dogs", "polka_hotdog", new Vector3(-5.305f, 0.77f, 3.15f), 1.19f, 0.28f, -90f);
         }
 
         /// <summary>
@@ -1965,7 +1962,7 @@ namespace ZabkowySklep
         private static float CoolerRowY(int row) { return 0.86f + row * 0.54f; }
         private static float EndcapRowY(int row) { return 0.4f + row * 0.41f; }
         private static float RegularRowY(int row) { return 0.46f + row * 0.43f; }
-        private static float HotDogZ(byte level) { return WindowTop + (level - 2) * 0.37f; }
+        private static float HotDogZ(byte level) { return 3.15f + (level - 2) * 0.37f; }
         /// <summary>
         /// Tier 1 lane at FreezerX + 0.74 = 5.22, tier 2 at 4.48 and tier 3 at 3.74, so the lane
         /// order mirrors HotDogZ and BagX along X.
