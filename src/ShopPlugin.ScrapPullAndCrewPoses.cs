@@ -25,8 +25,6 @@ using System.Collections.Generic;
 using System.IO;
 using DunGen;
 using Object = UnityEngine.Object;
-#pragma warning disable CS0618
-#pragma warning disable CS0108
 namespace ZabkowySklep
 {
     public sealed partial class ShopPlugin : BaseUnityPlugin
