@@ -33,7 +33,7 @@ namespace ZabkowySklep
             foreach (var product in Product.Catalog)
             {
                 if (!product.HasAbility || product.Id == First || product.LevelIn(items) == 0) continue;
-                if (First == 0) First = product.Id;
+                if (First == ProductId.None) First = product.Id;
                 else { Second = product.Id; return; }
             }
         }
@@ -50,7 +50,7 @@ namespace ZabkowySklep
         /// </summary>
         internal void Put(Product product, byte level)
         {
-            if (FirstAbility == 0 && product.HasAbility) FirstAbility = product.Id;
+            if (FirstAbility == ProductId.None && product.HasAbility) FirstAbility = product.Id;
             Items = product.WithLevel(Items, level);
         }
 
@@ -124,7 +124,7 @@ namespace ZabkowySklep
             // 15 and the level sits in bits 15 and 16. Products in the switch get fixed presence
             // bits and shifts instead.
             shift = 9;
-            for (uint bit = (uint)(ushort)id >> 1; bit != 0; bit >>= 1) shift += 2;
+            for (uint bit = (uint)id >> 1; bit != 0; bit >>= 1) shift += 2;
             switch (id)
             {
                 case ProductId.Bag: presence = BagPresence; shift = 41; break;
