@@ -135,8 +135,8 @@ public sealed partial class ShopPlugin : BaseUnityPlugin {
             // The dodge is horizontal only. A steep aim leaves a planar length under about .89 and
             // is dropped, as is a new dodge while this caster's last one is still running. The
             // start is the host's player position, not the reported origin. A free distance under
-            // .65 m is reported as BlockedDodge. EndsAt matches the DodgeDuration + DodgeRecovery window used
-            // by IsProtected.
+            // .65 m is reported as BlockedDodge. EndsAt matches the DodgeDuration + DodgeRecovery
+            // window used by IsProtected.
             direction = Vector3.ProjectOnPlane(direction, Vector3.up);
             if (direction.sqrMagnitude < .8f || toolEffects.Exists(effect => effect.Cast is { Product: ProductId.Gloves } active && active.Caster == client && cast.Time < active.EndsAt)) return;
             cast.Start = player.transform.position;
@@ -373,8 +373,8 @@ public sealed partial class ShopPlugin : BaseUnityPlugin {
         // Frozen players are protected no matter what, even when abilities are off.
         if (!player || !network || !CanUseShopAbilities || toolEffects.Count == 0) return false;
         var now = network.ServerTime.Time;
-        // A dodge protects its caster from cast time until DodgeDuration + DodgeRecovery seconds later, the
-        // same span that UpdateDodge keeps the effect alive.
+        // A dodge protects its caster from cast time until DodgeDuration + DodgeRecovery seconds
+        // later, the same span that UpdateDodge keeps the effect alive.
         foreach (var effect in toolEffects)
             if (effect.Cast is { Product: ProductId.Gloves } active &&
                 active.Caster == player.actualClientId && now < active.Time + DodgeDuration + DodgeRecovery) return true;
