@@ -1559,12 +1559,12 @@ namespace ZabkowySklep
 
             Block("Snack counter", new Vector3(-5.78f, 0.53f, 3.26f), new Vector3(0.86f, 0.88f, 1.8f), Green);
             Block("Snack worktop", new Vector3(-5.78f, FloorTop + 0.91f, 3.26f), new Vector3(0.93f, 0.09f, 1.86f), Cream);
-            Block("Hot dog warmer", new Vector3(-5.7f, 1.13f, 3.15f), new Vector3(0.55f, 0.18f, 1.22f), Steel, false);
+            Block("Hot dog warmer", new Vector3(-5.7f, 1.13f, HotDogCounterZ), new Vector3(0.55f, 0.18f, 1.22f), Steel, false);
             for (int roller = 0; roller < 5; roller++)
             {
-                Block("Warmer roller", new Vector3(-5.9f + roller * 0.1f, 1.24f, 3.15f), new Vector3(0.055f, 0.045f, 1.16f), Dark, false);
+                Block("Warmer roller", new Vector3(-5.9f + roller * 0.1f, 1.24f, HotDogCounterZ), new Vector3(0.055f, 0.045f, 1.16f), Dark, false);
             }
-            Transform hotDogs = Stocked(ProductId.HotDog, new Vector3(-5.405f, 1.47f, 3.15f), 1.06f);
+            Transform hotDogs = Stocked(ProductId.HotDog, new Vector3(-5.405f, 1.47f, HotDogCounterZ), 1.06f);
             for (byte level = 1; level <= Product.LevelCount; level++)
             {
                 // HotDogZ spaces the tiers 0.37 apart around 3.15: 2.78, 3.15 and 3.52.
@@ -1575,7 +1575,7 @@ namespace ZabkowySklep
                 BuildProductModel(ProductId.HotDog, level, model);
                 LevelSign(level, new Vector3(-5.414f, 1.145f, z), -90f, hotDogs);
             }
-            Sign("Hot dogs", "polka_hotdog", new Vector3(-5.305f, 0.77f, 3.15f), 1.19f, 0.28f, -90f);
+            Sign("Hot dogs", "polka_hotdog", new Vector3(-5.305f, 0.77f, HotDogCounterZ), 1.19f, 0.28f, -90f);
         }
 
         /// <summary>
@@ -1962,7 +1962,7 @@ namespace ZabkowySklep
         private static float CoolerRowY(int row) { return 0.86f + row * 0.54f; }
         private static float EndcapRowY(int row) { return 0.4f + row * 0.41f; }
         private static float RegularRowY(int row) { return 0.46f + row * 0.43f; }
-        private static float HotDogZ(byte level) { return 3.15f + (level - 2) * 0.37f; }
+        private static float HotDogZ(byte level) { return HotDogCounterZ + (level - 2) * 0.37f; }
         /// <summary>
         /// Tier 1 lane at FreezerX + 0.74 = 5.22, tier 2 at 4.48 and tier 3 at 3.74, so the lane
         /// order mirrors HotDogZ and BagX along X.
@@ -2451,6 +2451,7 @@ namespace ZabkowySklep
         private Mesh cubeMesh, sphereMesh, cylinderMesh, quadMesh;
         private Material fluorescentTube;
         private const float EnergyCoolerZ = -2.66f;
+        private const float HotDogCounterZ = 3.15f;
         private const float SodaCoolerZ = -0.93f;
         private const float FreezerX = 4.48f, FreezerZ = -3.66f;
         private const float FloorTop = 0.09f, RoofBottom = 4.19f, DecorShelfY = 0.145f;
